@@ -1,0 +1,35 @@
+using System;
+
+namespace MiraVia.Abilities.SelfStab;
+
+// Asks another loaded copy of this mod, by name, whether a player is berserk.
+// False when no other copy is loaded.
+internal static class SelfStabManager
+{
+    private static bool looked;
+    private static System.Reflection.MethodInfo berserk;
+
+    public static bool IsBerserk(int playerId)
+    {
+        if (!looked)
+        {
+            // Set before the search, so it runs once. A copy loaded after the first call is never
+            // found.
+            looked = true;
+            var mine = typeof(SelfStabManager).Assembly;
+            foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                // Skipping this assembly keeps the call from reaching itself and recursing
+                // forever.
+                if (a == mine) continue;
+                var t = a.GetType("MiraVia.Abilities.SelfStab.SelfStabManager", false);
+                if (t == null) continue;
+                berserk = t.GetMethod("IsBerserk",
+                    System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static,
+                    null, new[] { typeof(int) }, null);
+                break;
+            }
+        }
+        return berserk != null && (bool)berserk.Invoke(null, new object[] { playerId });
+    }
+}

@@ -1,0 +1,22 @@
+using BepInEx;
+using BepInEx.Logging;
+using HarmonyLib;
+
+namespace MiraVia
+{
+    /// <summary>The mod's start: BepInEx creates this component, and Awake applies the mod.</summary>
+    [BepInPlugin(Guid, "MiraVia Magic Pen", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string Guid = "miravia.magicpen";
+
+        internal static ManualLogSource Log;
+
+        private void Awake()
+        {
+            Log = Logger;
+            new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+            Log.LogInfo("MiraVia yuklendi");
+        }
+    }
+}

@@ -1,0 +1,1 @@
+// Stand-in for the game: its classes come in the next pieces of work.

@@ -1,6 +1,7 @@
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
+using MiraVia.Abilities.MagicPen;
 
 namespace MiraVia
 {
@@ -15,8 +16,8 @@ namespace MiraVia
         private void Awake()
         {
             Log = Logger;
+            PenAbility.Register();
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
-            Log.LogInfo("MiraVia yuklendi");
         }
     }
 }

@@ -234,10 +234,10 @@ namespace MiraVia.Abilities.MagicPen
                 float l2 = ab.sqrMagnitude;
                 // A zero-length segment projects onto its start, which avoids dividing by zero.
                 float t = l2 > 1e-10f ? Mathf.Clamp01(Vector2.Dot(cursor - a, ab) / l2) : 0f;
-                float dist = (a + ab * t - cursor).magnitude;
-                if (dist < best)
+                float gap = (a + ab * t - cursor).magnitude;
+                if (gap < best)
                 {
-                    best = dist;
+                    best = gap;
                     hit = i;
                     hitT = t;
                 }

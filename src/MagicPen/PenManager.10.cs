@@ -25,7 +25,7 @@ namespace MiraVia.Abilities.MagicPen
                 // skipped rather than read.
                 if (i >= strokes.Count) continue;
                 var s = strokes[i];
-                if (s.State == State.Melting || s.State == State.Creating) continue;
+                if (s.State == State.Melting || s.State == State.Drawing) continue;
                 var biteAny = false;
                 var stillAny = false;
                 var nearest = Fix.MaxValue;
@@ -210,7 +210,7 @@ namespace MiraVia.Abilities.MagicPen
             // With no live purple ink the mover list is never built.
             var any = false;
             foreach (var s in strokes)
-                if (s.Color == Ink.Purple && !s.Ghost && !s.Frozen && s.State != State.Melting && s.State != State.Creating) { any = true; break; }
+                if (s.Color == Ink.Purple && !s.Ghost && !s.Frozen && s.State != State.Melting && s.State != State.Drawing) { any = true; break; }
             if (!any) return;
             var now = Updater.SimTimePassed;
             var dt = GameTime.FixedTimeStep;
@@ -231,7 +231,7 @@ namespace MiraVia.Abilities.MagicPen
                 var gap = reach;
                 foreach (var s in strokes)
                 {
-                    if (s.Color != Ink.Purple || s.Ghost || s.Frozen || s.State == State.Melting || s.State == State.Creating) continue;
+                    if (s.Color != Ink.Purple || s.Ghost || s.Frozen || s.State == State.Melting || s.State == State.Drawing) continue;
                     if (!NearestOnStroke(s, at, gap, out var p, out var n, out var d)) continue;
                     stroke = s; on = p; normal = n; gap = d;
                 }
@@ -454,7 +454,7 @@ namespace MiraVia.Abilities.MagicPen
             var g = physics != null ? SegOf(physics.getAttachedGround())?.Stroke : null;
             // The throw still counts as on ink while it remembers one, even when the ground is
             // gone or melting; it just does not gouge.
-            if (g == null || g.State == State.Melting || g.State == State.Creating) return true;
+            if (g == null || g.State == State.Melting || g.State == State.Drawing) return true;
             var min = g.BoundMin;
             var max = g.BoundMax;
             var ex = max.x - min.x;
@@ -593,7 +593,7 @@ namespace MiraVia.Abilities.MagicPen
             if (!Any || body == null || body.IsDestroyed || c.colliderPP.fixTrans == null) return false;
             if (!bodies.TryGetValue(c.colliderPP.instanceId, out var seg)) return false;
             var s = seg.Stroke;
-            if (s == null || s.Color != Ink.Purple || s.Frozen || s.Ghost || s.State == State.Melting || s.State == State.Creating) return false;
+            if (s == null || s.Color != Ink.Purple || s.Frozen || s.Ghost || s.State == State.Melting || s.State == State.Drawing) return false;
             var vel = body.velocity;
             var normal = Vec2.NormalizedSafe(c.normal);
             // If the contact gives no normal, the direction from the contact point is used, then

@@ -606,8 +606,8 @@ internal static partial class PenManager
     /// <summary>The sticky surface of a closed stroke's boulder, while that boulder is alive.</summary>
     internal static StickyRoundedRectangle? ItemGround(Stroke? st)
     {
-        // Open, melting and idle strokes have no ground.
-        if (st == null || !st.Closed || st.State == State.Melting || st.State == State.Idle) return null;
+        // Open, melting and still-drawing strokes have no ground.
+        if (st == null || !st.Closed || st.State == State.Melting || st.State == State.Drawing) return null;
         var anchor = st.Anchor;
         if (anchor == null || anchor.IsDestroyed || !PhysicsUtil.IsAlive(anchor.hitbox)) return null;
         return anchor.GetComponent<StickyRoundedRectangle>();

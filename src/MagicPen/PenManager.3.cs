@@ -555,7 +555,7 @@ namespace MiraVia.Abilities.MagicPen
             }
 
             CachePlatforms();
-            PlatformPhysicsPrefab grab = null;
+            StickyRoundedRectangle grab = null;
             for (int i = 0; i < plats.Count && grab == null; ++i)
             {
                 if (SegTouches(plats[i].Col, a, b, PenTuning.Half * (Fix)0.8))

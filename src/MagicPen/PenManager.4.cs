@@ -258,7 +258,7 @@ namespace MiraVia.Abilities.MagicPen
                         DebugBeamErases++;
                         // A stroke still being built loses just the touched segment. A finished
                         // one is set alight at the point nearest the beam.
-                        if (st.State == State.Building) Erase(s, true);
+                        if (st.State == State.Drawing) Erase(s, true);
                         else Ignite(st, ClosestOnSeg(s.WA, s.WB, a, c));
                         // One hit per stroke per beam each pass.
                         break;

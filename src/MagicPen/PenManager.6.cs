@@ -683,8 +683,8 @@ namespace MiraVia.Abilities.MagicPen
             st.Special = Special.None;
             st.ThrowTime = Fix.Zero;
             // BuildShape may split the remaining ink into several strokes. Only grass or frozen
-            // pieces get per-segment bodies, grass keeps the old velocity, and everything else
-            // falls.
+            // pieces get per-segment bodies, grass keeps the old velocity and falls, and
+            // everything else stays Solid.
             foreach (var nstroke in BuildShape(st, false)) 
             {
                 nstroke.Age = st.Age;
@@ -696,7 +696,7 @@ namespace MiraVia.Abilities.MagicPen
                     if (sg.Body == null && sg.Grab == null && !sg.Erased)
                         if (grass || nstroke.Frozen) sg.Body = MakeBody(sg);
                 StartRigidBody(nstroke);
-                nstroke.State = grass ? State.Grass : State.Falling; 
+                nstroke.State = grass ? State.Falling : State.Solid; 
                 var nc = grass ? Composite(nstroke) : null;
                 if (nc != null) nc.combinedBody.velocity = vel;
                 nstroke.Look?.OnFinish();

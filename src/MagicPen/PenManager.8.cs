@@ -102,7 +102,7 @@ namespace MiraVia.Abilities.MagicPen
 
             if (st.SpecialTime > Fix.Zero) return false;
             PenFx.WaveCrash(PenManager.SegsCenter(st), st.SpecialDir);
-            PenManager.StartMelt(st, ground: false);
+            PenManager.StartMelt(st, false);
             return true;
         }
 
@@ -162,8 +162,8 @@ namespace MiraVia.Abilities.MagicPen
         internal static bool PushInk(PenManager.Seg seg, Vec2 impulse, Vec2 at)
         {
             PenManager.Stroke st = seg?.Stroke;
-            // Melting or idle strokes refuse the push, and false tells the caller so.
-            if (st == null || st.State == PenManager.State.Melting || st.State == PenManager.State.Idle) return false;
+            // Melting or still-drawing strokes refuse the push, and false tells the caller so.
+            if (st == null || st.State == PenManager.State.Melting || st.State == PenManager.State.Drawing) return false;
 
             Fix mag = Vec2.Magnitude(impulse);
             // Every segment a hit touches sees the same offer; only the hardest one counts.
@@ -634,7 +634,7 @@ namespace MiraVia.Abilities.MagicPen
             if (st.Killed)
             {
                 PenFx.Shatter(at, Ink.Red);
-                PenManager.StartMelt(st, ground: false);
+                PenManager.StartMelt(st, false);
                 return true;
             }
 
@@ -649,7 +649,7 @@ namespace MiraVia.Abilities.MagicPen
                 if (speed < PenTuning.RedArrowSpeed * (Fix)(0.5) || st.Supports.Count > 0)
                 {
                     PenFx.Shatter(at, Ink.Red);
-                    PenManager.StartMelt(st, ground: false);
+                    PenManager.StartMelt(st, false);
                     return true;
                 }
             }
@@ -776,7 +776,7 @@ namespace MiraVia.Abilities.MagicPen
             s.PowerFull = PenManager.DebugPowerTime > Fix.Zero ? PenManager.DebugPowerTime : PenTuning.PowerTime;
             s.Power = s.PowerFull;
             s.Hangover = Fix.Zero;
-            PenManager.Shield(s, first: true);
+            PenManager.Shield(s, true);
             PenManager.DebugPowerUps++;
             PenManager.EnsureLook(s);
         }

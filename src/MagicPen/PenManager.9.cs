@@ -514,9 +514,9 @@ namespace MiraVia.Abilities.MagicPen
                 {
                     foreach (Stroke o in strokes)
                     {
-                        // A ball ignores the stroke that fired it, plus melting, idle and ghost
-                        // strokes.
-                        if (o.Id == f.From || o.State == State.Melting || o.State == State.Idle || o.Ghost) continue;
+                        // A ball ignores the stroke that fired it, plus melting, still-drawing and
+                        // ghost strokes.
+                        if (o.Id == f.From || o.State == State.Melting || o.State == State.Drawing || o.Ghost) continue;
                         Fix r = PenTuning.Half + PenTuning.FireballRadius;
                         bool hit = false;
                         foreach (Seg s in o.Segs)
@@ -546,8 +546,8 @@ namespace MiraVia.Abilities.MagicPen
         // Mirror-frost a stroke (several created together count as a set).
         internal static bool FreezeInk(Stroke st)
         {
-            // Only live, unfrozen, non-melting, non-idle strokes still in the list can freeze.
-            if (st == null || st.Frozen || st.State == State.Melting || st.State == State.Idle || !strokes.Contains(st)) return false;
+            // Only live, unfrozen, non-melting, non-drawing strokes still in the list can freeze.
+            if (st == null || st.Frozen || st.State == State.Melting || st.State == State.Drawing || !strokes.Contains(st)) return false;
             CompositeBody composite = Dynamic(st) ? Composite(st) : null;
             // Captured before EndSpecial and the Ghost reset change what it would report.
             bool wasRigid = st.Ghost || composite != null;

@@ -733,7 +733,7 @@ namespace MiraVia.Abilities.MagicPen
                 {
                     // The stroke being stood on, melting strokes and held strokes never catch the
                     // player.
-                    if (st == carrying || st.State == State.Melting || st.State == State.Held)
+                    if (st == carrying || st.State == State.Melting || st.Held)
                     {
                         continue;
                     }

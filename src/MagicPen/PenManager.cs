@@ -79,7 +79,7 @@ namespace MiraVia.Abilities.MagicPen
             // less than that does not flip the stroke back to Falling.
             st.SupportTime = supported ? (Fix)0.15 : Fix.Max(Fix.Zero, st.SupportTime - dt);
             bool landed = st.SupportTime > Fix.Zero && Fix.Abs(anchor.body.velocity.y) < (Fix)2;
-            // Landing effects fire only on the Falling to Resting transition, so once per landing
+            // Landing effects fire only on the Falling to Landed transition, so once per landing
             // rather than every resting tick.
             if (landed && st.State == PenManager.State.Falling)
             {
@@ -87,7 +87,7 @@ namespace MiraVia.Abilities.MagicPen
                 st.Look?.OnLand((float)st.FallSpeed);
                 PenSounds.Land((float)st.FallSpeed);
             }
-            st.State = landed ? PenManager.State.Resting : PenManager.State.Falling;
+            st.State = landed ? PenManager.State.Landed : PenManager.State.Falling;
             foreach (StickyRoundedRectangle platform in st.Supports)
             {
                 // Destroyed platforms and ink bodies are never grabbed, so ink cannot sink other

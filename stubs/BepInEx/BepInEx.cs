@@ -50,6 +50,8 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
+    // The mod imports this namespace; a namespace only exists in a built library through a type in it.
+    internal static class ConfigurationNamespace { }
 }
 
 namespace BepInEx.Bootstrap

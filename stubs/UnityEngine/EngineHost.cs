@@ -21,6 +21,7 @@ namespace UnityEngine
     public static class EngineHost
     {
         static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
+        internal static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<(Object obj, float at)> pending = new List<(Object, float)>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         static int created;
@@ -42,17 +43,35 @@ namespace UnityEngine
         /// <summary>Destroys now what Destroy asked for and has come due.</summary>
         public static void FlushDestroyed()
         {
-            var due = pending.Where(p => p.at <= Time.time).ToList();
-            pending.RemoveAll(p => p.at <= Time.time);
-            foreach (var (obj, _) in due) if (!obj.destroyed) DestroyNow(obj);
+            // OnDestroy may ask for more destruction; that is done in the same flush.
+            for (var due = Due(); due.Count > 0; due = Due())
+                foreach (var (obj, _) in due) if (!obj.destroyed) DestroyNow(obj);
         }
 
-        /// <summary>Forgets every object: a new scene.</summary>
+        static List<(Object obj, float at)> Due()
+        {
+            var due = pending.Where(p => p.at <= Time.time).ToList();
+            pending.RemoveAll(p => p.at <= Time.time);
+            return due;
+        }
+
+        /// <summary>
+        /// Forgets every scene object (no messages): a new scene. Assets survive, as in Unity: hierarchies whose root
+        /// GameObject carries hideFlags (prefabs, templates) are kept.
+        /// </summary>
         public static void Clear()
         {
-            foreach (var m in live.ToList()) if (!m.destroyed) m.destroyed = true;
-            live.Clear();
-            pending.Clear();
+            foreach (var go in objects.ToList())
+            {
+                Transform root = go.transform;
+                while (root.parent != null) root = root.parent;
+                if (root.gameObject.hideFlags != HideFlags.None) continue;
+                foreach (var c in go.components) c.destroyed = true;
+                go.destroyed = true;
+            }
+            live.RemoveAll(m => m.destroyed);
+            objects.RemoveAll(g => g.destroyed);
+            pending.RemoveAll(p => p.obj.destroyed);
         }
 
         static bool Runs(MonoBehaviour m) => !m.destroyed && m.enabled && m.gameObject.activeInHierarchy;
@@ -76,6 +95,13 @@ namespace UnityEngine
                 else if (m.enabled) Send(m, "OnEnable");
         }
 
+        /// <summary>Before an active object goes inactive: OnDisable for its running behaviours.</summary>
+        internal static void Deactivating(GameObject go)
+        {
+            foreach (var m in go.GetComponentsInChildren<MonoBehaviour>(false))
+                if (m.awoken && m.enabled) Send(m, "OnDisable");
+        }
+
         internal static void EnabledChanged(MonoBehaviour m, bool on)
         {
             if (!m.awoken || !m.gameObject.activeInHierarchy) return;
@@ -91,18 +117,24 @@ namespace UnityEngine
 
         internal static void DestroyNow(Object obj)
         {
-            if (obj.destroyed) return;
+            if (obj.destroyed || obj.dying) return;
+            obj.dying = true;
             if (obj is GameObject go)
             {
                 foreach (var child in go.transform.children.ToArray()) DestroyNow(child.gameObject);
                 foreach (var c in go.components.ToArray()) DestroyNow(c);
                 go.transform.SetParent(null, false);
                 obj.destroyed = true;
+                objects.Remove(go);
                 return;
             }
             if (obj is Component c2 && !(c2 is Transform))
             {
-                if (c2 is MonoBehaviour m && m.awoken) Send(m, "OnDestroy");
+                if (c2 is MonoBehaviour m && m.awoken)
+                {
+                    if (m.enabled && m.gameObject.activeInHierarchy) Send(m, "OnDisable");
+                    Send(m, "OnDestroy");
+                }
                 obj.destroyed = true;
                 c2.gameObject?.components.Remove(c2);
                 if (c2 is MonoBehaviour m2) live.Remove(m2);

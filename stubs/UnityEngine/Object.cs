@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         static int nextId;
         readonly int id = ++nextId;
-        internal bool destroyed;
+        internal bool destroyed, dying;
 
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
@@ -54,16 +54,28 @@ namespace UnityEngine
         {
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
             if (src == null) throw new ArgumentException("Instantiate needs a GameObject or a Component");
-            GameObject copy = GameObject.Clone(src, parent);
-            if (original is GameObject) return copy as T;
-            return copy.GetComponent(original.GetType()) as T;
+            return (T)GameObject.Clone(src, parent, original);
+        }
+
+        /// <summary>The live objects of type T (components not destroyed); inactive objects only when includeInactive.</summary>
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
+        {
+            var found = new List<T>();
+            foreach (GameObject go in EngineHost.objects)
+            {
+                if (go.destroyed || (!includeInactive && !go.activeInHierarchy)) continue;
+                if (go is T g) found.Add(g);
+                foreach (var c in go.components)
+                    if (!c.destroyed && c is T x) found.Add(x);
+            }
+            return found.ToArray();
         }
     }
 
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        bool activeSelf = true;
+        bool active = true;
 
         public GameObject() : this("New Game Object") { }
 
@@ -73,6 +85,7 @@ namespace UnityEngine
             var t = new Transform();
             t.Attach(this);
             components.Add(t);
+            EngineHost.objects.Add(this);
         }
 
         public Transform transform => (Transform)components[0];
@@ -84,22 +97,26 @@ namespace UnityEngine
             {
                 if (destroyed) return false;
                 for (Transform t = transform; t != null; t = t.parent)
-                    if (!t.gameObject.activeSelf) return false;
+                    if (!t.gameObject.active) return false;
                 return true;
             }
         }
 
         public void SetActive(bool value)
         {
-            if (activeSelf == value) return;
-            activeSelf = value;
-            if (value) EngineHost.Activated(this);
+            if (active == value) return;
+            bool was = activeInHierarchy;
+            if (was) EngineHost.Deactivating(this);
+            active = value;
+            if (value && !was) EngineHost.Activated(this);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
         {
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             components.Add(c);
@@ -136,9 +153,10 @@ namespace UnityEngine
             foreach (var child in t.children) Collect(child, includeInactive, found);
         }
 
-        // Instantiate: copies every component field by field; references into the copied hierarchy are redirected
-        // to their copies, lists and arrays get their own copies.
-        internal static GameObject Clone(GameObject src, Transform parent)
+        // Instantiate: copies every component field by field (the engine's own bookkeeping in MonoBehaviour and
+        // Transform excepted); references into the copied hierarchy are redirected to their copies, lists and arrays
+        // get their own copies. Returns the copy of original (the GameObject or the component).
+        internal static Object Clone(GameObject src, Transform parent, Object original)
         {
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var made = new List<(Component from, Component to)>();
@@ -146,18 +164,20 @@ namespace UnityEngine
             copy.name = src.name + "(Clone)";
             if (parent != null) copy.transform.SetParent(parent, false);
             foreach (var (from, to) in made)
-                for (Type t = from.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
+                for (Type t = from.GetType(); t != typeof(Component) && t != typeof(MonoBehaviour) && t != typeof(Transform); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                         f.SetValue(to, Redirect(f.GetValue(from), map));
+            foreach (var (from, to) in made)
+                if (from is Behaviour b) ((Behaviour)to).on = b.on;
             foreach (var (_, to) in made)
                 if (!(to is Transform)) EngineHost.Added(to);
-            return copy;
+            return (Object)map[original];
         }
 
         static GameObject CloneTree(GameObject src, Dictionary<object, object> map, List<(Component, Component)> made)
         {
             var go = new GameObject(src.name) { layer = src.layer, hideFlags = src.hideFlags };
-            go.activeSelf = src.activeSelf;
+            go.active = src.active;
             map[src] = go;
             map[src.transform] = go.transform;
             go.transform.CopyLocal(src.transform);
@@ -219,7 +239,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        bool on = true;
+        internal bool on = true;
 
         public bool enabled
         {

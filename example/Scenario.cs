@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using BepInEx.Bootstrap;
+using BoplFixedMath;
+using HarmonyLib;
+using MiraVia;
+using UnityEngine;
+
+namespace Example
+{
+    /// <summary>
+    /// Runs a scenario: one command a line, '#' starts a comment. The host's part only: it builds the level and the
+    /// players, holds their buttons, runs the game loop and prints what happened.
+    /// </summary>
+    public class Scenario
+    {
+        private static bool loaded;
+        private readonly StringBuilder printed = new StringBuilder();
+
+        /// <summary>Loads the plug-in once per process, the way BepInEx does.</summary>
+        public static void EnsurePluginLoaded()
+        {
+            if (loaded || Harmony.HasAnyPatches(Plugin.Guid)) return;
+            loaded = true;
+            Chainloader.LoadPlugin(Path.Combine(AppContext.BaseDirectory, "MiraVia.MagicPen.dll"));
+        }
+
+        /// <summary>Resets the game (a new level, clock at zero), starts a round and runs every command of the text.</summary>
+        public static Scenario Run(string text)
+        {
+            EnsurePluginLoaded();
+            if (RoundManager.IsRoundRunning) RoundManager.EndRound();
+            PlayerHandler.Clear();
+            DetPhysics.Clear();
+            EngineHost.Clear();
+            Updater.SimulationTicks = 0;
+            Updater.SimTimePassed = Fix.Zero;
+            SceneBounds.SetLevel(LevelType.grass, (Fix)(-10));
+            Settings.Get().Language = Language.English;
+            RoundManager.StartRound();
+            Scenario s = new Scenario();
+            foreach (string line in text.Split('\n')) s.Exec(line);
+            return s;
+        }
+
+        /// <summary>Everything the print commands wrote.</summary>
+        public string Printed => printed.ToString();
+
+        /// <summary>Runs one command.</summary>
+        public void Exec(string line)
+        {
+            int hash = line.IndexOf('#');
+            string[] w = (hash >= 0 ? line.Substring(0, hash) : line).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0) return;
+            switch (w[0].ToLowerInvariant())
+            {
+                case "level":
+                    bool dry = w[1] == "none" || w[1] == "space";
+                    SceneBounds.SetLevel(dry ? LevelType.space : LevelType.grass, dry ? (Fix)(-1000) : F(w[2]));
+                    break;
+                case "platform":
+                    Spawner.Platform(V(w[1], w[2]), V(w[3], w[4]), w.Length > 5 ? F(w[5]) : (Fix)0.5);
+                    break;
+                case "moving":
+                    Spawner.MovingPlatform(V(w[1], w[2]), V(w[3], w[4]), F(w[5]), V(w[6], w[7]), F(w[8]));
+                    break;
+                case "player":
+                    AddPlayer(w);
+                    break;
+                case "hold":
+                case "release":
+                    for (int i = 2; i < w.Length; i++) Press(P(w[1]), w[i].ToLowerInvariant(), w[0] == "hold");
+                    break;
+                case "stick":
+                    P(w[1]).Held.joystickAngleByte = w[2] == "none" ? (byte)0 : Player.InputProfile.JoyStickAngleByteFromVector(V(w[2], w[3]));
+                    break;
+                case "mouse":
+                    P(w[1]).MouseWorld = new Vector2(float.Parse(w[2], CultureInfo.InvariantCulture), float.Parse(w[3], CultureInfo.InvariantCulture));
+                    break;
+                case "language":
+                    Settings.Get().Language = Enum.Parse<Language>(w[1], true);
+                    break;
+                case "spawn":
+                    Spawns.Spawn(w[1], w[2..]);
+                    break;
+                case "run":
+                    for (int i = int.Parse(w[1], CultureInfo.InvariantCulture); i > 0; i--) Updater.RunFrame();
+                    break;
+                case "endround":
+                    RoundManager.EndRound();
+                    break;
+                case "print":
+                    string report = Report();
+                    printed.Append(report);
+                    Console.Write(report);
+                    break;
+                default:
+                    throw new InvalidDataException("Unknown scenario command: " + line.Trim());
+            }
+        }
+
+        /// <summary>The state as a debug overlay would show it.</summary>
+        public string Report()
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine($"--- tick {Updater.SimulationTicks}, time {N(Updater.SimTimePassed)}");
+            foreach (Player p in PlayerHandler.Get()?.PlayerList() ?? new List<Player>())
+            {
+                PlayerPhysics physics = p.Slime != null ? p.Slime.playerPhysics : null;
+                string ground = physics != null && physics.IsGrounded() ? "grounded on " + physics.getAttachedGround().name : "airborne";
+                string killer = p.KilledBy >= 0 ? ", killed by " + p.KilledBy : "";
+                sb.AppendLine($"player {p.Id}: {(p.IsAlive ? "alive" : "dead")}, at ({N(p.Position.x)}, {N(p.Position.y)}), {ground}{killer}");
+            }
+            // === The mod's objects and counters (strokes, sessions, puddles, ...) are added here. ===
+            return sb.ToString();
+        }
+
+        // player <id> <x> <y> <team> <pad|mouse> [ability ...]   ("pen" = the entry "Magic Pen")
+        private static void AddPlayer(string[] w)
+        {
+            Player p = PlayerHandler.AddPlayer(int.Parse(w[1], CultureInfo.InvariantCulture), V(w[2], w[3]),
+                int.Parse(w[4], CultureInfo.InvariantCulture), w[5] == "mouse");
+            p.MouseWorld = (Vector2)p.Position;
+            for (int i = 6; i < w.Length; i++)
+            {
+                string name = w[i].ToLowerInvariant() == "pen" ? "Magic Pen" : w[i];
+                NamedSprite entry = SteamManager.instance.Find(name);
+                if (entry == null || p.Slime.AddAbility(entry.associatedGameObject) == null)
+                {
+                    throw new InvalidDataException("No ability named " + name);
+                }
+            }
+        }
+
+        private static void Press(Player p, string button, bool down)
+        {
+            Player.InputProfile h = p.Held;
+            switch (button)
+            {
+                case "a": h.a_IS_DOWN = down; break;
+                case "d": h.d_IS_DOWN = down; break;
+                case "w": h.w_IS_DOWN = down; break;
+                case "s": h.s_IS_DOWN = down; break;
+                case "jump": h.jumpButton_IS_DOWN = down; break;
+                case "start": h.startButton_IS_DOWN = down; break;
+                case "select": h.selectButton_IS_DOWN = down; break;
+                case "ability1": h.firstAbilityButton_IS_DOWN = down; break;
+                case "ability2": h.secondAbilityButton_IS_DOWN = down; break;
+                case "ability3": h.thirdAbilityButton_IS_DOWN = down; break;
+                case "left": p.MouseLeft = down; break;
+                case "right": p.MouseRight = down; break;
+                default: throw new InvalidDataException("Unknown button: " + button);
+            }
+        }
+
+        private static Player P(string id) =>
+            PlayerHandler.Get()?.GetPlayer(int.Parse(id, CultureInfo.InvariantCulture)) ?? throw new InvalidDataException("No player " + id);
+
+        private static Fix F(string s) => (Fix)double.Parse(s, CultureInfo.InvariantCulture);
+
+        private static Vec2 V(string x, string y) => new Vec2(F(x), F(y));
+
+        private static string N(Fix f) => ((double)f).ToString("0.00", CultureInfo.InvariantCulture);
+    }
+}

@@ -7,6 +7,8 @@ using BepInEx.Bootstrap;
 using BoplFixedMath;
 using HarmonyLib;
 using MiraVia;
+using MiraVia.Abilities.MagicPen;
+using System.Reflection;
 using UnityEngine;
 
 namespace Example
@@ -86,6 +88,9 @@ namespace Example
                 case "spawn":
                     Spawns.Spawn(w[1], w[2..]);
                     break;
+                case "draw":
+                    Draw(w);
+                    break;
                 case "run":
                     for (int i = int.Parse(w[1], CultureInfo.InvariantCulture); i > 0; i--) Updater.RunFrame();
                     break;
@@ -114,8 +119,46 @@ namespace Example
                 string killer = p.KilledBy >= 0 ? ", killed by " + p.KilledBy : "";
                 sb.AppendLine($"player {p.Id}: {(p.IsAlive ? "alive" : "dead")}, at ({N(p.Position.x)}, {N(p.Position.y)}), {ground}{killer}");
             }
-            // === The mod's objects and counters (strokes, sessions, puddles, ...) are added here. ===
+            foreach (PenManager.Session se in PenManager.Sessions)
+                sb.AppendLine($"session of {se.PlayerId}: {se.Color}, tank {N(se.Tank)}, cursor ({N(se.Cursor.x)}, {N(se.Cursor.y)}){(se.Drawing ? ", drawing" : "")}");
+            foreach (PenManager.Stroke st in PenManager.Strokes)
+                sb.AppendLine($"stroke {st.Id} of {st.Owner}: {st.Color} {st.State}{(st.Special != Special.None ? " " + st.Special : "")}{(st.Closed ? " closed" : "")}, {st.Segs.Count} segments, at ({N(st.Pivot.x)}, {N(st.Pivot.y)})");
+            foreach (PenManager.Puddle pu in PenManager.Puddles) sb.AppendLine($"puddle {pu.Color} at ({N(pu.Pos.x)}, {N(pu.Pos.y)})");
+            foreach (PenManager.Drop d in PenManager.Drops) sb.AppendLine($"drop {d.Color} at ({N(d.Pos.x)}, {N(d.Pos.y)})");
+            foreach (PenManager.Slick sl in PenManager.Slicks) sb.AppendLine($"slick {sl.Color} at x {N(sl.X)}{(sl.Frozen ? ", frozen" : "")}");
+            foreach (PenManager.Sign sg in PenManager.Signs) sb.AppendLine($"sign on {sg.PlayerId} by {sg.Owner}: {sg.Color}");
+            foreach (PenManager.Status su in PenManager.Statuses)
+                sb.AppendLine($"status of {su.PlayerId}: frozen {N(su.Frozen)}, hypno {N(su.Hypno)}, power {N(su.Power)}, hangover {N(su.Hangover)}");
+            // The Debug* counters, read the way a debug overlay would.
+            foreach (Type t in new[] { typeof(PenManager), typeof(PenAim) })
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                    if (f.Name.StartsWith("Debug") && f.FieldType == typeof(int) && (int)f.GetValue(null) != 0)
+                        sb.AppendLine($"{f.Name} = {f.GetValue(null)}");
             return sb.ToString();
+        }
+
+        // draw <id> x y [x y ...]: holds the pen's button and steers the stick so the pen's cursor passes through each
+        // point in turn, as a player watching the cursor does; then lets go.
+        private static void Draw(string[] w)
+        {
+            Player p = P(w[1]);
+            PenManager.Session s = PenManager.FindSession(p.Id) ?? throw new InvalidDataException("No pen session for " + w[1]);
+            string button = "ability" + (s.Button + 1);
+            Press(p, button, true);
+            for (int i = 2; i + 1 < w.Length; i += 2)
+            {
+                Vec2 target = V(w[i], w[i + 1]);
+                for (int guard = 0; guard < 600 && PenManager.FindSession(p.Id) == s; guard++)
+                {
+                    Vec2 to = target - s.Cursor;
+                    if (Vec2.Magnitude(to) < (Fix)0.25) break;
+                    p.Held.joystickAngleByte = Player.InputProfile.JoyStickAngleByteFromVector(to);
+                    Updater.RunFrame();
+                }
+            }
+            p.Held.joystickAngleByte = 0;
+            Press(p, button, false);
+            Updater.RunFrame();
         }
 
         // player <id> <x> <y> <team> <pad|mouse> [ability ...]   ("pen" = the entry "Magic Pen")

@@ -1,4 +1,5 @@
-using BepInEx.Bootstrap;
+using Example;
+using HarmonyLib;
 using MiraVia;
 using Xunit;
 
@@ -11,10 +12,9 @@ namespace Tests
         [Fact]
         public void LoadingThePluginRunsAwakeAndSetsTheLog()
         {
-            Plugin.Log = null;
-            var plugin = Chainloader.LoadPlugin(typeof(Plugin).Assembly);
-            Assert.IsType<Plugin>(plugin);
+            Scenario.EnsurePluginLoaded();
             Assert.NotNull(Plugin.Log);
+            Assert.True(Harmony.HasAnyPatches(Plugin.Guid));
         }
     }
 }

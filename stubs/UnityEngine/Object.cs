@@ -14,7 +14,14 @@ namespace UnityEngine
         readonly int id = ++nextId;
         internal bool destroyed, dying;
 
-        public string name { get; set; } = "";
+        string ownName = "";
+
+        /// <summary>A component has its GameObject's name.</summary>
+        public string name
+        {
+            get => this is Component c && c.gameObject is GameObject g ? g.name : ownName;
+            set { if (this is Component c && c.gameObject is GameObject g) g.name = value; else ownName = value; }
+        }
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => id;
@@ -224,7 +231,6 @@ namespace UnityEngine
         internal void Attach(GameObject go)
         {
             owner = go;
-            name = go.name;
         }
 
         public GameObject gameObject => owner;

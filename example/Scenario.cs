@@ -94,6 +94,9 @@ namespace Example
                 case "run":
                     for (int i = int.Parse(w[1], CultureInfo.InvariantCulture); i > 0; i--) Updater.RunFrame();
                     break;
+                case "siblings":
+                    Siblings(w);
+                    break;
                 case "endround":
                     RoundManager.EndRound();
                     break;
@@ -159,6 +162,24 @@ namespace Example
             p.Held.joystickAngleByte = 0;
             Press(p, button, false);
             Updater.RunFrame();
+        }
+
+        // siblings: loads the sibling abilities' assembly (once); it comes first, so the plug-in's Start, at the first
+        // frame, finds them for the patches that look them up by name. With more words a sibling acts:
+        // "bolt x y vx vy" (a CancerBeam bolt), "freeze x y dx dy" (a FreezeRay shot), "berserk <id> seconds" (SelfStab).
+        private static void Siblings(string[] w)
+        {
+            Assembly asm = Array.Find(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "MiraVia.Siblings");
+            asm ??= Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "MiraVia.Siblings.dll"));
+            if (w.Length == 1) return;
+            (string type, string method, object[] args) = w[1] switch
+            {
+                "bolt" => ("CancerBeam.CancerBolts", "Fire", new object[] { V(w[2], w[3]), V(w[4], w[5]) }),
+                "freeze" => ("FreezeRay.FreezeManager", "Shoot", new object[] { V(w[2], w[3]), V(w[4], w[5]) }),
+                "berserk" => ("SelfStab.SelfStabManager", "Stab", new object[] { int.Parse(w[2], CultureInfo.InvariantCulture), F(w[3]) }),
+                _ => throw new InvalidDataException("Unknown sibling action: " + w[1]),
+            };
+            asm.GetType("MiraVia.Abilities." + type).GetMethod(method).Invoke(null, args);
         }
 
         // player <id> <x> <y> <team> <pad|mouse> [ability ...]   ("pen" = the entry "Magic Pen")

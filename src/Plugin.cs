@@ -13,11 +13,24 @@ namespace MiraVia
 
         internal static ManualLogSource Log;
 
+        private Harmony harmony;
+
         private void Awake()
         {
             Log = Logger;
             PenAbility.Register();
-            new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+            harmony = new Harmony(Guid);
+            harmony.PatchAll(typeof(Plugin).Assembly);
+        }
+
+        /// <summary>
+        /// Sibling abilities may load after Awake, when the two patches that look them up by name found nothing (their
+        /// Prepare returned false); both are tried again here.
+        /// </summary>
+        private void Start()
+        {
+            harmony.CreateClassProcessor(typeof(Patch_CancerBolt_PenSlick)).Patch();
+            harmony.CreateClassProcessor(typeof(Patch_FreezeRay_PenSlickFreeze)).Patch();
         }
     }
 }

@@ -114,8 +114,8 @@ namespace MiraVia.Abilities.MagicPen
             bool newTick = now != st.LastTick;
             st.LastTick = now;
 
-            // Up to three passes, so that ending one stroke and taking the next from the queue can
-            // happen in the same call.
+            // Up to three passes; every pass returns, and the next queued stroke is taken on the
+            // call after the one that let go.
             for (int i = 0; i < 3; i++)
             {
                 if (st.Trail.Count == 0)
@@ -172,10 +172,9 @@ namespace MiraVia.Abilities.MagicPen
                     st.Trail.Clear();
                     st.Drawing = false;
                     st.UpAt = now;
-                    // Go round again to start the next queued stroke this tick, without sending a
-                    // neutral input first.
-                    if (st.Queue.Count > 0) continue;
-                    Straight(cursor, mouse, out angle, out w, out down);
+                    // The pen stands still on the tick it lets go: the stroke's last piece runs to
+                    // where the cursor is then, so a move now would draw a line to the next target.
+                    Encode(-1, Vector2.zero, out angle, out w, out down);
                     return;
                 }
                 draw = true;

@@ -62,7 +62,9 @@ namespace MiraVia.Abilities.MagicPen
             public bool Infinite;
             public bool JumpArmed, StartArmed;
             public bool AWas, DWas, OtherWas;
-            public bool Erasing, Rubbing, Drawing, WaitRelease, Blocked, Hovering;
+            public bool Erasing, Rubbing, Drawing, Blocked, Hovering;
+            // The press that cast the pen draws nothing: drawing starts once that button was let go.
+            public bool WaitRelease = true;
             public Stroke Current;
             public PenLook Look;
 

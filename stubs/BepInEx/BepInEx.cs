@@ -67,6 +67,7 @@ namespace BepInEx.Bootstrap
                 && t.GetCustomAttribute<BepInPlugin>() != null);
             var info = type.GetCustomAttribute<BepInPlugin>();
             var go = new GameObject(info.GUID);
+            UnityEngine.Object.DontDestroyOnLoad(go);
             return (BaseUnityPlugin)go.AddComponent(type);
         }
     }

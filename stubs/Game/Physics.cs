@@ -694,7 +694,11 @@ public class DetPhysics
     /// the water first it reflects there: the result is true and reflectionDistance is the length of the reflected leg.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool RaycastBeam(Vec2 position, Vec2 direction, ref Fix distance, ref Fix reflectionDistance)
+    public bool RaycastBeam(Vec2 position, Vec2 direction, ref Fix distance, ref Fix reflectionDistance) =>
+        CastBeam(position, direction, ref distance, ref reflectionDistance);
+
+    // The cast itself; a beam's own recast (RaycastBeam(int)) uses it directly, not the public query.
+    private bool CastBeam(Vec2 position, Vec2 direction, ref Fix distance, ref Fix reflectionDistance)
     {
         Vec2 dir = Vec2.NormalizedSafe(direction);
         int mask = 1 << WallLayer;
@@ -722,7 +726,7 @@ public class DetPhysics
     {
         if (index < 0 || index >= beamCount) return;
         Fix distance = Fix.Zero, reflection = Fix.Zero;
-        bool reflected = RaycastBeam(beamBodies[index].position, beamBodies[index].direction, ref distance, ref reflection);
+        bool reflected = CastBeam(beamBodies[index].position, beamBodies[index].direction, ref distance, ref reflection);
         beamBodies[index].distance = distance;
         beamIsReflected[index] = reflected;
         beamReflectionDistance[index] = reflected ? reflection : Fix.Zero;

@@ -140,13 +140,20 @@ public class AnimateVelocity : SimBehaviour
     public Vec2 HomePosition;
     public Vec2 travel;
     public Fix period;
+    // The home the platform is driven toward: it follows HomePosition at a tenth of the gap a step, so a moved home
+    // is reached smoothly rather than in one jump.
+    private Vec2 driven;
+    private bool started;
 
     protected override void Tick(Fix dt)
     {
         DPhysicsCollider c = GetComponent<DPhysicsCollider>();
         if (c == null || dt <= Fix.Zero) return;
+        if (!started) driven = HomePosition;
+        started = true;
+        driven += (HomePosition - driven) * (Fix)0.1;
         Fix phase = period > Fix.Zero ? Fix.Sin(Fix.PiTimes2 * age / period) : Fix.Zero;
-        c.velocity = (HomePosition + travel * phase - c.position) / dt;
+        c.velocity = (driven + travel * phase - c.position) / dt;
     }
 }
 

@@ -7,6 +7,7 @@ public static class Spawner
 {
     private static Boulder boulderPrefab;
     private static SpikeAttack spikePrefab;
+    private static Sprite itemSprite;
 
     /// <summary>The game's boulder prefab (inactive; made again after a scene clear).</summary>
     public static Boulder BoulderPrefab
@@ -25,7 +26,9 @@ public static class Spawner
         {
             if (spikePrefab != null) return spikePrefab;
             GameObject go = Prefab("Spike", DetPhysics.WallLayer);
-            go.AddComponent<SpriteRenderer>().color = new Color(0.8f, 0.8f, 0.85f);
+            SpriteRenderer look = go.AddComponent<SpriteRenderer>();
+            look.color = new Color(0.8f, 0.8f, 0.85f);
+            look.sprite = ItemSprite();
             spikePrefab = go.AddComponent<SpikeAttack>();
             spikePrefab.life = (Fix)1.5;
             return spikePrefab;
@@ -142,12 +145,25 @@ public static class Spawner
     internal static GameObject PlantItem(string name, StickyRoundedRectangle ground, Vec2 at, Fix thrust)
     {
         GameObject go = Begin(name, DetPhysics.ItemLayer, at);
-        go.AddComponent<SpriteRenderer>();
+        go.AddComponent<SpriteRenderer>().sprite = ItemSprite();
         PlantedItem item = go.AddComponent<PlantedItem>();
         item.thrust = thrust;
         go.SetActive(true);
         item.Stick(ground, ground.GetClosestPoint(at), (Fix)0.3);
         return go;
+    }
+
+    // The picture of items and spikes: a small grey square (the game draws each; here one plain sprite serves them all).
+    private static Sprite ItemSprite()
+    {
+        if (itemSprite != null) return itemSprite;
+        Texture2D tex = new Texture2D(4, 4, TextureFormat.RGBA32, false);
+        Color32[] px = new Color32[16];
+        for (int i = 0; i < px.Length; i++) px[i] = new Color32(160, 160, 170, 255);
+        tex.SetPixels32(px);
+        tex.Apply();
+        itemSprite = Sprite.Create(tex, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0f), 8f);
+        return itemSprite;
     }
 
     private static GameObject Begin(string name, int layer, Vec2 position)

@@ -57,7 +57,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Forgets every scene object (no messages): a new scene. Assets survive, as in Unity: hierarchies whose root
-        /// GameObject carries hideFlags (prefabs, templates) are kept.
+        /// GameObject carries hideFlags (prefabs, templates) or was kept with DontDestroyOnLoad are kept.
         /// </summary>
         public static void Clear()
         {
@@ -65,7 +65,7 @@ namespace UnityEngine
             {
                 Transform root = go.transform;
                 while (root.parent != null) root = root.parent;
-                if (root.gameObject.hideFlags != HideFlags.None) continue;
+                if (root.gameObject.hideFlags != HideFlags.None || root.gameObject.kept) continue;
                 foreach (var c in go.components) c.destroyed = true;
                 go.destroyed = true;
             }

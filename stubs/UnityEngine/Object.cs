@@ -48,6 +48,13 @@ namespace UnityEngine
             EngineHost.Defer(obj, t);
         }
 
+        /// <summary>Keeps the object's hierarchy through scene loads (EngineHost.Clear).</summary>
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.kept = true;
+        }
+
         public static void DestroyImmediate(Object obj)
         {
             if (Dead(obj)) return;
@@ -82,6 +89,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
+        internal bool kept;
         bool active = true;
 
         public GameObject() : this("New Game Object") { }

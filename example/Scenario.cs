@@ -42,6 +42,8 @@ namespace Example
             Updater.SimTimePassed = Fix.Zero;
             SceneBounds.SetLevel(LevelType.grass, (Fix)(-10));
             Settings.Get().Language = Language.English;
+            // A scenario is a new game: the colours the pen remembers across rounds start empty, as in a new process.
+            Traverse.Create(typeof(PenManager)).Field<Dictionary<int, Ink>>("lastColor").Value.Clear();
             RoundManager.StartRound();
             Scenario s = new Scenario();
             foreach (string line in text.Split('\n')) s.Exec(line);

@@ -16,9 +16,6 @@ namespace Tests
     // Group A: casting the pen and running a drawing session.
     public class CastingTests
     {
-        // Every pen opens in Blue: the colours other tests left remembered are forgotten.
-        public CastingTests() => Traverse.Create(typeof(PenManager)).Field<Dictionary<int, Ink>>("lastColor").Value.Clear();
-
         // A floor; player <id> stands at (-3, 1.7) and casts the pen (his cursor starts at (-3, 4.1)).
         private static string Cast(int id, string kind = "pad", string extra = "") =>
             $"level water -10\nplatform 0 0 12 1\nplayer {id} -3 3 1 {kind} pen\n{extra}\nrun 20\n"
@@ -195,7 +192,9 @@ namespace Tests
             Assert.Equal(cycles + 4, DebugCycles);
             Assert.Equal(1.45f, Voice("Pen_Color").pitch);
             // The colour is remembered for the next cast, in the next round too.
-            Scenario.Run(Cast(1));
+            sc.Exec("endround");
+            RoundManager.StartRound();
+            foreach (string line in Cast(1).Split('\n')) sc.Exec(line);
             Assert.Equal(Ink.Green, FindSession(1).Color);
         }
 

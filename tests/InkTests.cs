@@ -11,11 +11,8 @@ using static MiraVia.Abilities.MagicPen.PenManager;
 namespace Tests
 {
     // Groups B (what each ink colour does) and C1, C6-C8 (melting, beams, burning, rays).
-    public class InkTests : System.IDisposable
+    public class InkTests
     {
-        // A player's last colour outlives the round; the tests after these start from Blue again.
-        public void Dispose() => Traverse.Create(typeof(PenManager)).Field<Dictionary<int, Ink>>("lastColor").Value.Clear();
-
         // Player 1 on a small box casts the pen and cycles to the ink (a player's last colour is kept across rounds);
         // a floor from x 1 to 11 (top y 1). His cursor starts at (-3, 4.1).
         private static Scenario Pen(Ink ink, string more, string floor = "platform 6 0 5 1")

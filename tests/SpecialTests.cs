@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests
 {
     // Jobs D13-D25: specials drawn with the pen by player 1, and what they do to the players and objects around.
-    public class SpecialTests : System.IDisposable
+    public class SpecialTests
     {
         // The shapes as a player draws them: x y offsets from the cursor.
         private const string Circle = "0 0 -0.1 0.62 -0.38 1.18 -0.82 1.62 -1.38 1.9 -2 2 -2.62 1.9 -3.18 1.62 -3.62 1.18 -3.9 0.62 -4 0 -3.9 -0.62 -3.62 -1.18 -3.18 -1.62 -2.62 -1.9 -2 -2 -1.38 -1.9 -0.82 -1.62 -0.38 -1.18 -0.1 -0.62 0 0";
@@ -41,10 +41,6 @@ namespace Tests
 
         // How much a PenManager.Debug* counter rose since Draw began.
         private int Rise(string counter) => (int)typeof(PenManager).GetField(counter, Statics).GetValue(null) - before[counter];
-
-        // The pen remembers each player's last ink across rounds: forget it, so that other tests cast with Blue.
-        public void Dispose() =>
-            ((IDictionary)typeof(PenManager).GetField("lastColor", Statics).GetValue(null)).Clear();
 
         private static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
 

@@ -191,7 +191,8 @@ namespace UnityEngine
 
         static GameObject CloneTree(GameObject src, Dictionary<object, object> map, List<(Component, Component)> made)
         {
-            var go = new GameObject(src.name) { layer = src.layer, hideFlags = src.hideFlags };
+            // A copy is a scene object: it does not take the asset flags that keep a prefab through scene loads.
+            var go = new GameObject(src.name) { layer = src.layer };
             go.active = src.active;
             map[src] = go;
             map[src.transform] = go.transform;

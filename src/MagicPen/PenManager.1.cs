@@ -173,14 +173,16 @@ namespace MiraVia.Abilities.MagicPen
         private static readonly Fix Deg168 = Fix.Pi * (Fix)168 / (Fix)180;
 
         // Shape thresholds, against what Spread measures. Five even star tips leave a gap of 1.257 rad
-        // and a pentagram winds about 12.57; traced outlines get a looser gap, the outline re-check a
-        // stricter star.
+        // and a pentagram winds about 12.57; traced outlines get a looser gap (one tip the pen's lag
+        // rounds off leaves 2.51), the outline re-check a stricter star. A spiral of 2.5 turns counts
+        // as closed, and its seam takes half a turn off the winding and adds half a turn to the
+        // turning, so it winds only 0.67 of its turning.
         private static readonly Fix StarTipGap = (Fix)2.0;
-        private static readonly Fix StarTipGapOutline = (Fix)2.4;
+        private static readonly Fix StarTipGapOutline = (Fix)2.7;
         private static readonly Fix StarTipRatio = (Fix)0.5;
         private static readonly Fix StarAspect = (Fix)1.8;
         private static readonly Fix StarWinding = (Fix)14;
-        private static readonly Fix SpiralWinding = (Fix)0.7;
+        private static readonly Fix SpiralWinding = (Fix)0.6;
         private static readonly Fix SpiralAspect = (Fix)2.2;
         private static readonly Fix OutlineStarGap = (Fix)1.6;
         private static readonly Fix OutlineStarRatio = (Fix)0.65;

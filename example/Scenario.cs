@@ -124,6 +124,9 @@ namespace Example
                 string killer = p.KilledBy >= 0 ? ", killed by " + p.KilledBy : "";
                 sb.AppendLine($"player {p.Id}: {(p.IsAlive ? "alive" : "dead")}, at ({N(p.Position.x)}, {N(p.Position.y)}), {ground}{killer}");
             }
+            foreach (BoplBody b in UnityEngine.Object.FindObjectsOfType<BoplBody>(false))
+                if (!b.name.StartsWith("MitarelMod_"))
+                    sb.AppendLine($"{b.name}: at ({N(b.position.x)}, {N(b.position.y)}), moving ({N(b.velocity.x)}, {N(b.velocity.y)})");
             foreach (PenManager.Session se in PenManager.Sessions)
                 sb.AppendLine($"session of {se.PlayerId}: {se.Color}, tank {N(se.Tank)}, cursor ({N(se.Cursor.x)}, {N(se.Cursor.y)}){(se.Drawing ? ", drawing" : "")}");
             foreach (PenManager.Stroke st in PenManager.Strokes)

@@ -42,7 +42,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogDebug(object data) => Write("Debug", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
 
         void Write(string level, object data) => Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
     }

@@ -18,7 +18,8 @@ public abstract class AbilityMonoBehaviour : MonoBehaviour
 
     public bool IsDestroyed { get; set; }
 
-    public virtual bool IsCastable(Player player) => true;
+    /// <summary>A living player can cast.</summary>
+    public virtual bool IsCastable(Player player) => player != null && player.IsAlive;
 
     public virtual void Cast(PlayerInfo playerInfo) { }
 
@@ -39,7 +40,7 @@ public class PlayerInfo
 /// <summary>An ability that does its work at the moment of the cast (Invisibility is one).</summary>
 public class InstantAbility : AbilityMonoBehaviour
 {
-    public UnityEvent funcOnEnter = new UnityEvent();
+    public UnityEvent funcOnEnter;
     public GameObject EffectOnEnter;
     public string AudioOnCast = "";
     public bool isInvisibilty;
@@ -49,14 +50,13 @@ public class InstantAbility : AbilityMonoBehaviour
     public void SetCoolDown(Fix cd) { cooldown = cd; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override bool IsCastable(Player player) => player != null && player.IsAlive;
+    public override bool IsCastable(Player player) => base.IsCastable(player);
 
     public override void Cast(PlayerInfo playerInfo) { EnterAbility(playerInfo); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EnterAbility(PlayerInfo playerInfo)
     {
-        funcOnEnter?.Invoke();
         SlimeController slime = playerInfo != null ? playerInfo.slimeController : slimeController;
         if (EffectOnEnter != null && slime != null)
         {

@@ -127,11 +127,9 @@ public struct Vec2 : IEquatable<Vec2>
     }
 
     public static readonly Vec2 zero = new Vec2(BoplFixedMath.Fix.Zero, BoplFixedMath.Fix.Zero);
-    public static readonly Vec2 one = new Vec2(BoplFixedMath.Fix.One, BoplFixedMath.Fix.One);
     public static readonly Vec2 up = new Vec2(BoplFixedMath.Fix.Zero, BoplFixedMath.Fix.One);
     public static readonly Vec2 down = new Vec2(BoplFixedMath.Fix.Zero, -BoplFixedMath.Fix.One);
     public static readonly Vec2 right = new Vec2(BoplFixedMath.Fix.One, BoplFixedMath.Fix.Zero);
-    public static readonly Vec2 left = new Vec2(-BoplFixedMath.Fix.One, BoplFixedMath.Fix.Zero);
 
     public static Vec2 operator +(Vec2 a, Vec2 b) => new Vec2(a.x + b.x, a.y + b.y);
     public static Vec2 operator -(Vec2 a, Vec2 b) => new Vec2(a.x - b.x, a.y - b.y);
@@ -157,9 +155,6 @@ public struct Vec2 : IEquatable<Vec2>
     public static Vec2 MulByI(Vec2 v) => new Vec2(-v.y, v.x);
     // Rotation by -90 degrees.
     public static Vec2 MulByNegI(Vec2 v) => new Vec2(v.y, -v.x);
-
-    // Unit vector along v; v must not be zero.
-    public static Vec2 Normalized(Vec2 v) => v / Magnitude(v);
 
     // Unit vector along v, or zero when v has no length.
     public static Vec2 NormalizedSafe(Vec2 v)

@@ -28,7 +28,6 @@ public struct RoundedRect
     public Vec2 right;
     public Vec2 extents;
     public Fix radius;
-    public int layer;
 
     public Vec2 up => Vec2.MulByI(right);
 
@@ -400,7 +399,7 @@ public class DPhysicsBox : DPhysicsCollider
 
     internal override RoundedRect Shape() => new RoundedRect
     {
-        position = Trans.position, right = Trans.right, extents = halfExtents * scale, layer = gameObject.layer,
+        position = Trans.position, right = Trans.right, extents = halfExtents * scale,
     };
 
     internal override void WriteCollider(DetPhysics dp, int index) => dp.boxes.colliders[index] = new Box
@@ -420,7 +419,7 @@ public class DPhysicsCircle : DPhysicsCollider
 
     internal override RoundedRect Shape() => new RoundedRect
     {
-        position = Trans.position, right = Vec2.right, radius = cornerRadius * scale, layer = gameObject.layer,
+        position = Trans.position, right = Vec2.right, radius = cornerRadius * scale,
     };
 
     internal override void WriteCollider(DetPhysics dp, int index) => dp.circles.colliders[index] = new Circle
@@ -441,7 +440,6 @@ public class DPhysicsRoundedRect : DPhysicsCollider
     internal override RoundedRect Shape() => new RoundedRect
     {
         position = Trans.position, right = Trans.right, extents = halfExtents * scale, radius = cornerRadius * scale,
-        layer = gameObject.layer,
     };
 
     internal override void WriteCollider(DetPhysics dp, int index) => dp.roundedRects.colliders[index] = Shape();

@@ -137,7 +137,6 @@ public static class RoundManager
 public enum LevelType
 {
     grass = 0,
-    snow = 1,
     space = 2,
 }
 
@@ -172,7 +171,6 @@ public enum Language
 {
     English,
     Turkish,
-    German,
 }
 
 /// <summary>The player's settings.</summary>

@@ -49,8 +49,6 @@ public class Arrow : SimBehaviour, ICollisionCallback
     private bool stuck;
     private Fix stuckFor;
 
-    public int HierarchyNumber { get; set; }
-
     public bool IsEnabled() => !IsDestroyed && !stuck;
 
     protected override void Awake()
@@ -88,8 +86,6 @@ public class Arrow : SimBehaviour, ICollisionCallback
 public class Missile : SimBehaviour, ICollisionCallback
 {
     private bool exploded;
-
-    public int HierarchyNumber { get; set; }
 
     public bool IsEnabled() => !IsDestroyed && !exploded;
 
@@ -147,8 +143,6 @@ public class BlackHole : SimBehaviour, ICollisionCallback
     public Fix baseRadius = (Fix)0.5;
     public Fix life = (Fix)12;
     private Fix mass = Fix.One;
-
-    public int HierarchyNumber { get; set; }
 
     public bool IsEnabled() => !IsDestroyed;
 

@@ -64,7 +64,6 @@ public struct RaycastInformation
 public interface ICollisionCallback
 {
     bool IsDestroyed { get; set; }
-    int HierarchyNumber { get; set; }
     bool IsEnabled();
     void OnCollide(CollisionInformation collision);
 }

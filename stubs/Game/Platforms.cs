@@ -6,10 +6,7 @@ using UnityEngine;
 public enum PlatformType
 {
     Normal = 0,
-    Grass = 1,
     Ice = 2,
-    Snow = 3,
-    Metal = 4,
     Slime = 5,
 }
 

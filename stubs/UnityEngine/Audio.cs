@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: AudioClip (sample storage), AudioSource (play state, no sound output) and UnityEvent.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -59,7 +58,7 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
 
-        /// <summary>True from Play until the clip has run out (never for a looping source) or Stop.</summary>
+        /// <summary>True from Play until the clip has run out (never for a looping source).</summary>
         public bool isPlaying
         {
             get
@@ -76,25 +75,13 @@ namespace UnityEngine
             playing = clip != null;
             startedAt = Time.time;
         }
-
-        public void Stop() => playing = false;
     }
 }
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
+    /// <summary>The mod only makes one and assigns it; no listener is ever added, so there is nothing to call.</summary>
     public class UnityEvent
     {
-        readonly List<UnityAction> listeners = new List<UnityAction>();
-
-        public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
-
-        public void Invoke()
-        {
-            foreach (UnityAction a in listeners.ToArray()) a();
-        }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: colours, rects, bounds, curves, gradients and Random.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -45,7 +44,6 @@ namespace UnityEngine
         public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
 
         public static implicit operator Color32(Color c) => new Color32(B(c.r), B(c.g), B(c.b), B(c.a));
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
         static byte B(float v) => (byte)Math.Round(Mathf.Clamp01(v) * 255f);
 
@@ -97,7 +95,6 @@ namespace UnityEngine
 
         public Vector3 center { get; set; }
         public Vector3 extents { get; set; }
-        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
     }
 
@@ -109,26 +106,12 @@ namespace UnityEngine
         public float value { get; set; }
     }
 
-    /// <summary>Keys joined by cubic Hermite pieces with flat tangents (what Keyframe(time, value) gives), clamped outside the keys.</summary>
+    /// <summary>Holds its keys (a line renderer's width curve; nothing is drawn, so nothing evaluates it).</summary>
     public class AnimationCurve
     {
         readonly Keyframe[] k;
 
         public AnimationCurve(params Keyframe[] keys) { k = keys; }
-
-        public float Evaluate(float time)
-        {
-            if (k == null || k.Length == 0) return 0f;
-            if (time <= k[0].time) return k[0].value;
-            if (time >= k[k.Length - 1].time) return k[k.Length - 1].value;
-            int i = 1;
-            while (k[i].time < time) i++;
-            Keyframe a = k[i - 1], b = k[i];
-            float dt = b.time - a.time;
-            if (dt <= 0f) return b.value;
-            float t = (time - a.time) / dt, s = t * t * (3f - 2f * t);
-            return a.value + (b.value - a.value) * s;
-        }
     }
 
     public struct GradientColorKey
@@ -147,38 +130,16 @@ namespace UnityEngine
         public float time;
     }
 
-    /// <summary>Colour and alpha keys blended linearly, held flat before the first and after the last key.</summary>
+    /// <summary>Holds its colour and alpha keys (a line renderer's colours; nothing is drawn, so nothing evaluates it).</summary>
     public class Gradient
     {
-        GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+        GradientColorKey[] colorKeys;
+        GradientAlphaKey[] alphaKeys;
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             this.colorKeys = (GradientColorKey[])colorKeys.Clone();
             this.alphaKeys = (GradientAlphaKey[])alphaKeys.Clone();
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Blend(colorKeys, k => k.time, k => k.color, time);
-            c.a = Blend(alphaKeys, k => k.time, k => new Color(k.alpha, 0f, 0f), time).r;
-            return c;
-        }
-
-        static Color Blend<K>(K[] keys, Func<K, float> at, Func<K, Color> of, float time)
-        {
-            if (keys == null || keys.Length == 0) return Color.white;
-            var sorted = new List<K>(keys);
-            sorted.Sort((x, y) => at(x).CompareTo(at(y)));
-            if (time <= at(sorted[0])) return of(sorted[0]);
-            for (int i = 1; i < sorted.Count; i++)
-            {
-                if (time > at(sorted[i])) continue;
-                float span = at(sorted[i]) - at(sorted[i - 1]);
-                return Color.Lerp(of(sorted[i - 1]), of(sorted[i]), span > 0f ? (time - at(sorted[i - 1])) / span : 1f);
-            }
-            return of(sorted[sorted.Count - 1]);
         }
     }
 

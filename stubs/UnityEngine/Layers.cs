@@ -17,8 +17,6 @@ namespace UnityEngine
 
         int mask;
 
-        public int value { get => mask; set => mask = value; }
-
         /// <summary>Host side: names a layer the way the project settings would (the game calls it at start).</summary>
         public static void DefineLayer(int layer, string name) => names[layer] = name;
 

@@ -59,7 +59,6 @@ namespace UnityEngine
         }
 
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * new Vector3(1f, 0f, 0f);
 
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
         {

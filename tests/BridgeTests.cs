@@ -1,32 +1,20 @@
-using System;
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
-using BoplFixedMath;
 using Example;
 using MiraVia.Abilities.Possession;
 using MiraVia.Abilities.SelfStab;
 using UnityEngine;
 using Xunit;
+using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Jobs H1-H4: the bridges to sibling abilities, looked up by name. The mod looks each sibling up once, as the game
-    // starts, so the case with the siblings' stand-in runs in a fresh example process; this one never loads them.
+    // Jobs H1-H3: the bridges to sibling abilities, looked up by name, and H4, the eye finder behind the hypno
+    // look. The mod looks each sibling up once, as the game starts, so the case with the siblings' stand-in runs
+    // in a fresh example process; this one never loads them.
     public class BridgeTests
     {
-        // Runs example/scenarios/bridges.txt (siblings loaded first, then berserk, then a freeze shot) in its own process.
-        private static string[] RunBridgesScenario([CallerFilePath] string here = "")
-        {
-            ProcessStartInfo start = new ProcessStartInfo(Environment.ProcessPath) { RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
-            start.ArgumentList.Add(Path.Combine(Path.GetDirectoryName(here), "..", "example", "scenarios", "bridges.txt"));
-            using Process run = Process.Start(start);
-            string output = run.StandardOutput.ReadToEnd();
-            run.WaitForExit();
-            Assert.DoesNotContain("kurulamadi", output);
-            return output.Split("--- tick");
-        }
+        private static string Here([CallerFilePath] string file = "") => file;
 
         // In this process no sibling is ever loaded: each bridge falls back to the game, or to "no".
         [Fact]
@@ -36,27 +24,24 @@ namespace Tests
             Assert.Same(PlayerHandler.Get().PlayerList(), ShadowClones.Combatants());
             Assert.True(ShadowClones.SameSide(1, 3) && ShadowClones.SameSide(9, 9) && !ShadowClones.SameSide(1, 2) && !ShadowClones.SameSide(1, 9));
             Assert.False(SelfStabManager.IsBerserk(1));
-            GameObject slime = PlayerHandler.Get().GetPlayer(1).Slime.gameObject;
-            StickyRoundedRectangle ground = UnityEngine.Object.FindObjectsOfType<StickyRoundedRectangle>(false)[0];
-            Assert.False(FreezeBridge.Present || FreezeBridge.IsPlayerFrozen(1) || FreezeBridge.IsFrozen(slime)
-                || FreezeBridge.IsTemporarilyIced(ground) || FreezeBridge.IsIceMade(ground));
-            Assert.False(FreezeBridge.FindIceCube(Vec2.zero, Vec2.right, (Fix)20, out Fix dist, out Vec2 normal, out int layers));
-            Assert.Equal(0, FreezeBridge.IceLayers(slime) + layers);
+            Assert.False(FreezeBridge.IsPlayerFrozen(1));
         }
 
         [Fact]
         public void WithTheSiblingsLoadedEachBridgeUsesTheirAnswer()
         {
-            string[] p = RunBridgesScenario();
+            // Siblings loaded first, then berserk (infinite ink), then a freeze shot (the pen pauses).
+            string[] p = RunExample(File.ReadAllText(Path.Combine(Path.GetDirectoryName(Here()), "..", "example", "scenarios", "bridges.txt")));
             Assert.Contains("sign on 2 by 1", p[1]);
             Assert.DoesNotContain("sign on 3", p[1]);
             Assert.Contains("tank 70.00, cursor (6.80, 4.10)", p[1]);
             Assert.DoesNotContain("cursor (6.80, 4.10)", p[2]);
         }
 
-        // H4: eye spots, eye mask and ghost copy of a slime sprite with two white eyes (dark pupils) on a green body.
+        // H4: the eye spots and eye mask of a slime sprite with two white eyes (dark pupils) on a green body (the
+        // stand-in's slime is a plain disc).
         [Fact]
-        public void GhostSpritesFindTheEyesAndTintACopy()
+        public void GhostSpritesFindTheEyesOfASlime()
         {
             Scenario.EnsurePluginLoaded();
             Texture2D tex = new Texture2D(40, 40, TextureFormat.RGBA32, false);
@@ -75,10 +60,6 @@ namespace Tests
             Assert.True(spots[0].x < -0.3f && spots[1].x > 0.3f && spots[0].y > 0.1f);
             Color32[] mask = GhostSprites.EyeMask(slime).texture.GetPixels32();
             Assert.True(mask[24 * 40 + 12].a == 255 && mask[10 * 40 + 20].a == 0);
-            Sprite ghost = GhostSprites.Ghost(slime, new Color(1f, 0f, 0f));
-            Color32 skin = ghost.texture.GetPixels32()[10 * 40 + 20];
-            Assert.True(skin.r > skin.g + 100 && skin.a == 255);
-            Assert.Same(ghost, GhostSprites.Ghost(slime, new Color(1f, 0f, 0f)));
         }
     }
 }

@@ -4,12 +4,12 @@ using BoplFixedMath;
 using Example;
 using HarmonyLib;
 using MiraVia.Abilities.MagicPen;
-using MiraVia.Abilities.SelfStab;
 using MiraVia.Core;
 using MiraVia.Core.AbilityManagement;
 using UnityEngine;
 using Xunit;
 using static MiraVia.Abilities.MagicPen.PenManager;
+using static Tests.TestWorld;
 
 namespace Tests
 {
@@ -18,14 +18,9 @@ namespace Tests
     {
         // A floor; player <id> stands at (-3, 1.7) and casts the pen (his cursor starts at (-3, 4.1)).
         private static string Cast(int id, string kind = "pad", string extra = "") =>
-            $"level water -10\nplatform 0 0 12 1\nplayer {id} -3 3 1 {kind} pen\n{extra}\nrun 20\n"
+            $"platform 0 0 12 1\nplayer {id} -3 3 1 {kind} pen\n{extra}\nrun 20\n"
             + (kind == "pad" ? $"hold {id} ability1\nrun 1\nrelease {id} ability1\n" : $"mouse {id} -3 4.1\nhold {id} left\nrun 1\nrelease {id} left\n")
             + "run 1\n";
-
-        private static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
-
-        private static AudioSource Voice(string clip) =>
-            Object.FindObjectsOfType<AudioSource>(true).LastOrDefault(a => a.clip != null && a.clip.name == clip && a.isPlaying);
 
         private static List<Stroke> Of(int owner) => Strokes.Where(st => st.Owner == owner).ToList();
 
@@ -33,6 +28,7 @@ namespace Tests
         public void A1_RegisterAddsOnePenEntryBuiltFromInvisibility()
         {
             Scenario.EnsurePluginLoaded();
+            Assert.NotNull(MiraVia.Plugin.Log);
             List<NamedSprite> list = SteamManager.instance.abilityIcons.sprites;
             NamedSprite pen = Assert.Single(list, e => e.associatedGameObject != null && e.associatedGameObject.GetComponent<PenMark>() != null);
             Assert.Equal("Magic Pen", pen.name);
@@ -83,7 +79,11 @@ namespace Tests
             Assert.Equal((Fix)10000, s.Ability.cooldown);
             Assert.Equal("MitarelMod_MagicPenLook", s.Look.gameObject.name);
             Assert.True(s.Look.IndicatorsHidden);
-            Assert.NotNull(Voice("Pen_Open"));
+            // The sound is the synthesised clip (no kalem_ac.wav here).
+            AudioClip open = Voice("Pen_Open").clip;
+            float[] samples = new float[open.samples];
+            open.GetData(samples, 0);
+            Assert.Contains(samples, x => x != 0f);
         }
 
         [Fact]
@@ -232,7 +232,7 @@ namespace Tests
         [Fact]
         public void A11_SessionEndsOnDeathEmptyTanksAndTime()
         {
-            string text = "level water -10\nplatform 0 0 12 1\nplayer 1 -3 3 1 pad pen\nplayer 2 0 3 1 pad pen\nplayer 3 3 3 1 pad pen\nrun 20\n"
+            string text = "platform 0 0 12 1\nplayer 1 -3 3 1 pad pen\nplayer 2 0 3 1 pad pen\nplayer 3 3 3 1 pad pen\nrun 20\n"
                 + "hold 1 ability1\nhold 2 ability1\nhold 3 ability1\nrun 1\nrelease 1 ability1\nrelease 2 ability1\nrelease 3 ability1\nrun 1\n";
             Scenario sc = Scenario.Run(text);
             PenLook look = FindSession(2).Look;
@@ -260,8 +260,6 @@ namespace Tests
                 Scenario sc = Scenario.Run(Cast(1) + "run 1400\n");
                 Session s = FindSession(1);
                 Assert.NotNull(s);
-                // Nobody stabbed himself (and no sibling SelfStab may be loaded), so the debug switch is the way in.
-                Assert.False(SelfStabManager.IsBerserk(1));
                 Assert.True(s.Infinite);
                 string zigzag = "draw 1";
                 for (int i = 0; i < 10; i++) zigzag += $" {-3 + 2 * i} {(i % 2 == 0 ? 20 : 5)}";

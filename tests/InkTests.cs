@@ -3,10 +3,12 @@ using System.Linq;
 using BoplFixedMath;
 using Example;
 using HarmonyLib;
+using MiraVia.Abilities.FreezeRay;
 using MiraVia.Abilities.MagicPen;
 using UnityEngine;
 using Xunit;
 using static MiraVia.Abilities.MagicPen.PenManager;
+using static Tests.TestWorld;
 
 namespace Tests
 {
@@ -17,22 +19,14 @@ namespace Tests
         // a floor from x 1 to 11 (top y 1). His cursor starts at (-3, 4.1).
         private static Scenario Pen(Ink ink, string more, string floor = "platform 6 0 5 1")
         {
-            Scenario s = Scenario.Run("level water -10\nplatform -3 0 1 1\n" + floor
-                + "\nplayer 1 -3 3 1 pad pen\nrun 20\nhold 1 ability1\nrun 1\nrelease 1 ability1\nrun 1");
-            int cycle = ((int)ink - (int)FindSession(1).Color + 4) % 4;
-            More(s, string.Concat(Enumerable.Repeat("hold 1 ability2\nrun 1\nrelease 1 ability2\nrun 1\n", cycle)) + more);
+            Scenario s = Scenario.Run("platform -3 0 1 1\n" + floor + "\nplayer 1 -3 3 1 pad pen\nrun 20");
+            Cast(s, 1, ink);
+            Do(s, more);
             return s;
         }
 
         // A line at y 4 from the box to x 14, then player 2 dropped onto it at x 10.
         private const string Line = "draw 1 6 4 14 4\nplayer 2 10 8 2 pad\n";
-
-        private static void More(Scenario s, string text)
-        {
-            foreach (string line in text.Split('\n')) s.Exec(line);
-        }
-
-        private static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
 
         [Fact]
         public void B1_BlueInkIsAPinnedPlatformToStandOn()
@@ -44,7 +38,7 @@ namespace Tests
             Assert.Equal("MitarelMod_InkSegment", P(2).Slime.playerPhysics.getAttachedGround().name);
             // Knocked out of place, the anchor is snapped back by the next step.
             st.Anchor.body.position = st.Pivot + new Vec2(Fix.One, (Fix)3);
-            More(s, "run 1");
+            Do(s, "run 1");
             Assert.Equal(st.Pivot + st.Offset, st.Anchor.body.position);
             Assert.True(P(2).Slime.playerPhysics.IsGrounded());
         }
@@ -57,11 +51,11 @@ namespace Tests
             Stroke st = Strokes.Single();
             AnimateVelocity home = Object.FindObjectsOfType<AnimateVelocity>(false).Single();
             Assert.Equal(State.Falling, st.State);
-            More(s, "run 60");
+            Do(s, "run 60");
             Assert.Equal(State.Landed, st.State);
             Assert.True(DebugLandings > landings);
             Assert.True(home.HomePosition.y < Fix.Zero && home.HomePosition.y >= (Fix)(-0.6));
-            More(s, "run 540");
+            Do(s, "run 540");
             Assert.Empty(Strokes);
             Assert.Equal(Fix.Zero, home.HomePosition.y);
         }
@@ -70,10 +64,16 @@ namespace Tests
         public void B3_FallingGreenInkCrushesAGroundedPlayer()
         {
             int crushes = DebugCrushes;
-            Pen(Ink.Green, "player 2 6 3 2 pad\nstick 1 7 8\nrun 22\nstick 1 none\ndraw 1 4 12 8 12\nrun 60");
+            Scenario s = Pen(Ink.Green, "player 2 6 3 2 pad\nstick 1 7 8\nrun 22\nstick 1 none\ndraw 1 4 12 8 12\nrun 60");
             Assert.False(P(2).IsAlive);
             Assert.Equal(1, P(2).KilledBy);
             Assert.Equal(crushes + 1, DebugCrushes);
+            // The crush's debris (G9, G10): drawn bits that are gone once their life is over.
+            List<GameObject> bits = Named("MitarelMod_Debris");
+            Assert.NotEmpty(bits);
+            Assert.All(bits, g => Assert.True(Drawn(g.GetComponent<SpriteRenderer>().sprite)));
+            Do(s, "run 120");
+            Assert.All(bits, g => Assert.True(g == null));
         }
 
         [Fact]
@@ -103,7 +103,7 @@ namespace Tests
             Scenario s = Pen(Ink.Purple, "draw 1 6 4 14 4");
             BoplBody grenade = Spawner.Grenade(new Vec2((Fix)9, (Fix)8), Vec2.zero, 2, (Fix)5).GetComponent<BoplBody>();
             BoplBody rock = Spawner.Rock(new Vec2((Fix)12, (Fix)8), Vec2.zero, 2).GetComponent<BoplBody>();
-            More(s, "run 30");
+            Do(s, "run 30");
             Assert.Equal(items + 1, DebugItemBounces);
             Assert.Equal(rocks + 1, DebugRockBounces);
             Assert.True(grenade.velocity.y > (Fix)15 && rock.velocity.y > (Fix)30);
@@ -116,7 +116,7 @@ namespace Tests
             Scenario s = Pen(Ink.Purple, "draw 1 6 4 14 4");
             Arrow arrow = Spawner.Arrow(new Vec2((Fix)10, (Fix)4.75), new Vec2(Fix.Zero, (Fix)(-20)), 2);
             Missile missile = Spawner.Missile(new Vec2((Fix)6, (Fix)3.25), new Vec2(Fix.Zero, (Fix)20), 2);
-            More(s, "run 1");
+            Do(s, "run 1");
             Assert.True(deflects + 2 <= DebugArrowDeflects);
             // Not stuck, not exploded: the game's own handling was skipped.
             Assert.True(arrow.IsEnabled() && arrow.GetComponent<BoplBody>().velocity.y >= (Fix)22);
@@ -131,13 +131,14 @@ namespace Tests
             Assert.Equal(State.Melting, Strokes.Single().State);
             Assert.Equal(melts + 1, DebugMelts);
             Assert.NotEmpty(Drops);
-            More(s, "run 90");
+            Assert.Contains(Named("MitarelMod_PenDrop"), g => g.GetComponent<SpriteRenderer>().sprite == IceArt.Drop);
+            Do(s, "run 90");
             Assert.Empty(Strokes);
-            Assert.NotEmpty(Puddles);
             Puddle pu = Puddles.First();
-            Assert.True(pu.Color == Ink.Blue && pu.Pos.y == Fix.One && pu.Look != null);
+            Assert.True(pu.Color == Ink.Blue && pu.Pos.y == Fix.One && Drawn(pu.Look.GetComponentsInChildren<SpriteRenderer>()[0].sprite));
             Assert.Same(pu, InkAt(pu.Platform, pu.Pos, Fix.Zero));
-            More(s, "run 900");
+            Assert.Null(InkAt(pu.Platform, pu.Pos + new Vec2((Fix)20, Fix.Zero), Fix.Zero));
+            Do(s, "run 900");
             Assert.Empty(Puddles);
         }
 
@@ -148,11 +149,11 @@ namespace Tests
             Stroke drawing = Strokes.Single();
             Assert.Equal(State.Drawing, drawing.State);
             Assert.Single(drawing.Segs, g => g.Erased);
-            More(s, "release 1 ability1\nstick 1 none\nrun 10");
+            Do(s, "release 1 ability1\nstick 1 none\nrun 10");
             StickyRoundedRectangle floor = Object.FindObjectsOfType<StickyRoundedRectangle>(false)
                 .First(r => r.name == "Platform" && r.GetComponent<FixTransform>().position.x > Fix.Zero);
             Puddle pu = AddPuddle(floor, new Vec2((Fix)10.5, Fix.One), Ink.Green);
-            More(s, "spawn laser 3 10 0 -1 2 0.1\nspawn laser 10.5 10 0 -1 2 0.1\nrun 1");
+            Do(s, "spawn laser 3 10 0 -1 2 0.1\nspawn laser 10.5 10 0 -1 2 0.1\nrun 1");
             Assert.Contains(Strokes, x => x.Burning && x.State == State.Solid);
             Assert.DoesNotContain(pu, Puddles);
         }
@@ -164,16 +165,16 @@ namespace Tests
             Stroke st = Strokes.Single();
             Assert.True(st.Burning);
             Assert.True(Traverse.Create(st.Look).Field<bool>("charred").Value);
-            More(s, "run 50");
+            Do(s, "run 50");
             Assert.Equal(State.Solid, st.State);
-            More(s, "run 5");
+            Do(s, "run 5");
             Assert.Equal(State.Melting, st.State);
             // A red ring with a red fuse inside it is a bomb; set alight, it goes off on the next step.
             int bombs = DebugBombs;
             string ring = string.Join(" ", Enumerable.Range(0, 17).Select(i => $"{4 + 2.5 * System.Math.Sin(i * System.Math.PI / 8):0.00} {8 + 2.5 * System.Math.Cos(i * System.Math.PI / 8):0.00}"));
             s = Pen(Ink.Red, "stick 1 7 6\nrun 15\nstick 1 none\ndraw 1 " + ring + "\nstick 1 -1 0\nrun 6\nstick 1 none\ndraw 1 6.8 8");
             Assert.Equal(Special.Bomb, Strokes.Single().Special);
-            More(s, "spawn laser 4 12 0 -1 2 0.1\nrun 2");
+            Do(s, "spawn laser 4 12 0 -1 2 0.1\nrun 2");
             Assert.Empty(Strokes);
             Assert.Equal(bombs + 1, DebugBombs);
         }

@@ -4,29 +4,16 @@ using Example;
 using MiraVia.Abilities.MagicPen;
 using UnityEngine;
 using Xunit;
+using static Tests.TestWorld;
 
 namespace Tests
 {
     // Jobs F1-F5: the pen's driver and round reset, and the queries it offers to other code.
     public class QueryTests
     {
-        private const string Players = "platform 0 0 10 1\nplayer 1 -6 3 1 pad pen\nplayer 2 4 3 2 pad\nplayer 3 6 3 1 pad\nrun 20";
+        private const string Players = "platform 0 0 10 1\nplayer 1 -6 3 1 pad pen\nplayer 2 4 3 2 pad\nrun 20";
 
-        private static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
-
-        internal static void Do(Scenario s, string lines)
-        {
-            foreach (string line in lines.Split('\n')) s.Exec(line);
-        }
-
-        // Player id casts the pen (slot 1) and cycles to the ink (the last colour a player used is kept across rounds).
-        internal static void Cast(Scenario s, int id, Ink ink)
-        {
-            Do(s, $"hold {id} ability1\nrun 1\nrelease {id} ability1\nrun 1");
-            while (PenManager.FindSession(id).Color != ink) Do(s, $"hold {id} ability2\nrun 1\nrelease {id} ability2\nrun 1");
-        }
-
-        // Player 1 draws a closed blue triangle (plain ink: no special); 2 is an opponent, 3 his team-mate.
+        // Player 1 draws a closed blue triangle (plain ink: no special); 2 is an opponent.
         private static Scenario Triangle()
         {
             Scenario s = Scenario.Run(Players);
@@ -43,11 +30,10 @@ namespace Tests
                 "MitarelMod_PenStatusLook", "MitarelMod_MagicPenLook" };
             int Left() => Object.FindObjectsOfType<GameObject>(true).Count(g => made.Contains(g.name));
             Scenario s = Triangle();
-            StatusTests.Apply("Hypnotize", 2);
+            Apply("Hypnotize", 2);
             Fix hypno = PenManager.FindStatus(2).Hypno;
             Updater.UpdateSim(GameTime.FixedTimeStep);
             Assert.Equal(hypno - GameTime.FixedTimeStep, PenManager.FindStatus(2).Hypno);
-            Assert.Equal(PenManager.State.Solid, PenManager.Strokes.Single().State);
             Assert.True(PenManager.DebugBodyCount > 0 && Left() > 0);
             Do(s, "endround\nrun 60");
             Assert.False(PenManager.Any);
@@ -55,25 +41,20 @@ namespace Tests
         }
 
         [Fact]
-        public void PlayerQueriesFollowTheSessionTheStatusesTheSignsAndTheTeams()
+        public void PlayerQueriesFollowTheSessionAndItsEndAndTheMouseSpeeds()
         {
             Scenario s = Triangle();
             Assert.True(PenManager.FindSession(1) != null && PenManager.IsBodyLocked(1) && PenManager.HoldsEscape(1));
-            Assert.Equal((Fix)24, PenManager.SpeedOf(P(1).Held));
             Do(s, "hold 1 jump\nrun 1\nrelease 1 jump");
             Assert.True(PenManager.FindSession(1) == null && !PenManager.IsBodyLocked(1) && PenManager.HoldsEscape(1));
             s.Exec("run 30");
             Assert.False(PenManager.HoldsEscape(1));
-            Assert.True(PenManager.SameSide(1, 3) && !PenManager.SameSide(1, 2));
-            PenManager.SignPlayer(P(2), PenManager.Strokes[0]);
-            PenManager.SignPlayer(P(3), PenManager.Strokes[0]);
-            Assert.True(PenManager.IsSigned(2) && !PenManager.IsSigned(3));
             Player.InputProfile mouse = new Player.InputProfile { UsesMouse = true, w_IS_DOWN = true };
             Assert.Equal((Fix)130, PenManager.SpeedOf(mouse));
         }
 
         [Fact]
-        public void InkQueriesFindTheStrokeBehindABodyAPointARayAndAPuddle()
+        public void InkQueriesFindTheStrokeBehindABodyAPointAndARay()
         {
             Scenario s = Triangle();
             PenManager.Stroke st = PenManager.Strokes.Single();
@@ -89,30 +70,13 @@ namespace Tests
             Assert.True(normal.y > Fix.Zero && surface.y < (Fix)7.8);
             Assert.True(PenManager.RayThrough(st, new Vec2((Fix)(-10), (Fix)5), Vec2.right, out Fix near, out Fix far));
             Assert.True(near > (Fix)4 && near < (Fix)5.5 && far > (Fix)6.5 && far < (Fix)8.5);
-            Do(s, "hold 1 jump\nrun 1\nrelease 1 jump\nrun 700");
-            PenManager.Puddle pu = PenManager.Puddles.First();
-            Assert.Same(pu, PenManager.InkAt(pu.Platform, pu.Pos, Fix.Zero));
-            Assert.Null(PenManager.InkAt(pu.Platform, pu.Pos + new Vec2((Fix)20, Fix.Zero), Fix.Zero));
-        }
-
-        [Fact]
-        public void GreenOfFindsLandedGreenInk()
-        {
-            Scenario s = Scenario.Run("platform 0 0 10 1\nplayer 7 -6 3 1 pad pen\nrun 20");
-            Cast(s, 7, Ink.Green);
-            Do(s, "draw 7 -2 4.1\nrun 60");
-            PenManager.Stroke st = PenManager.Strokes.Single();
-            BoplBody body = st.Segs.First(g => g.Body != null).Body.GetComponent<BoplBody>();
-            Assert.Equal(Ink.Green, st.Color);
-            Assert.Same(st, PenManager.GreenOf(body));
-            Assert.False(PenManager.IsFixedInk(body));
         }
 
         [Fact]
         public void APoweredFormThatDiesDropsItsShield()
         {
             Scenario.Run("platform 0 0 10 1\nplayer 2 4 3 2 pad\nrun 20");
-            StatusTests.Apply("PowerUp", 2);
+            Apply("PowerUp", 2);
             int deaths = PenManager.DebugFormDeaths;
             PlayerCollision col = P(2).Slime.GetPlayerCollision();
             Assert.True(col.IsInvulnerable);

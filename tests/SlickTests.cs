@@ -1,50 +1,49 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using BoplFixedMath;
 using Example;
+using MiraVia.Abilities.FreezeRay;
 using MiraVia.Abilities.MagicPen;
 using UnityEngine;
 using Xunit;
 using static MiraVia.Abilities.MagicPen.PenManager;
+using static Tests.TestWorld;
 
 namespace Tests
 {
     public class SlickTests
     {
-        private const string Level = "level water -10\nplatform 0 0 6 1\nplayer 4 -3 3 1 pad pen\n";
+        private const string Level = "platform 0 0 6 1\nplayer 4 -3 3 1 pad pen\n";
         private const string Right = "stick 4 1 0\nrun 30\nstick 4 none\n";
         // Drawn over the water, a green stroke falls in and melts into a slick about x 11.4 to 12.2.
         private const string IntoWater = "stick 4 1 -0.5\nrun 40\nstick 4 none\ndraw 4 12 -6\nrun 90\n";
 
-        // Player 4 casts the pen and presses another ability button until it holds the colour (a pen starts with the
-        // colour its player used last), then the rest runs.
+        // Player 4 casts the pen with the colour, then the rest runs.
         private static Scenario Pen(string level, Ink color, string rest)
         {
-            Scenario s = Scenario.Run(level + "run 20\nhold 4 ability1\nrun 1\nrelease 4 ability1\n");
-            while (FindSession(4).Color != color) More(s, "hold 4 ability2\nrun 1\nrelease 4 ability2\nrun 1");
-            More(s, rest);
+            Scenario s = Scenario.Run(level + "run 20");
+            Cast(s, 4, color);
+            Do(s, rest);
             return s;
         }
 
-        private static void More(Scenario s, string text)
-        {
-            foreach (string line in text.Split('\n')) s.Exec(line);
-        }
-
-        private static PlayerPhysics Physics(int id) => PlayerHandler.Get().GetPlayer(id).Slime.playerPhysics;
+        private static PlayerPhysics Physics(int id) => P(id).Slime.playerPhysics;
 
         [Fact]
         public void GreenInkFallingIntoTheWaterMeltsIntoASlickDrawnOnTheWater()
         {
             int melts = DebugWaterMelts;
-            Pen(Level, Ink.Green, IntoWater);
+            Scenario s = Pen(Level, Ink.Green, IntoWater);
             Slick sl = Assert.Single(Slicks);
             Assert.Equal(melts + 1, DebugWaterMelts);
             Assert.True(sl.Color == Ink.Green && !sl.Frozen && SlickAt((Fix)11.8) && !SlickAt((Fix)13));
             Assert.InRange(sl.Look.transform.position.x, 11.4f, 12.2f);
             Assert.Equal(-10f, sl.Look.transform.position.y);
+            // Its look (G6): ink on the water, and an ice crust once the FreezeRay's water hit (C5) freezes it.
+            Assert.Contains(sl.Look.GetComponentsInChildren<SpriteRenderer>(), r => r.sprite == PenArt.WaterInk);
+            FreezeSlicks(sl.X);
+            s.Exec("run 30");
+            Assert.Contains(sl.Look.GetComponentsInChildren<SpriteRenderer>(true), r => r.sprite == IceArt.Pixel && r.enabled && r.color.a > 0.5f);
         }
 
         [Fact]
@@ -64,30 +63,15 @@ namespace Tests
 
         // With the siblings loaded (in a process of its own: they stay loaded): a green slick about x 11.4 to 12.2, two
         // CancerBeam bolts reaching the water at x 12 and 16, and two FreezeRay shots meeting the water at x 15, then 12.
-        private const string Siblings = "siblings\nlevel water -10\nplatform 0 0 6 1\nplayer 1 -3 3 1 pad pen\nrun 20\nhold 1 ability1\n"
+        private const string Siblings = "siblings\nplatform 0 0 6 1\nplayer 1 -3 3 1 pad pen\nrun 20\nhold 1 ability1\n"
             + "run 1\nrelease 1 ability1\nhold 1 ability2\nrun 1\nrelease 1 ability2\nstick 1 1 -0.5\nrun 40\nstick 1 none\ndraw 1 12 -6\n"
             + "run 90\nsiblings bolt 8 -5 8 -10\nsiblings bolt 16 -5 0 -10\nsiblings freeze 20 0 -1 -2\nrun 40\nprint\n"
             + "siblings freeze 8 0 1 -2.5\nrun 1\nprint\n";
 
-        // The example program's printout for the scenario, one part per print.
-        private static string[] Example(string scenario)
-        {
-            string file = System.IO.Path.GetTempFileName();
-            File.WriteAllText(file, scenario);
-            ProcessStartInfo start = new ProcessStartInfo(Environment.ProcessPath) { RedirectStandardOutput = true };
-            start.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "Example.dll"));
-            start.ArgumentList.Add(file);
-            using Process run = Process.Start(start);
-            string output = run.StandardOutput.ReadToEnd();
-            run.WaitForExit();
-            File.Delete(file);
-            return output.Split("--- tick");
-        }
-
         [Fact]
         public void ACancerBoltDiesOnASlickAndTheFreezeRayFreezesIt()
         {
-            string[] p = Example(Siblings);
+            string[] p = RunExample(Siblings);
             Assert.Contains("slick Green at x 11.78\n", p[1]);
             Assert.Contains("DebugSlickBolts = 1\n", p[1]);
             Assert.Contains("slick Green at x 11.78, frozen\n", p[2]);
@@ -103,7 +87,7 @@ namespace Tests
             PlayerPhysics p2 = Physics(2);
             Assert.Same(box, Surface(p2.getAttachedGround()));
             // Under the box (its bottom edge is at y 1): walked along the right side and round the corner.
-            Vec2 at = PlayerHandler.Get().GetPlayer(2).Position;
+            Vec2 at = P(2).Position;
             Assert.True(at.y < (Fix)0.5 && at.x > (Fix)8 && at.x < (Fix)13, $"at {(double)at.x}, {(double)at.y}");
         }
 
@@ -112,10 +96,10 @@ namespace Tests
         {
             int blocks = DebugBlocks, sticks = DebugSticks;
             // An ink box at head height over the platform: player 2 walks right into it.
-            const string Wide = "level water -10\nplatform 0 0 8 1\nplayer 4 -6 3 1 pad pen\n";
+            const string Wide = "platform 0 0 8 1\nplayer 4 -6 3 1 pad pen\n";
             Pen(Wide, Ink.Blue, "stick 4 1 0\nrun 24\nstick 4 none\ndraw 4 6 3.6 6 2.2 1 2.2 1 3.6 5.5 3.6\nrun 5\nplayer 2 -3 3 2 pad\nrun 30\nhold 2 d\nrun 60");
             Assert.True(DebugBlocks > blocks);
-            Assert.InRange((double)PlayerHandler.Get().GetPlayer(2).Position.x, 0.5, 1.2);
+            Assert.InRange((double)P(2).Position.x, 0.5, 1.2);
             // Player 2 hovers with an open pen; a green box falls onto him and he is stuck to it.
             Pen(Wide + "player 2 12 6 2 pad pen\nhold 2 ability1\n", Ink.Green, "release 2 ability1\nstick 4 1 0.3\nrun 50\nstick 4 none\n"
                 + "draw 4 14 10 14 9 11 9 11 10 13.5 10\nrun 60");

@@ -1,23 +1,19 @@
-using System.Reflection;
+using System.Linq;
 using BoplFixedMath;
 using Example;
 using MiraVia.Abilities.MagicPen;
+using UnityEngine;
 using Xunit;
+using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Jobs E1-E3: the pen's statuses, applied through the pen's own status functions (what a Snowflake, a Hypno
+    // Jobs E1-E3 and their looks (G4): the pen's statuses, applied through the pen's own status functions (what a Snowflake, a Hypno
     // spiral or an eaten PowerStar calls).
     public class StatusTests
     {
         // Player 2 walks right on a wide platform; player 1 stands next to him.
         private const string Two = "platform 0 0 12 1\nplayer 1 -0.6 3 1 pad\nplayer 2 0.6 3 2 pad\nrun 30\n";
-
-        internal static Player P(int id) => PlayerHandler.Get().GetPlayer(id);
-
-        // Calls one of the pen's private status functions (Freeze, Hypnotize, PowerUp) on a player.
-        internal static void Apply(string status, int id) =>
-            typeof(PenManager).GetMethod(status, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { P(id) });
 
         [Fact]
         public void FrozenPlayerIsPinnedThenThawsAndIsImmuneForAWhile()
@@ -29,6 +25,7 @@ namespace Tests
             s.Exec("run 60");
             Assert.True(PenManager.IsFrozen(2) && PenManager.IsBodyLocked(2));
             Assert.True(P(2).Position.x - x < (Fix)1.5);
+            Assert.Contains(PenManager.FindStatus(2).Look.GetComponentsInChildren<SpriteRenderer>(), r => r.sprite == PenArt.IceCube && r.color.a > 0.5f);
             Apply("Freeze", 2);
             Assert.Equal(freezes + 1, PenManager.DebugFreezes);
             s.Exec("run 40");
@@ -48,6 +45,9 @@ namespace Tests
             s.Exec("run 170");
             Assert.True(PenManager.IsHypnotized(2) && PenManager.IsInverted(2));
             Assert.False(PenManager.IsInverted(1));
+            // Spirals on the eyes found on the slime's sprite (H4; the stand-in's plain disc gives one), under an eye mask.
+            Assert.True(PenManager.FindStatus(2).Look.DebugEyes > 0);
+            Assert.True(Drawn(Named("MitarelMod_PenEyeWhite").Single().GetComponent<SpriteRenderer>().sprite));
             s.Exec("run 20");
             Assert.False(PenManager.IsHypnotized(2) || PenManager.IsInverted(2));
             Apply("Hypnotize", 2);
@@ -70,7 +70,9 @@ namespace Tests
             P(2).Slime.playerPhysics.Jump();
             Assert.Equal((Fix)22 * (Fix)1.25, P(2).Slime.body.selfImposedVelocity.y);
             Assert.Equal((Fix)22, P(2).Slime.playerPhysics.jumpStrength);
-            s.Exec("run 610");
+            s.Exec("run 550");
+            Assert.Contains(PenManager.FindStatus(2).Look.GetComponentsInChildren<TextMesh>(), t => t.text == "1");
+            s.Exec("run 60");
             Assert.False(PenManager.IsPowered(2) || P(2).Slime.GetPlayerCollision().IsInvulnerable);
             Assert.True(PenManager.IsInverted(2));
             Assert.Equal(hangovers + 1, PenManager.DebugHangovers);

@@ -57,7 +57,6 @@ public static class Updater
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void DestroyFix(MonoBehaviour mb)
     {
-        if (ReferenceEquals(mb, null)) return;
         MarkDestroyed(mb);
         DestroyFix(mb.gameObject);
     }

@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using BepInEx.Bootstrap;
 using BoplFixedMath;
 using HarmonyLib;
 using MiraVia;
 using MiraVia.Abilities.MagicPen;
-using System.Reflection;
 using UnityEngine;
 
 namespace Example

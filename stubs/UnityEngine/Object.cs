@@ -26,6 +26,9 @@ namespace UnityEngine
 
         public int GetInstanceID() => id;
 
+        // As in Unity, an object hashes by its instance id, so sets and maps of objects keep one order every run.
+        public override int GetHashCode() => id;
+
         public override string ToString() => name;
 
         static bool Dead(Object o) => o is null || o.destroyed;

@@ -134,7 +134,8 @@ namespace Tests
             Assert.Contains(Named("MitarelMod_PenDrop"), g => g.GetComponent<SpriteRenderer>().sprite == IceArt.Drop);
             Do(s, "run 90");
             Assert.Empty(Strokes);
-            Puddle pu = Puddles.First();
+            // Where the drops fall follows the stroke's id; one on the floor's flat top, away from its round corners.
+            Puddle pu = Puddles.First(p => p.Pos.x > (Fix)2 && p.Pos.x < (Fix)10);
             Assert.True(pu.Color == Ink.Blue && pu.Pos.y == Fix.One && Drawn(pu.Look.GetComponentsInChildren<SpriteRenderer>()[0].sprite));
             Assert.Same(pu, InkAt(pu.Platform, pu.Pos, Fix.Zero));
             Assert.Null(InkAt(pu.Platform, pu.Pos + new Vec2((Fix)20, Fix.Zero), Fix.Zero));

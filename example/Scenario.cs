@@ -42,6 +42,7 @@ namespace Example
             Updater.SimTimePassed = Fix.Zero;
             SceneBounds.SetLevel(LevelType.grass, (Fix)(-10));
             Settings.Get().Language = Language.English;
+            Settings.Get().SfxVolume = 1f;
             // A scenario is a new game: the colours the pen remembers across rounds start empty, as in a new process.
             Traverse.Create(typeof(PenManager)).Field<Dictionary<int, Ink>>("lastColor").Value.Clear();
             RoundManager.StartRound();
@@ -86,6 +87,9 @@ namespace Example
                     break;
                 case "language":
                     Settings.Get().Language = Enum.Parse<Language>(w[1], true);
+                    break;
+                case "volume":
+                    Settings.Get().SfxVolume = float.Parse(w[1], CultureInfo.InvariantCulture);
                     break;
                 case "spawn":
                     Spawns.Spawn(w[1], w[2..]);
@@ -137,6 +141,10 @@ namespace Example
             foreach (PenManager.Sign sg in PenManager.Signs) sb.AppendLine($"sign on {sg.PlayerId} by {sg.Owner}: {sg.Color}");
             foreach (PenManager.Status su in PenManager.Statuses)
                 sb.AppendLine($"status of {su.PlayerId}: frozen {N(su.Frozen)}, hypno {N(su.Hypno)}, power {N(su.Power)}, hangover {N(su.Hangover)}");
+            Camera camera = Camera.main;
+            if (camera != null) sb.AppendLine($"camera at ({camera.transform.position.x:0.00}, {camera.transform.position.y:0.00})");
+            foreach (AudioSource a in UnityEngine.Object.FindObjectsOfType<AudioSource>(false))
+                if (a.isPlaying && a.volume > 0f) sb.AppendLine($"sound {a.clip.name}: volume {a.volume:0.00}");
             // The Debug* counters, read the way a debug overlay would.
             foreach (Type t in new[] { typeof(PenManager), typeof(PenAim) })
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))

@@ -70,7 +70,7 @@ namespace Tests
         public void A2_CastOpensASessionWithFullTanksAndTheLook()
         {
             int before = DebugSessions;
-            Scenario.Run(Cast(1));
+            Scenario.Run("volume 0.5\n" + Cast(1));
             Session s = FindSession(1);
             Assert.NotNull(s);
             Assert.Equal(before + 1, DebugSessions);
@@ -80,6 +80,8 @@ namespace Tests
             Assert.Equal("MitarelMod_MagicPenLook", s.Look.gameObject.name);
             Assert.True(s.Look.IndicatorsHidden);
             // The sound is the synthesised clip (no kalem_ac.wav here).
+            // At the game's effects volume 0.5 it plays at half its own 0.6.
+            Assert.Equal(0.3f, Voice("Pen_Open").volume);
             AudioClip open = Voice("Pen_Open").clip;
             float[] samples = new float[open.samples];
             open.GetData(samples, 0);

@@ -69,6 +69,7 @@ namespace Tests
             int segs = st.Segs.Count;
             Do(s, "run 30");
             Assert.InRange(Strokes.Sum(x => x.Segs.Count), 1, segs - 1);
+            Assert.True(Named("blackHoleSuck").Single().GetComponent<AudioSource>().isPlaying);
             Do(s, "run 60");
             Assert.Empty(Strokes);
             Assert.True(hole.GetMass() > (Fix)5);

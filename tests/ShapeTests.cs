@@ -4,6 +4,7 @@ using System.Linq;
 using BoplFixedMath;
 using Example;
 using MiraVia.Abilities.MagicPen;
+using UnityEngine;
 using Xunit;
 using static Tests.TestWorld;
 
@@ -42,7 +43,12 @@ namespace Tests
         {
             Scenario s = Draw(4, Ink.Red, "-9.5 2.1 24", "player 2 -7.5 3 2 pad\nplayer 3 -17 3 3 pad", Shapes.Circle, "0 0 -3.5 0");
             Assert.Equal(Special.Bomb, Only);
-            Do(s, "run 100");
+            // The blast shakes the camera, which comes back to rest where the level put it.
+            Transform camera = Camera.main.transform;
+            for (int i = 0; i < 100 && Rise("DebugBombs") == 0; i++) Do(s, "run 1");
+            Assert.True(((Vector2)camera.position).magnitude > 0.1f);
+            Do(s, "run 30");
+            Assert.True((Vector2)camera.position == Vector2.zero);
             Assert.Equal(1, Rise("DebugBombs"));
             Assert.Equal(1, Rise("DebugBombKills"));
             Assert.Equal(1, P(2).KilledBy);

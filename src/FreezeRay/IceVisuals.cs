@@ -35,11 +35,22 @@ namespace MiraVia.Abilities.FreezeRay
         }
 
         /// <summary>
-        /// Camera shake of the given strength. The host gives the mod no camera to move, so there is nothing to
-        /// shake; the call is accepted and has no effect on anything.
+        /// Camera shake of the given strength: the main camera jitters by about amount, fading out, and comes back
+        /// to rest. With no camera it does nothing.
         /// </summary>
         public static void ShakeCamera(float amount)
         {
+            Camera camera = Camera.main;
+            if (camera == null)
+            {
+                return;
+            }
+            CameraShake shake = camera.GetComponent<CameraShake>();
+            if (shake == null)
+            {
+                shake = camera.gameObject.AddComponent<CameraShake>();
+            }
+            shake.Add(amount);
         }
 
         /// <summary>
@@ -82,6 +93,37 @@ namespace MiraVia.Abilities.FreezeRay
                 mist.MaxLife = 0.7f;
                 mist.FadeIn = 0.1f;
             }
+        }
+    }
+
+    /// <summary>Looks only: moves its camera by a random offset each frame, fading out, and takes it off again.</summary>
+    internal sealed class CameraShake : MonoBehaviour
+    {
+        private const float Duration = 0.35f;
+
+        private Vector3 offset;
+        private float strength;
+        private float left;
+
+        /// <summary>A new shake starts at full length; a weaker one does not cut a stronger one short.</summary>
+        public void Add(float amount)
+        {
+            strength = Mathf.Max(strength * left / Duration, amount);
+            left = Duration;
+        }
+
+        private void LateUpdate()
+        {
+            transform.position -= offset;
+            offset = Vector3.zero;
+            if (left <= 0f)
+            {
+                return;
+            }
+            left -= Time.deltaTime;
+            float angle = VisualRandom.Range(0f, 2f * Mathf.PI);
+            offset = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * (strength * Mathf.Clamp01(left / Duration));
+            transform.position += offset;
         }
     }
 }

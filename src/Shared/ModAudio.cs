@@ -89,10 +89,11 @@ namespace MiraVia.Shared
             }
         }
 
-        /// <summary>The game's effect volume in 0..1; the game offers no volume setting to the mod, so it is 1.</summary>
+        /// <summary>The game's effect volume in 0..1, from the game's settings; 1 without them.</summary>
         public static float GameVolume()
         {
-            return 1f;
+            Settings settings = Settings.Get();
+            return settings != null ? Mathf.Clamp01(settings.SfxVolume) : 1f;
         }
 
         // RIFF/WAVE: PCM 8, 16, 24 or 32 bit, or 32-bit float; any channel count and rate.

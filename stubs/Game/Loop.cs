@@ -157,12 +157,13 @@ public static class SceneBounds
     public static Fix Camera_XMax = (Fix)40;
     public static Fix Camera_YMax = (Fix)30;
 
-    /// <summary>Host side: a level with water at waterHeight, or a space level (no water).</summary>
+    /// <summary>Host side: a level with water at waterHeight, or a space level (no water), seen by one camera.</summary>
     public static void SetLevel(LevelType type, Fix waterHeight)
     {
         Constants.leveltype = type;
         Constants.WATER_HEIGHT = waterHeight;
         WaterHeight = waterHeight;
+        if (Camera.main == null) new GameObject("Main Camera").AddComponent<Camera>().transform.position = new Vector3(0f, 0f, -10f);
     }
 }
 
@@ -177,6 +178,8 @@ public class Settings
 {
     private static readonly Settings current = new Settings();
     public Language Language = Language.English;
+    // The effects volume, 0..1.
+    public float SfxVolume = 1f;
 
     public static Settings Get() => current;
 }

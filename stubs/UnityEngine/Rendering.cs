@@ -27,6 +27,13 @@ namespace UnityEngine
         public Type m_Type0;
     }
 
+    /// <summary>A camera is only its place (its transform): nothing is drawn.</summary>
+    public class Camera : Behaviour
+    {
+        /// <summary>The first enabled camera on an active object, or null.</summary>
+        public static Camera main => Array.Find(Object.FindObjectsOfType<Camera>(false), c => c.enabled);
+    }
+
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
@@ -34,7 +41,7 @@ namespace UnityEngine
         public int sortingLayerID { get; set; }
         public int sortingOrder { get; set; }
 
-        /// <summary>No camera exists here: a renderer counts as seen while it is enabled on an active object.</summary>
+        /// <summary>Nothing is drawn here: a renderer counts as seen while it is enabled on an active object.</summary>
         public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
 
         internal MaterialPropertyBlock block;

@@ -108,6 +108,10 @@ namespace Tests
             Assert.InRange((double)(s.Cursor.y - s.Slime.body.position.y), 2.4 + 11.9, 2.4 + 12.1);
             sc.Exec("run 60");
             Assert.Equal(24.0, (double)Vec2.Distance(s.Cursor, s.Slime.body.position), 2);
+            // The stick moves the cursor only: the grounded painter stays where he stands while he draws.
+            Vec2 at = P(1).Position;
+            foreach (string line in new[] { "hold 1 ability1", "stick 1 -1 0", "run 20" }) sc.Exec(line);
+            Assert.True(P(1).Position == at && s.Drawing);
         }
 
         [Fact]
@@ -229,6 +233,11 @@ namespace Tests
             Assert.Equal((Fix)8, s.Ability.cooldown);
             Assert.Equal(Fix.Zero, AccessTools.FieldRefAccess<SlimeController, Fix[]>("abilityTimers")(s.Slime)[0]);
             Assert.NotNull(Voice("Pen_Close"));
+            // The Jump that closes the pen leaves the player on the ground; a later Jump jumps.
+            sc = Scenario.Run(Cast(1) + "hold 1 jump\nrun 1\n");
+            Assert.True(FindSession(1) == null && P(1).Slime.playerPhysics.IsGrounded());
+            foreach (string line in new[] { "release 1 jump", "run 30", "hold 1 jump", "run 1" }) sc.Exec(line);
+            Assert.False(P(1).Slime.playerPhysics.IsGrounded());
         }
 
         [Fact]

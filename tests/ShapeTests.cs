@@ -41,7 +41,7 @@ namespace Tests
         [Fact]
         public void D1_ARedShapeWithAFuseExplodesKillingNearPlayersAndPushingFartherOnes()
         {
-            Scenario s = Draw(4, Ink.Red, "-9.5 2.1 24", "player 2 -7.5 3 2 pad\nplayer 3 -17 3 3 pad", Shapes.Circle, "0 0 -3.5 0");
+            Scenario s = Draw(4, Ink.Red, "-9.5 2.1 24", "player 2 -7.5 3 2 pad\nplayer 3 -13 3 3 pad", Shapes.Circle, "0 0 -3.5 0");
             Assert.Equal(Special.Bomb, Only);
             // The blast shakes the camera, which comes back to rest where the level put it.
             Transform camera = Camera.main.transform;
@@ -52,7 +52,7 @@ namespace Tests
             Assert.Equal(1, Rise("DebugBombs"));
             Assert.Equal(1, Rise("DebugBombKills"));
             Assert.Equal(1, P(2).KilledBy);
-            Assert.True(P(3).IsAlive && P(3).Position.x < (Fix)(-17) && Rise("DebugPushes") >= 1);
+            Assert.True(P(3).IsAlive && P(3).Position.x < (Fix)(-13) && Rise("DebugPushes") >= 1);
             Assert.Empty(PenManager.Strokes);
             Assert.NotEmpty(PenManager.Drops);
         }

@@ -42,7 +42,13 @@ namespace Tests
         {
             Scenario s = Scenario.Run(Two);
             Apply("Hypnotize", 2);
-            s.Exec("run 170");
+            // Holding right, he walks left.
+            Fix x = P(2).Position.x;
+            s.Exec("hold 2 d");
+            s.Exec("run 20");
+            Assert.True(P(2).Position.x < x - (Fix)2);
+            s.Exec("release 2 d");
+            s.Exec("run 150");
             Assert.True(PenManager.IsHypnotized(2) && PenManager.IsInverted(2));
             Assert.False(PenManager.IsInverted(1));
             // Spirals on the eyes found on the slime's sprite (H4; the stand-in's plain disc gives one), under an eye mask.
@@ -50,6 +56,10 @@ namespace Tests
             Assert.True(Drawn(Named("MitarelMod_PenEyeWhite").Single().GetComponent<SpriteRenderer>().sprite));
             s.Exec("run 20");
             Assert.False(PenManager.IsHypnotized(2) || PenManager.IsInverted(2));
+            x = P(2).Position.x;
+            s.Exec("hold 2 d");
+            s.Exec("run 20");
+            Assert.True(P(2).Position.x > x + (Fix)2);
             Apply("Hypnotize", 2);
             Assert.False(PenManager.IsHypnotized(2));
         }

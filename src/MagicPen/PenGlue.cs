@@ -47,6 +47,28 @@ namespace MiraVia.Abilities.MagicPen
         }
     }
 
+    /// <summary>A painting or frozen player's body stands still; a hypnotised one, and one in the hangover, is steered the other way.</summary>
+    [HarmonyPatch(typeof(Player), nameof(Player.InputVector))]
+    internal static class Patch_Player_PenBodyInput
+    {
+        private static void Postfix(Player __instance, ref Vec2 __result)
+        {
+            if (PenManager.IsBodyLocked(__instance.Id)) __result = Vec2.zero;
+            else if (PenManager.IsInverted(__instance.Id)) __result = -__result;
+        }
+    }
+
+    /// <summary>The Jump that closes the pen, and any in the short while after it, does not jump.</summary>
+    [HarmonyPatch(typeof(PlayerPhysics), nameof(PlayerPhysics.Jump))]
+    internal static class Patch_PlayerPhysics_PenEscapeJump
+    {
+        private static bool Prefix(PlayerPhysics __instance)
+        {
+            IPlayerIdHolder holder = __instance.GetComponent<IPlayerIdHolder>();
+            return holder == null || !PenManager.HoldsEscape(holder.GetPlayerId());
+        }
+    }
+
     /// <summary>A slime form's death drops the power shield's lock.</summary>
     [HarmonyPatch(typeof(SlimeController), nameof(SlimeController.OnFormDeath))]
     internal static class Patch_Slime_PenFormDied

@@ -130,6 +130,8 @@ namespace Tests
             Scenario s = Pen(Ink.Blue, "draw 1 6 4 10 4\nrun 545");
             Assert.Equal(State.Melting, Strokes.Single().State);
             Assert.Equal(melts + 1, DebugMelts);
+            // Each piece drips once while the ink melts, at a time that follows the stroke's id.
+            for (int i = 0; i < 30 && Drops.Count == 0; i++) Do(s, "run 1");
             Assert.NotEmpty(Drops);
             Assert.Contains(Named("MitarelMod_PenDrop"), g => g.GetComponent<SpriteRenderer>().sprite == IceArt.Drop);
             Do(s, "run 90");

@@ -131,6 +131,8 @@ namespace Tests
             foreach (Seg g in l.Segs.Concat(line.Segs)) Assert.True(Vec2.Distance(g.A, g.B) <= (Fix)0.51);
             Assert.True(l.Segs.All(g => g.A.x < (Fix)0.3 && g.A.y > (Fix)5.7));
             Assert.True(line.Segs.All(g => Fix.Abs(g.A.x - (Fix)5) < (Fix)0.3));
+            // Each is inked from its first point.
+            Assert.True(Vec2.Distance(l.Segs[0].WA, new Vec2((Fix)(-4), (Fix)6)) < (Fix)0.3 && Vec2.Distance(line.Segs[0].WA, new Vec2((Fix)5, (Fix)5)) < (Fix)0.3);
         }
 
         [Fact]

@@ -155,6 +155,11 @@ namespace MiraVia.Abilities.MagicPen
                     // stroke from the real cursor position keeps the first segment joined to it.
                     st.Trail[0] = cursor;
                     DebugTrailStrokes++;
+                    // The pen stands still on the tick it starts drawing: the stroke starts where
+                    // the cursor is, and a move now would go uninked. It follows from the next tick.
+                    draw = true;
+                    Encode(-1, Vector2.zero, out angle, out w, out down);
+                    return;
                 }
 
                 int lvl = Follow(st.Trail, cursor, out Vector2 dir, out float remain);

@@ -141,6 +141,8 @@ namespace Example
             foreach (PenManager.Sign sg in PenManager.Signs) sb.AppendLine($"sign on {sg.PlayerId} by {sg.Owner}: {sg.Color}");
             foreach (PenManager.Status su in PenManager.Statuses)
                 sb.AppendLine($"status of {su.PlayerId}: frozen {N(su.Frozen)}, hypno {N(su.Hypno)}, power {N(su.Power)}, hangover {N(su.Hangover)}");
+            foreach (LaserBeamLook l in UnityEngine.Object.FindObjectsOfType<LaserBeamLook>(false))
+                sb.AppendLine($"laser from ({N(l.beam.position.x)}, {N(l.beam.position.y)}): its look ends after {N(l.distance)}{(l.reflects ? ", reflected off the water" : "")}");
             Camera camera = Camera.main;
             if (camera != null) sb.AppendLine($"camera at ({camera.transform.position.x:0.00}, {camera.transform.position.y:0.00})");
             foreach (AudioSource a in UnityEngine.Object.FindObjectsOfType<AudioSource>(false))

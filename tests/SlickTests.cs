@@ -51,14 +51,14 @@ namespace Tests
         {
             int absorbs = DebugSlickAbsorbs, beams = DebugSlickBeams;
             // The scale gun's ray meets the water at x 12 (on the slick), the duplicator's at x 15 (open water).
-            Pen(Level, Ink.Green, IntoWater + "spawn ray scale 8 0 1 -2.5\nspawn ray duplicator 20 0 -1 -2\nspawn laser 8 0 1 -2.5\nrun 2");
+            Pen(Level, Ink.Green, IntoWater + "spawn ray scale 8 0 1 -2.5\nspawn ray duplicator 20 0 -1 -2\nspawn laser 8 0 1 -2.5\nspawn laser 20 0 -1 -2\nrun 2");
             Assert.Equal(absorbs + 1, DebugSlickAbsorbs);
             Assert.True(DebugSlickBeams > beams);
             DetPhysics dp = DetPhysics.Get();
             Assert.Equal(Math.Sqrt(116), (double)dp.beamBodies[0].distance, 3);
-            Fix distance = Fix.Zero, reflection = Fix.One;
-            Assert.False(dp.RaycastBeam(new Vec2((Fix)8, Fix.Zero), new Vec2(Fix.One, (Fix)(-2.5)), ref distance, ref reflection));
-            Assert.Equal(Fix.Zero, reflection);
+            // The beams' looks show it too: no reflection over the slick, a reflection over open water.
+            LaserBeamLook[] looks = UnityEngine.Object.FindObjectsOfType<LaserBeamLook>(false);
+            Assert.True(!looks.Single(l => l.beam.position.x == (Fix)8).reflects && looks.Single(l => l.beam.position.x == (Fix)20).reflects);
         }
 
         // With the siblings loaded (in a process of its own: they stay loaded): a green slick about x 11.4 to 12.2, two

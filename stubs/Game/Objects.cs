@@ -33,7 +33,7 @@ public abstract class SimBehaviour : MonoBehaviour, ISimObject
 
     protected void Die()
     {
-        if (!IsDestroyed) Updater.DestroyFix(gameObject);
+        if (!IsDestroyed) Updater.DestroyFix(this);
     }
 
     // Pushes every movable body within radius away from centre, harder near the middle.

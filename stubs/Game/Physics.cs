@@ -685,6 +685,7 @@ public class DetPhysics
         int i = beamCount++;
         beamBodies[i] = new BeamBody { position = position, direction = Vec2.NormalizedSafe(direction), scale = scale, timeLeft = duration, owner = owner };
         RaycastBeam(i);
+        new GameObject("LaserBeam").AddComponent<LaserBeamLook>().beam = beamBodies[i];
         return i;
     }
 
@@ -730,5 +731,28 @@ public class DetPhysics
         beamIsReflected[index] = reflected;
         beamReflectionDistance[index] = reflected ? reflection : Fix.Zero;
         beamRaycastHitRRs[index] = reflected ? beamReflectedHit : distance == beamDirectDistance ? beamDirectHit : null;
+    }
+}
+
+/// <summary>
+/// A laser beam's look, values only: once a frame it asks the physics' public query where its beam ends and whether it
+/// reflects off the water, and keeps both. It goes when its beam has gone.
+/// </summary>
+public class LaserBeamLook : MonoBehaviour
+{
+    public DetPhysics.BeamBody beam;
+    public Fix distance;
+    public bool reflects;
+
+    private void Update()
+    {
+        DetPhysics physics = DetPhysics.Get();
+        if (physics == null || !Array.Exists(physics.beamBodies, b => b.timeLeft > Fix.Zero && b.position == beam.position && b.direction == beam.direction))
+        {
+            Destroy(gameObject);
+            return;
+        }
+        Fix reflection = Fix.Zero;
+        reflects = physics.RaycastBeam(beam.position, beam.direction, ref distance, ref reflection);
     }
 }

@@ -79,9 +79,9 @@ namespace Tests
             Assert.Equal((Fix)10000, s.Ability.cooldown);
             Assert.Equal("MitarelMod_MagicPenLook", s.Look.gameObject.name);
             Assert.True(s.Look.IndicatorsHidden);
-            // The sound is the synthesised clip (no kalem_ac.wav here).
-            // At the game's effects volume 0.5 it plays at half its own 0.6.
+            // At the game's effects volume 0.5 the sound plays at half its own 0.6.
             Assert.Equal(0.3f, Voice("Pen_Open").volume);
+            // The sound is the synthesised clip (no kalem_ac.wav here).
             AudioClip open = Voice("Pen_Open").clip;
             float[] samples = new float[open.samples];
             open.GetData(samples, 0);

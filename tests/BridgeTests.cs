@@ -1,6 +1,9 @@
+using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Example;
+using HarmonyLib;
 using MiraVia.Abilities.Possession;
 using MiraVia.Abilities.SelfStab;
 using UnityEngine;
@@ -25,6 +28,12 @@ namespace Tests
             Assert.True(ShadowClones.SameSide(1, 3) && ShadowClones.SameSide(9, 9) && !ShadowClones.SameSide(1, 2) && !ShadowClones.SameSide(1, 9));
             Assert.False(SelfStabManager.IsBerserk(1));
             Assert.False(FreezeBridge.IsPlayerFrozen(1));
+            // A second copy of the mod is no sibling: with both loaded when the bridges first look, each falls back.
+            Assembly.LoadFile(Path.Combine(AppContext.BaseDirectory, "MiraVia.MagicPen.dll"));
+            Traverse.Create(typeof(ShadowClones)).Field("looked").SetValue(false);
+            Traverse.Create(typeof(SelfStabManager)).Field("looked").SetValue(false);
+            Assert.Same(PlayerHandler.Get().PlayerList(), ShadowClones.Combatants());
+            Assert.False(ShadowClones.SameSide(1, 2) || SelfStabManager.IsBerserk(1));
         }
 
         [Fact]

@@ -41,7 +41,8 @@ namespace Tests
         [Fact]
         public void D1_ARedShapeWithAFuseExplodesKillingNearPlayersAndPushingFartherOnes()
         {
-            Scenario s = Draw(4, Ink.Red, "-9.5 2.1 24", "player 2 -7.5 3 2 pad\nplayer 3 -13 3 3 pad", Shapes.Circle, "0 0 -3.5 0");
+            // Red ink drawn on after the fuse joins the bomb.
+            Scenario s = Draw(4, Ink.Red, "-9.5 2.1 24", "player 2 -7.5 3 2 pad\nplayer 3 -13 3 3 pad", Shapes.Circle, "0 0 -3.5 0", "0 0 0 -1.3 2 -1.3");
             Assert.Equal(Special.Bomb, Only);
             // The blast shakes the camera, which comes back to rest where the level put it.
             Transform camera = Camera.main.transform;

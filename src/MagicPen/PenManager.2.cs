@@ -31,7 +31,7 @@ internal static partial class PenManager
             foreach (var o in strokes)
             {
                 if (o == st || o.Owner != st.Owner || o.Color != st.Color || o.State != State.Solid || o.Segs.Count == 0) continue;
-                if (o.Segs.Exists(s => s.Erased) || o.Ghost || o.Special != Special.None) continue;
+                if (o.Segs.Exists(s => s.Erased) || o.Ghost || (o.Special != Special.None && o.Special != Special.Bomb)) continue;
 
                 var oTail = o.Segs[^1];
                 // Endpoint matches are checked before a general crossing, so a pen lifted and

@@ -5,8 +5,9 @@ using System.Reflection;
 
 namespace MiraVia.Abilities.Possession;
 
-// Asks another loaded copy of this mod first, looked up BY NAME; when none is
-// loaded, falls back to the game's own player list and team check.
+// Asks another loaded mod with this class first (not a copy of this one), looked
+// up BY NAME; when none is loaded, falls back to the game's own player list and
+// team check.
 internal static class ShadowClones
 {
     private static bool looked;
@@ -21,7 +22,8 @@ internal static class ShadowClones
         var mine = typeof(ShadowClones).Assembly;
         foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
         {
-            if (asm == mine) continue;
+            // Another copy of this mod would ask this one back, endlessly.
+            if (asm.GetName().Name == mine.GetName().Name) continue;
             var t = asm.GetType("MiraVia.Abilities.Possession.ShadowClones", false);
             if (t == null) continue;
             combatants = t.GetMethod("Combatants",

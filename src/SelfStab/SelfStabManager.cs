@@ -2,8 +2,8 @@ using System;
 
 namespace MiraVia.Abilities.SelfStab;
 
-// Asks another loaded copy of this mod, by name, whether a player is berserk.
-// False when no other copy is loaded.
+// Asks another loaded mod with this class (not a copy of this one), by name,
+// whether a player is berserk. False when no such mod is loaded.
 internal static class SelfStabManager
 {
     private static bool looked;
@@ -19,9 +19,9 @@ internal static class SelfStabManager
             var mine = typeof(SelfStabManager).Assembly;
             foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
             {
-                // Skipping this assembly keeps the call from reaching itself and recursing
-                // forever.
-                if (a == mine) continue;
+                // Skipping this assembly, and any other copy of it, keeps the call from reaching
+                // itself and recursing forever.
+                if (a.GetName().Name == mine.GetName().Name) continue;
                 var t = a.GetType("MiraVia.Abilities.SelfStab.SelfStabManager", false);
                 if (t == null) continue;
                 berserk = t.GetMethod("IsBerserk",

@@ -493,7 +493,7 @@ namespace MiraVia.Abilities.MagicPen
                 // normal.
                 var at = (Vector2)(body.position - n * phys.radius);
                 st.Look?.OnBounce(at);
-                PenFx.Bounce(at, st.Special == Special.Launcher ? (Vector2)Vec2.NormalizedSafe(body.selfImposedVelocity) : (Vector2)n, st.Special);
+                PenFx.Bounce(at, st.Special == Special.Launcher ? (Vector2)Vec2.NormalizedSafe(body.externalVelocity) : (Vector2)n, st.Special);
                 SignPlayer(p, st);
             }
         }

@@ -49,6 +49,8 @@ namespace MiraVia.Abilities.MagicPen
         {
             var l = new GameObject("MitarelMod_PenStatusLook").AddComponent<StatusLook>();
             l.s = s;
+            var slime = s.Player?.SlimeOf();
+            if (slime != null) l.lastPos = slime.transform.position;
             l.Build();
             return l;
         }
@@ -257,6 +259,7 @@ namespace MiraVia.Abilities.MagicPen
 
             if (!power)
             {
+                lastPos = pos;
                 return;
             }
 

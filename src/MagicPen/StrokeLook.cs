@@ -657,8 +657,9 @@ namespace MiraVia.Abilities.MagicPen
                     float u = Mathf.Clamp01(fillFlash / 0.6f);
                     // After a fill, it fades in over 0.15 s and the flash lasts 0.6 s.
                     a *= Mathf.Clamp01(fillFlash / 0.15f);
-                    // Freshly merged fill bursts white, then settles to ink.
-                    fc = Color.Lerp(Color.Lerp(PenArt.Light(c), ink, u * u), fc, 0f);
+                    // Freshly merged fill bursts white, then settles to its colour (ink, plane
+                    // white or char).
+                    fc = Color.Lerp(PenArt.Light(c), fc, u * u);
                     if (u >= 1f) fillFlash = -1f;
                 }
                 var block = new MaterialPropertyBlock();

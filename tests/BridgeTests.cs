@@ -12,7 +12,7 @@ using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Jobs H1-H3: the bridges to sibling abilities, looked up by name, and H4, the eye finder behind the hypno
+    // The bridges to sibling abilities, looked up by name, and the eye finder behind the hypno
     // look. The mod looks each sibling up once, as the game starts, so the case with the siblings' stand-in runs
     // in a fresh example process; this one never loads them.
     public class BridgeTests
@@ -47,7 +47,7 @@ namespace Tests
             Assert.DoesNotContain("cursor (6.80, 4.10)", p[2]);
         }
 
-        // H4: the eye spots and eye mask of a slime sprite with two white eyes (dark pupils) on a green body (the
+        // The eye spots and eye mask of a slime sprite with two white eyes (dark pupils) on a green body (the
         // stand-in's slime is a plain disc).
         [Fact]
         public void GhostSpritesFindTheEyesOfASlime()

@@ -13,7 +13,7 @@ using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Group A: casting the pen and running a drawing session.
+    // Casting the pen and running a drawing session.
     public class CastingTests
     {
         // A floor; player <id> stands at (-3, 1.7) and casts the pen (his cursor starts at (-3, 4.1)).
@@ -25,7 +25,7 @@ namespace Tests
         private static List<Stroke> Of(int owner) => Strokes.Where(st => st.Owner == owner).ToList();
 
         [Fact]
-        public void A1_RegisterAddsOnePenEntryBuiltFromInvisibility()
+        public void RegisterAddsOnePenEntryBuiltFromInvisibility()
         {
             Scenario.EnsurePluginLoaded();
             Assert.NotNull(MiraVia.Plugin.Log);
@@ -42,7 +42,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A1_MissingIconFileStillRegistersWithThePlaceholderIcon()
+        public void MissingIconFileStillRegistersWithThePlaceholderIcon()
         {
             Scenario.EnsurePluginLoaded();
             CustomAbility ability = AbilityRegistry.All.Single(a => a.Name == "Magic Pen");
@@ -67,7 +67,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A2_CastOpensASessionWithFullTanksAndTheLook()
+        public void CastOpensASessionWithFullTanksAndTheLook()
         {
             int before = DebugSessions;
             Scenario.Run("volume 0.5\n" + Cast(1));
@@ -89,7 +89,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A3_NoSecondCastWhilePainting()
+        public void NoSecondCastWhilePainting()
         {
             Scenario sc = Scenario.Run(Cast(1) + "player 2 3 3 2 pad pen\nrun 2\n");
             AbilityMonoBehaviour pen = P(1).Slime.abilities[0];
@@ -101,7 +101,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A4_StickMovesTheCursorAt24AndRange24ClampsIt()
+        public void StickMovesTheCursorAt24AndRange24ClampsIt()
         {
             Scenario sc = Scenario.Run(Cast(1) + "stick 1 0 1\nrun 30\n");
             Session s = FindSession(1);
@@ -115,7 +115,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A5_MouseStrokesAreRetracedOneAfterAnother()
+        public void MouseStrokesAreRetracedOneAfterAnother()
         {
             int trails = PenAim.DebugTrailStrokes, queued = PenAim.DebugQueued;
             // An L from (-4, 6) to (0, 6) to (0, 9), then, while it is still being followed, a line from (5, 5) up.
@@ -136,7 +136,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A6_HoldingTheButtonLaysHalfUnitSolidSegments()
+        public void HoldingTheButtonLaysHalfUnitSolidSegments()
         {
             int blocked = DebugBlocked, inside = DebugInside;
             // A block on the line's way, and player 2 standing just under its end.
@@ -157,7 +157,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A7_FinishBridgesFillsSplitsAndJoins()
+        public void FinishBridgesFillsSplitsAndJoins()
         {
             int merges = DebugMerges;
             // A square whose end stops 0.8 short of its start (no special: that is group D), then a line cut in
@@ -188,7 +188,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A8_ColourCyclesForwardOnAnotherButtonAndBothWaysOnAAndD()
+        public void ColourCyclesForwardOnAnotherButtonAndBothWaysOnAAndD()
         {
             Scenario sc = Scenario.Run(Cast(1) + "player 2 3 3 1 mouse pen\nrun 20\nmouse 2 3 4.1\nhold 2 left\nrun 1\nrelease 2 left\nrun 1\n");
             int cycles = DebugCycles;
@@ -207,7 +207,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A9_EraserRemovesInkRefundsItAndSplitsTheRest()
+        public void EraserRemovesInkRefundsItAndSplitsTheRest()
         {
             int erased = DebugErased, rebuilds = DebugRebuilds;
             Scenario sc = Scenario.Run(Cast(1) + "draw 1 3 4.1\nstick 1 -1 0\nrun 7\nstick 1 none\n");
@@ -222,7 +222,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A10_StartCancelsOnceAButtonHeldAtTheCastIsReleased()
+        public void StartCancelsOnceAButtonHeldAtTheCastIsReleased()
         {
             int cancels = DebugCancels, escapes = DebugEscapes;
             Scenario sc = Scenario.Run(Cast(1).Replace("hold 1 ability1", "hold 1 ability1 start") + "run 5\n");
@@ -243,7 +243,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A11_SessionEndsOnDeathEmptyTanksAndTime()
+        public void SessionEndsOnDeathEmptyTanksAndTime()
         {
             string text = "platform 0 0 12 1\nplayer 1 -3 3 1 pad pen\nplayer 2 0 3 1 pad pen\nplayer 3 3 3 1 pad pen\nrun 20\n"
                 + "hold 1 ability1\nhold 2 ability1\nhold 3 ability1\nrun 1\nrelease 1 ability1\nrelease 2 ability1\nrelease 3 ability1\nrun 1\n";
@@ -264,7 +264,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A12_InfiniteInkKeepsTanksFullAndHasNoTimeLimit()
+        public void InfiniteInkKeepsTanksFullAndHasNoTimeLimit()
         {
             int segments = DebugSegments;
             DebugInfiniteInk = true;
@@ -288,7 +288,7 @@ namespace Tests
         }
 
         [Fact]
-        public void A13_APainterInTheAirHoversDownSlowlyOnACarpet()
+        public void APainterInTheAirHoversDownSlowlyOnACarpet()
         {
             int hover = DebugHoverTicks;
             Scenario.Run("level water -30\nplayer 1 -3 12 1 pad pen\nrun 1\nhold 1 ability1\nrun 1\nrelease 1 ability1\nrun 30\n");

@@ -12,7 +12,7 @@ using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Groups B (what each ink colour does) and C1, C6-C8 (melting, beams, burning, rays).
+    // What each ink colour does, and melting, beams, burning and rays.
     public class InkTests
     {
         // Player 1 on a small box casts the pen and cycles to the ink (a player's last colour is kept across rounds);
@@ -29,7 +29,7 @@ namespace Tests
         private const string Line = "draw 1 6 4 14 4\nplayer 2 10 8 2 pad\n";
 
         [Fact]
-        public void B1_BlueInkIsAPinnedPlatformToStandOn()
+        public void BlueInkIsAPinnedPlatformToStandOn()
         {
             Scenario s = Pen(Ink.Blue, Line + "run 60");
             Stroke st = Strokes.Single();
@@ -44,7 +44,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B2_GreenInkFallsLandsAndSinksAMovingPlatformThatComesBack()
+        public void GreenInkFallsLandsAndSinksAMovingPlatformThatComesBack()
         {
             int landings = DebugLandings;
             Scenario s = Pen(Ink.Green, "stick 1 8 6\nrun 20\nstick 1 none\ndraw 1 6 10 10 10\nrun 5", "moving 8 0 4 1 0.5 0 0 0");
@@ -61,14 +61,14 @@ namespace Tests
         }
 
         [Fact]
-        public void B3_FallingGreenInkCrushesAGroundedPlayer()
+        public void FallingGreenInkCrushesAGroundedPlayer()
         {
             int crushes = DebugCrushes;
             Scenario s = Pen(Ink.Green, "player 2 6 3 2 pad\nstick 1 7 8\nrun 22\nstick 1 none\ndraw 1 4 12 8 12\nrun 60");
             Assert.False(P(2).IsAlive);
             Assert.Equal(1, P(2).KilledBy);
             Assert.Equal(crushes + 1, DebugCrushes);
-            // The crush's debris (G9, G10): drawn bits that are gone once their life is over.
+            // The crush's debris: drawn bits that are gone once their life is over.
             List<GameObject> bits = Named("MitarelMod_Debris");
             Assert.NotEmpty(bits);
             Assert.All(bits, g => Assert.True(Drawn(g.GetComponent<SpriteRenderer>().sprite)));
@@ -77,7 +77,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B4_RedInkKillsOnTouch()
+        public void RedInkKillsOnTouch()
         {
             int kills = DebugRedKills;
             Pen(Ink.Red, Line + "run 25");
@@ -88,7 +88,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B5_PurpleInkBouncesAPlayer()
+        public void PurpleInkBouncesAPlayer()
         {
             int bounces = DebugBounces;
             Pen(Ink.Purple, Line + "run 45");
@@ -97,7 +97,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B6_PurpleInkBouncesItemsAndRocks()
+        public void PurpleInkBouncesItemsAndRocks()
         {
             int items = DebugItemBounces, rocks = DebugRockBounces;
             Scenario s = Pen(Ink.Purple, "draw 1 6 4 14 4");
@@ -110,7 +110,7 @@ namespace Tests
         }
 
         [Fact]
-        public void B7_PurpleInkDeflectsArrowsAndMissiles()
+        public void PurpleInkDeflectsArrowsAndMissiles()
         {
             int deflects = DebugArrowDeflects;
             Scenario s = Pen(Ink.Purple, "draw 1 6 4 14 4");
@@ -124,7 +124,7 @@ namespace Tests
         }
 
         [Fact]
-        public void C1_ExpiredInkMeltsDripsAndLeavesPuddles()
+        public void ExpiredInkMeltsDripsAndLeavesPuddles()
         {
             int melts = DebugMelts;
             Scenario s = Pen(Ink.Blue, "draw 1 6 4 10 4\nrun 545");
@@ -146,7 +146,7 @@ namespace Tests
         }
 
         [Fact]
-        public void C6_LaserBeamsCutInkBeingDrawnAndSetFinishedInkAndPuddlesAlight()
+        public void LaserBeamsCutInkBeingDrawnAndSetFinishedInkAndPuddlesAlight()
         {
             Scenario s = Pen(Ink.Blue, "hold 1 ability1\nstick 1 1 0\nrun 30\nspawn laser 0 10 0 -1 2 0.1\nrun 1");
             Stroke drawing = Strokes.Single();
@@ -162,7 +162,7 @@ namespace Tests
         }
 
         [Fact]
-        public void C7_BurningInkCharsAndMeltsButABombExplodesAtOnce()
+        public void BurningInkCharsAndMeltsButABombExplodesAtOnce()
         {
             Scenario s = Pen(Ink.Blue, "draw 1 6 4 10 4\nspawn laser 6 10 0 -1 2 0.1\nrun 1");
             Stroke st = Strokes.Single();
@@ -183,7 +183,7 @@ namespace Tests
         }
 
         [Fact]
-        public void C8_RayGunShotsAreAbsorbedByInkAndABoltHitBurnsIt()
+        public void RayGunShotsAreAbsorbedByInkAndABoltHitBurnsIt()
         {
             int absorbed = DebugAbsorbed, bolts = DebugBoltErases;
             Pen(Ink.Blue, "draw 1 6 4 10 4");

@@ -9,7 +9,7 @@ using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Group C: the ink against the game's and the sibling abilities' objects, and the signs it leaves.
+    // The ink against the game's and the sibling abilities' objects, and the signs it leaves.
     public class InteractionTests
     {
         // A pad player on a wide platform casts the pen with the colour, then the scenario goes on with the given lines.

@@ -7,12 +7,12 @@ using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Group G: nothing is drawn or heard here, so the tests check what the looks and sounds hold. The looks of one job
+    // Nothing is drawn or heard here, so the tests check what the looks and sounds hold. The looks of one job
     // are checked in that job's test (statuses, signs, slicks, puddles, drops, bolts, fireballs, boulders, debris,
     // popped items, sounds); this one covers the pen's own.
     public class LookTests
     {
-        // G1 (HUD and its loop), G2 (stroke), G3 (special stand-in), G8 (label), G9 (tracer), G11 (art).
+        // The HUD and its loop, the stroke, the special stand-in, the label, the tracer and the art.
         [Fact]
         public void ThePenHudTheStrokeAndItsSpecialHoldTheirArt()
         {

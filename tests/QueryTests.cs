@@ -8,7 +8,7 @@ using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Jobs F1-F5: the pen's driver and round reset, and the queries it offers to other code.
+    // The pen's driver and round reset, and the queries it offers to other code.
     public class QueryTests
     {
         private const string Players = "platform 0 0 10 1\nplayer 1 -6 3 1 pad pen\nplayer 2 4 3 2 pad\nrun 20";

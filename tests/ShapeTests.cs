@@ -10,7 +10,7 @@ using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Job D0 (recognising a drawn shape) and the specials D1-D12, drawn with the pen's stick by player 1.
+    // Recognising a drawn shape, and specials drawn with the pen's stick by player 1.
     public class ShapeTests
     {
         // A star traced as an outline; the pen's lag rounds one of its tips off.
@@ -27,7 +27,7 @@ namespace Tests
         [InlineData(OutlineStar, 0, "Star", "Snowflake")]
         [InlineData(HalfTurnSpiral, 1, "Spiral", "Tornado")]
         [InlineData("0 0 6 0", 0, "None", "None")]
-        public void D0_OutlinesAndClosedSpiralsAreRecognisedAndALineIsNot(string shape, int ink, string kind, string special)
+        public void OutlinesAndClosedSpiralsAreRecognisedAndALineIsNot(string shape, int ink, string kind, string special)
         {
             StringWriter log = new StringWriter();
             TextWriter console = Console.Out;
@@ -39,7 +39,7 @@ namespace Tests
             Assert.Contains($"Kalem cizimi: {(Ink)ink} {kind} -> {special} (kapali", log.ToString());
         }
         [Fact]
-        public void D1_ARedShapeWithAFuseExplodesKillingNearPlayersAndPushingFartherOnes()
+        public void ARedShapeWithAFuseExplodesKillingNearPlayersAndPushingFartherOnes()
         {
             // Red ink drawn on after the fuse joins the bomb.
             Scenario s = Draw(4, Ink.Red, "-9.5 2.1 24", "player 2 -7.5 3 2 pad\nplayer 3 -13 3 3 pad", Shapes.Circle, "0 0 -3.5 0", "0 0 0 -1.3 2 -1.3");
@@ -59,7 +59,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D2_ABlueArrowBecomesALiftThatCarriesAPlayerAlongAndBack()
+        public void ABlueArrowBecomesALiftThatCarriesAPlayerAlongAndBack()
         {
             Scenario s = Draw(-12, Ink.Blue, "4 1.9 11", "", Shapes.Arrow);
             Do(s, "player 2 -6 8 2 pad\nrun 200");
@@ -71,7 +71,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D3_ABlueCircleBecomesABubbleThatCarriesAPlayerUpAndPops()
+        public void ABlueCircleBecomesABubbleThatCarriesAPlayerUpAndPops()
         {
             Scenario s = Draw(-6, Ink.Blue, "8 1.9 21", "platform 0 5 0.6 0.2 0.1\nplayer 2 0 7 2 pad", Shapes.Circle);
             Assert.Equal(1, Rise("DebugCaptures"));
@@ -83,7 +83,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D4_ABlueSpiralBecomesAPortalThatTeleportsAPlayerFarAway()
+        public void ABlueSpiralBecomesAPortalThatTeleportsAPlayerFarAway()
         {
             Scenario s = Draw(-6, Ink.Blue, "4 2.9 12", "", Shapes.Spiral);
             Vec2 door = PenManager.Strokes.Single().SpecialCenter;
@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D5_ABlueZigzagBecomesAWaveThatShovesAPlayerAlong()
+        public void ABlueZigzagBecomesAWaveThatShovesAPlayerAlong()
         {
             Scenario s = Draw(-12, Ink.Blue, "6 -1.7 16", "player 2 8 3 2 pad", Shapes.Zigzag);
             Do(s, "run 30");
@@ -104,7 +104,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D6_ABlueStarBecomesASnowflakeThatDriftsToAPlayerAndFreezesThem()
+        public void ABlueStarBecomesASnowflakeThatDriftsToAPlayerAndFreezesThem()
         {
             Scenario s = Draw(-12, Ink.Blue, "8 4.9 23", "player 2 4 3 2 pad", Shapes.Star);
             Do(s, "run 240");
@@ -114,7 +114,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D7_ABlueInfinityBecomesABlizzardThatDragsItemsAndChillsAndThenFreezesAPlayerNearIt()
+        public void ABlueInfinityBecomesABlizzardThatDragsItemsAndChillsAndThenFreezesAPlayerNearIt()
         {
             Scenario s = Draw(-12, Ink.Blue, "19 0.3 48", "player 2 2.2 3 2 pad", Shapes.Infinity);
             Assert.Equal(1, Rise("DebugBlizzardChills"));
@@ -126,7 +126,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D8_AGreenArrowFliesAndRamsAPlayer()
+        public void AGreenArrowFliesAndRamsAPlayer()
         {
             Scenario s = Draw(-14, Ink.Green, "6 -0.7 15", "player 2 6 3 2 pad", Shapes.Arrow);
             Do(s, "run 30");
@@ -135,7 +135,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D9_AGreenTriangleGlidesAsAPlaneKnocksOnePlayerAndCrumples()
+        public void AGreenTriangleGlidesAsAPlaneKnocksOnePlayerAndCrumples()
         {
             Scenario s = Draw(-14, Ink.Green, "7 -0.5 18", "player 2 4 3 2 pad", Triangle);
             Do(s, "run 60");
@@ -146,7 +146,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D10_AGreenInfinityFliesOutAsABoomerangHitsAPlayerAndComesBack()
+        public void AGreenInfinityFliesOutAsABoomerangHitsAPlayerAndComesBack()
         {
             Scenario s = Draw(-14, Ink.Green, "14 -0.5 35", "player 2 8 3 2 pad", Shapes.Infinity);
             Do(s, "run 40");
@@ -157,7 +157,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D11_AGreenStarIsThrownAtTheEnemyAsAShurikenAndKillsThem()
+        public void AGreenStarIsThrownAtTheEnemyAsAShurikenAndKillsThem()
         {
             Scenario s = Draw(-4, Ink.Green, "8 4.7 23", "player 2 4 3 2 pad", Shapes.Star);
             Do(s, "run 60");
@@ -167,7 +167,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D12_AGreenZigzagCrawlsAsASnakeLungesAndBitesAPlayer()
+        public void AGreenZigzagCrawlsAsASnakeLungesAndBitesAPlayer()
         {
             // Short enough that its middle comes within lunging range before its head bites.
             Scenario s = Draw(-14, Ink.Green, "6 -0.1 15", "player 2 8 3 2 pad", "0 0 1 1.5 2 0 3 1.5 4 0 5 1.5 6 0");

@@ -39,7 +39,7 @@ namespace Tests
             Assert.True(sl.Color == Ink.Green && !sl.Frozen && SlickAt((Fix)11.8) && !SlickAt((Fix)13));
             Assert.InRange(sl.Look.transform.position.x, 11.4f, 12.2f);
             Assert.Equal(-10f, sl.Look.transform.position.y);
-            // Its look (G6): ink on the water, and an ice crust once the FreezeRay's water hit (C5) freezes it.
+            // Its look: ink on the water, and an ice crust once the FreezeRay's water hit freezes it.
             Assert.Contains(sl.Look.GetComponentsInChildren<SpriteRenderer>(), r => r.sprite == PenArt.WaterInk);
             FreezeSlicks(sl.X);
             s.Exec("run 30");

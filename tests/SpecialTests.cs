@@ -9,7 +9,7 @@ using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Jobs D13-D25: specials drawn with the pen by player 1, and what they do to the players and objects around.
+    // Specials drawn with the pen by player 1, and what they do to the players and objects around.
     public class SpecialTests
     {
         // Player 1 stands at (0, 1.7), casts the pen with the ink, aims the cursor (by default 3.6 up, to (0, 7.7)) and
@@ -24,7 +24,7 @@ namespace Tests
         private static bool Any(Special special) => PenManager.Strokes.Any(st => st.Special == special);
 
         [Fact]
-        public void D13_TornadoLiftsSpinsAndFlingsAPlayerAndFlingsTheGrenadeItCaught()
+        public void TornadoLiftsSpinsAndFlingsAPlayerAndFlingsTheGrenadeItCaught()
         {
             Scenario s = Draw(Ink.Green, Shapes.Spiral, "", "player 2 3 12 2 pad\nspawn grenade -3 9 0 0 -1 10\nrun 100");
             Assert.Equal(1, Rise("DebugTornadoes"));
@@ -36,7 +36,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D14_BowlingBallRollsIntoAPlayerAndStrikesHimAway()
+        public void BowlingBallRollsIntoAPlayerAndStrikesHimAway()
         {
             Draw(Ink.Green, Shapes.Circle, "player 2 9 3 2 pad", "run 70");
             Assert.Equal(1, Rise("DebugBowlings"));
@@ -45,7 +45,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D15_FireTurretOrbitsFourFireballsAndShootsOneAtTheEnemy()
+        public void FireTurretOrbitsFourFireballsAndShootsOneAtTheEnemy()
         {
             Draw(Ink.Red, Shapes.Infinity, "player 2 12 3 2 pad", "run 100");
             PenManager.Stroke turret = PenManager.Strokes.Single(st => st.Special == Special.FireTurret);
@@ -58,7 +58,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D16_SpikeBallGrowsFallsAndKillsThePlayerBelow()
+        public void SpikeBallGrowsFallsAndKillsThePlayerBelow()
         {
             // A low wall stops player 1 while the stick takes his cursor 10 to the right.
             Draw(Ink.Red, Shapes.Star, "platform 1.8 1.6 0.3 0.6\nplayer 2 9 3 2 pad", "run 40", "1 0 25 0 1 9");
@@ -71,7 +71,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D17_RedArrowFliesKillsAndShatters()
+        public void RedArrowFliesKillsAndShatters()
         {
             Draw(Ink.Red, Shapes.Arrow, "platform 16 6 2 0.5\nplayer 2 16 8 2 pad", "run 40");
             Assert.Equal(1, Rise("DebugRedArrows"));
@@ -81,7 +81,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D18_LightningStrikesThePlayerBelowItsEndAndLeavesARedPuddle()
+        public void LightningStrikesThePlayerBelowItsEndAndLeavesARedPuddle()
         {
             Draw(Ink.Red, Shapes.Zigzag, "player 2 8 3 2 pad\nplayer 3 -8 3 2 pad", "run 40");
             Assert.Equal(1, Rise("DebugLightningKills"));
@@ -93,7 +93,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D19_VortexPullsAGroundedPlayerInAndKillsHimInItsCore()
+        public void VortexPullsAGroundedPlayerInAndKillsHimInItsCore()
         {
             Draw(Ink.Red, Shapes.Spiral, "platform 3.5 4 1 0.5\nplayer 2 3.5 6 2 pad\nplayer 3 -14 3 2 pad", "run 60");
             Assert.Equal(1, Rise("DebugVortexPulls"));
@@ -103,7 +103,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D20_CoasterCarriesAPlayerUntilHeJumpsAndCarriesAGrenade()
+        public void CoasterCarriesAPlayerUntilHeJumpsAndCarriesAGrenade()
         {
             Scenario s = Draw(Ink.Purple, Shapes.Infinity, "", "player 2 -3 12 2 pad\nspawn grenade -5 12 0 0 -1 10\nrun 30");
             Assert.Equal(1, Rise("DebugCoasterRides"));
@@ -117,7 +117,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D21_PowerStarPowersTheFirstPlayerToTouchItAndIsGone()
+        public void PowerStarPowersTheFirstPlayerToTouchItAndIsGone()
         {
             Draw(Ink.Purple, Shapes.Star, "", "player 2 0.5 14 2 pad\nrun 40");
             Assert.Equal(1, Rise("DebugPowerStars"));
@@ -127,7 +127,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D22_SuperSpringThrowsAPlayerAndARockHigh()
+        public void SuperSpringThrowsAPlayerAndARockHigh()
         {
             Draw(Ink.Purple, Shapes.Zigzag, "", "player 2 4 12 2 pad\nrun 40\nspawn rock 2.6 12 0 -5\nrun 30");
             Assert.Equal(1, Rise("DebugSuperBounces"));
@@ -137,7 +137,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D23_HypnoHypnotisesPlayersNearIt()
+        public void HypnoHypnotisesPlayersNearIt()
         {
             Draw(Ink.Purple, Shapes.Spiral, "platform 3.5 4 1 0.5\nplayer 2 3.5 6 2 pad\nplayer 3 -14 3 2 pad", "run 10");
             Assert.Equal(1, Rise("DebugHypnos"));
@@ -146,7 +146,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D24_BouncyBallFliesAtTheNearestPlayerAndKnocksHimAway()
+        public void BouncyBallFliesAtTheNearestPlayerAndKnocksHimAway()
         {
             Draw(Ink.Purple, Shapes.Circle, "player 2 6 3 2 pad", "run 60");
             Assert.Equal(1, Rise("DebugBouncyBalls"));
@@ -156,7 +156,7 @@ namespace Tests
         }
 
         [Fact]
-        public void D25_LauncherFiresAPlayerAndAMissileAlongItsArrow()
+        public void LauncherFiresAPlayerAndAMissileAlongItsArrow()
         {
             Draw(Ink.Purple, Shapes.Arrow, "", "player 2 2.5 12 2 pad\nrun 40\nspawn missile 2.5 12 0 -20\nrun 20");
             Assert.Equal(1, Rise("DebugLaunches"));

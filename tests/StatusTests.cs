@@ -8,7 +8,7 @@ using static Tests.TestWorld;
 
 namespace Tests
 {
-    // Jobs E1-E3 and their looks (G4): the pen's statuses, applied through the pen's own status functions (what a Snowflake, a Hypno
+    // The pen's statuses, applied through the pen's own status functions (what a Snowflake, a Hypno
     // spiral or an eaten PowerStar calls).
     public class StatusTests
     {
@@ -51,7 +51,7 @@ namespace Tests
             s.Exec("run 150");
             Assert.True(PenManager.IsHypnotized(2) && PenManager.IsInverted(2));
             Assert.False(PenManager.IsInverted(1));
-            // Spirals on the eyes found on the slime's sprite (H4; the stand-in's plain disc gives one), under an eye mask.
+            // Spirals on the eyes found on the slime's sprite (the stand-in's plain disc gives one), under an eye mask.
             Assert.True(PenManager.FindStatus(2).Look.DebugEyes > 0);
             Assert.True(Drawn(Named("MitarelMod_PenEyeWhite").Single().GetComponent<SpriteRenderer>().sprite));
             s.Exec("run 20");

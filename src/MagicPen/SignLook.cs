@@ -92,7 +92,7 @@ internal sealed class SignLook : MonoBehaviour
         Restart();
     }
 
-    private LineRenderer AutographLine(string name, int fx, int order)
+    private LineRenderer AutographLine(string name, int layer, int order)
     {
         LineRenderer line = new GameObject(name).AddComponent<LineRenderer>();
         line.transform.SetParent(transform, false);
@@ -101,7 +101,7 @@ internal sealed class SignLook : MonoBehaviour
         // Positions are computed in world space every frame, so where the child objects sit does
         // not matter.
         line.useWorldSpace = true;
-        line.sortingLayerID = fx;
+        line.sortingLayerID = layer;
         line.sortingOrder = order;
         line.numCornerVertices = 3;
         line.numCapVertices = 3;
@@ -283,11 +283,11 @@ internal sealed class SignLook : MonoBehaviour
         }
 
         Vector2? victim = Victim();
-        bool written = victim.HasValue && source != null && source.sprite != null;
-        paint.enabled = gleam.enabled = written;
+        bool visible = victim.HasValue && source != null && source.sprite != null;
+        paint.enabled = gleam.enabled = visible;
         // t keeps running while hidden, so a victim that comes back mid-write sees the autograph
         // at its current progress; drips do not count down meanwhile.
-        if (!written)
+        if (!visible)
         {
             autograph.enabled = underline.enabled = nib.enabled = false;
             return;

@@ -6,7 +6,7 @@ namespace MiraVia.Abilities.MagicPen;
 internal sealed class InkBoulderLook : MonoBehaviour
 {
    private PenManager.InkBoulder b; private SpriteRenderer ren;
-   private Doodle edge, edge2; private float t, end = -1f;
+   private Doodle edge, highlight; private float t, end = -1f;
 
    public static InkBoulderLook Attach(Boulder boulder, PenManager.InkBoulder b)
    {
@@ -21,8 +21,8 @@ internal sealed class InkBoulderLook : MonoBehaviour
       var c = b.Frozen ? new Color(0.92f, 0.98f, 1f) : PenArt.InkLine(b.Color);
       a.edge = Doodle.Create(boulder.transform, order, layer);
       a.edge.Set(DoodleShapes.Circle(r, 22), true).Style(c, 0.09f, 0f);
-      a.edge2 = Doodle.Create(boulder.transform, order, layer);
-      a.edge2.Set(DoodleShapes.Arc(r * 0.72f, 30f, 120f, 10), false).Style(PenArt.Light(b.Color), 0.06f, 0f);
+      a.highlight = Doodle.Create(boulder.transform, order, layer);
+      a.highlight.Set(DoodleShapes.Arc(r * 0.72f, 30f, 120f, 10), false).Style(PenArt.Light(b.Color), 0.06f, 0f);
       return a;
    }
 
@@ -31,7 +31,7 @@ internal sealed class InkBoulderLook : MonoBehaviour
       // Unity's null check catches a component already destroyed before End is called.
       if (this == null) return;
       if (edge != null) Destroy(edge.gameObject);
-      if (edge2 != null) Destroy(edge2.gameObject);
+      if (highlight != null) Destroy(highlight.gameObject);
       Destroy(this);
    }
 
@@ -47,6 +47,6 @@ internal sealed class InkBoulderLook : MonoBehaviour
       float fade = b.Thrown && left < 2f ? Mathf.Clamp01(0.35f + 0.65f * left / 2f) : 1f;
       ren.color = new Color(c.r, c.g, c.b, fade);
       if (edge != null) edge.Alpha = fade;
-      if (edge2 != null) edge2.Alpha = 0.8f * fade;
+      if (highlight != null) highlight.Alpha = 0.8f * fade;
    }
 }

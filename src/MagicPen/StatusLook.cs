@@ -267,12 +267,12 @@ namespace MiraVia.Abilities.MagicPen
             trailT -= dt;
             // This is movement speed in units per second. The floor on dt avoids dividing by zero
             // on a zero-length frame.
-            var step = (pos - lastPos) / Mathf.Max(0.0001f, dt);
+            var velocity = (pos - lastPos) / Mathf.Max(0.0001f, dt);
             lastPos = pos;
             if (trailT <= 0f)
             {
                 // Above 2 units per second, sparkles spawn every 0.06 s instead of every 0.18 s.
-                trailT = step.sqrMagnitude > 4f ? 0.06f : 0.18f;
+                trailT = velocity.sqrMagnitude > 4f ? 0.06f : 0.18f;
                 var b = DoodleBit.Spawn(
                     DoodleShapes.Star(5, 0.22f, 0.09f, 90f),
                     true,
@@ -282,15 +282,15 @@ namespace MiraVia.Abilities.MagicPen
                     0.05f, 45);
                 b.Doodle.Sketch = false;
                 // Sparkles rise and drift slightly against the direction of travel.
-                b.Velocity = Vector2.up * 0.6f - step * 0.1f;
+                b.Velocity = Vector2.up * 0.6f - velocity * 0.1f;
                 b.Spin = VisualRandom.Range(-300f, 300f);
                 b.MaxLife = 0.5f;
                 b.FadeStart = 0.4f;
                 // Smears only appear above 3 units per second.
-                if (step.sqrMagnitude > 9f)
+                if (velocity.sqrMagnitude > 9f)
                 {
                     // Moving fast leaves a short violet smear behind.
-                    var back = -step.normalized;
+                    var back = -velocity.normalized;
                     var smear = DoodleBit.Spawn(
                         new List<Vector2> { Vector2.zero, back * VisualRandom.Range(0.5f, 1f) },
                         false, pos + back * r + new Vector2(-back.y, back.x) * VisualRandom.Range(-r, r),
@@ -399,8 +399,8 @@ namespace MiraVia.Abilities.MagicPen
             // The pulse rate goes from 9 at the warning threshold to 22 as power reaches zero, and
             // is 6 otherwise.
             var prate = lowPow ? Mathf.Lerp(22f, 9f, f / (float)PenTuning.PowerWarn) : 6f;
-            var prm = 0.5f + 0.5f * Mathf.Sin(t * prate);
-            var pc = lowPow ? Color.Lerp(Warn, VioletLight, prm) : Color.Lerp(Violet, VioletLight, prm);
+            var pulse = 0.5f + 0.5f * Mathf.Sin(t * prate);
+            var pc = lowPow ? Color.Lerp(Warn, VioletLight, pulse) : Color.Lerp(Violet, VioletLight, pulse);
             for (var i = 0; i < eyeSpirals.Count; i++)
             {
                 var on = i < n;
@@ -426,8 +426,8 @@ namespace MiraVia.Abilities.MagicPen
                 sp.transform.localScale = Vector3.one * radius * 1.15f;
                 sp.Alpha = Mathf.Max(hypnoA, hangA) * eyeFade;
                 // Power star: only while power is up, pulsing when about to run out.
-                var a = powerA * eyeFade * (lowPow ? 0.35f + 0.65f * prm : 1f);
-                var sz = Mathf.Max(0.08f, ep.z) * (1.05f + 0.15f * prm);
+                var a = powerA * eyeFade * (lowPow ? 0.35f + 0.65f * pulse : 1f);
+                var sz = Mathf.Max(0.08f, ep.z) * (1.05f + 0.15f * pulse);
                 st.transform.localRotation = Quaternion.Euler(0f, 0f, t * 240f);
                 st.transform.localScale = Vector3.one * sz * 1.45f;
                 st.Alpha = a;

@@ -355,10 +355,10 @@ namespace MiraVia.Abilities.MagicPen
 
             if (st.Burning && burnReach > 0f)
             {
-                float from = (p - (Vector2)st.BurnFrom).magnitude;   // pivot-relative both
+                float dist = (p - (Vector2)st.BurnFrom).magnitude;   // pivot-relative both
                 // Burn sag grows by 0.06 per unit behind the front and caps at 0.22, which is
                 // reached about 3.7 units in.
-                if (from < burnReach) sag += Mathf.Min(0.22f, (burnReach - from) * 0.06f);
+                if (dist < burnReach) sag += Mathf.Min(0.22f, (burnReach - dist) * 0.06f);
             }
 
             if (melting)
@@ -385,24 +385,24 @@ namespace MiraVia.Abilities.MagicPen
             {
                 float u = i / 7f;
                 int k = Mathf.Clamp(Mathf.RoundToInt(u * (n - 1)), 0, n - 1);
-                float from = (run.Base[k] - (Vector2)st.BurnFrom).magnitude;
+                float dist = (run.Base[k] - (Vector2)st.BurnFrom).magnitude;
                 Color c;
                 // Points more than 0.7 behind the front flicker between char and ember. Points
                 // within 0.7 fade from ember to char. Points up to 1.4 ahead get up to 70% of an
                 // orange preheat.
-                if (melting || from < burnReach - 0.7f)
+                if (melting || dist < burnReach - 0.7f)
                 {
                     // Consumed (or consuming): heat oscillation ember <-> char.
                     c = Color.Lerp(Char, Ember, 0.12f + 0.1f * Mathf.Sin(t * 9f + i));
                 }
-                else if (from < burnReach)
+                else if (dist < burnReach)
                 {
-                    float g = (burnReach - from) / 0.7f;    // 0 ember .. 1 char at the falloff
+                    float g = (burnReach - dist) / 0.7f;    // 0 ember .. 1 char at the falloff
                     c = Color.Lerp(Ember, Char, g);
                 }
                 else
                 {
-                    float g = Mathf.Clamp01(1f - (from - burnReach) / 1.4f);
+                    float g = Mathf.Clamp01(1f - (dist - burnReach) / 1.4f);
                     c = Color.Lerp(ink, new Color(1f, 0.62f, 0.25f), g * 0.7f);
                 }
                 keys[i] = new GradientColorKey(c, u);
@@ -469,7 +469,7 @@ namespace MiraVia.Abilities.MagicPen
                 float d2 = (b - a).magnitude;
                 Vector2 pos = d2 > 0f ? Vector2.Lerp(a, b, Mathf.Clamp01((target - accFrom) / d2)) : a;
                 Vector2 perp = d2 > 0f ? new Vector2(-(b - a).y, (b - a).x) / d2 : Vector2.up;
-                float sign = (s % 2 == 0 ? 1f : -1f) * amp * (0.8f + 0.4f * (Jitter(s, 3) + 0.5f));
+                float offset = (s % 2 == 0 ? 1f : -1f) * amp * (0.8f + 0.4f * (Jitter(s, 3) + 0.5f));
                 if (down != 0f)
                 {
                     // After the flip perp never points up in the local frame. A negative down then
@@ -477,7 +477,7 @@ namespace MiraVia.Abilities.MagicPen
                     if (perp.y > 0f) perp = -perp;      // nib always dips down
                     pos += perp * -down;
                 }
-                tmp.Add(pos + perp * sign);
+                tmp.Add(pos + perp * offset);
             }
         }
 

@@ -339,10 +339,10 @@ namespace MiraVia.Abilities.MagicPen
                     // wob stretches x and shrinks y by the same factor, so the bubble wobbles
                     // without swelling. With r = 0.6, the base size dd is 1.29.
                     float dd = r * 2.15f, wob = 1f + 0.04f * Mathf.Sin(t * 7f);
-                    var ibody = parts[0];                      // the glass showing through
-                    ibody.transform.position = c;
-                    ibody.transform.localScale = new Vector3(dd * wob, dd / wob, 1f);
-                    ibody.color = new Color(0.75f, 0.9f, 1f, 0.16f * fadeIn);
+                    var glass = parts[0];                      // the glass showing through
+                    glass.transform.position = c;
+                    glass.transform.localScale = new Vector3(dd * wob, dd / wob, 1f);
+                    glass.color = new Color(0.75f, 0.9f, 1f, 0.16f * fadeIn);
                     var skin = parts[1];                       // the skin
                     skin.transform.position = c;
                     skin.transform.localScale = new Vector3(dd * 1.02f * wob, dd * 1.02f / wob, 1f);
@@ -626,9 +626,9 @@ namespace MiraVia.Abilities.MagicPen
                     if (emitT <= 0f && live)                   // wisps pulled into the centre
                     {
                         emitT = 0.03f;
-                        float rng = r * (float)PenTuning.VortexRange;
+                        float range = r * (float)PenTuning.VortexRange;
                         float a = VisualRandom.Range(0f, Mathf.PI * 2f);
-                        var pos = c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * rng;
+                        var pos = c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * range;
                         var d = Debris.Spawn(IceArt.Dot, (Vector3)pos, VisualRandom.Range(0.08f, 0.16f),
                             VisualRandom.Range(0f, 1f) < 0.5f ? main : hot, fx, 36);
                         var n = c - pos;
@@ -904,8 +904,8 @@ namespace MiraVia.Abilities.MagicPen
                     if (st.SpecialTime > Fix.Zero && emitT <= 0f && live)   // flames behind the flying arrow
                     {
                         emitT = 0.025f;
-                        var back = (Vector2)Vec2.ComplexMul(st.SpecialDir, new Vec2(st.Rotation));
-                        PenFx.Burn(b - back * r * 0.45f, c, 1f);
+                        var aim = (Vector2)Vec2.ComplexMul(st.SpecialDir, new Vec2(st.Rotation));
+                        PenFx.Burn(b - aim * r * 0.45f, c, 1f);
                     }
                     break;
                 case Special.BouncyBall:
@@ -937,15 +937,15 @@ namespace MiraVia.Abilities.MagicPen
                 case Special.Launcher:                         // two chevrons streaming along the aim
                 {
                     body.color = A(main, (0.18f + 0.12f * wob) * fadeIn);
-                    Vector2 back = (Vector2)Vec2.ComplexMul(st.SpecialDir, new Vec2(st.Rotation));
+                    Vector2 aim = (Vector2)Vec2.ComplexMul(st.SpecialDir, new Vec2(st.Rotation));
                     for (int i = 0; i < 2; ++i)
                     {
                         float lp = Mathf.Repeat(t * 1.8f + i * 0.5f, 1f);
                         var s = parts[1 + i];
                         // lp - 0.2 runs from -0.2 to 0.8, so each chevron starts just behind the
                         // pivot and travels 0.8 r along the aim.
-                        s.transform.position = b + back * (lp - 0.2f) * r * 0.8f + new Vector2(-back.y, back.x) * 0f;
-                        s.transform.rotation = Quaternion.Euler(0, 0, Mathf.Atan2(back.y, back.x) * Mathf.Rad2Deg);
+                        s.transform.position = b + aim * (lp - 0.2f) * r * 0.8f + new Vector2(-aim.y, aim.x) * 0f;
+                        s.transform.rotation = Quaternion.Euler(0, 0, Mathf.Atan2(aim.y, aim.x) * Mathf.Rad2Deg);
                         s.transform.localScale = Vector3.one * 0.6f;
                         s.color = A(PenArt.Light(c), Mathf.Sin(lp * Mathf.PI) * 0.9f * fadeIn);
                     }

@@ -460,7 +460,7 @@ namespace MiraVia.Abilities.MagicPen
                     if (ringT <= 0f && live)                   // a growing ring every so often
                     {
                         ringT = 1.6f;
-                        var rg = Debris.Spawn(PenArt.Ring, (Vector3)c, r * 1.2f,
+                        var rg = Debris.Spawn(PenArt.Ring, c, r * 1.2f,
                             new Color(0.8f, 0.95f, 1f, 0.6f), fx, 32);
                         rg.Growth = 2.5f; rg.MaxLife = 0.6f;
                     }
@@ -629,13 +629,13 @@ namespace MiraVia.Abilities.MagicPen
                         float range = r * (float)PenTuning.VortexRange;
                         float a = VisualRandom.Range(0f, Mathf.PI * 2f);
                         var pos = c + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * range;
-                        var d = Debris.Spawn(IceArt.Dot, (Vector3)pos, VisualRandom.Range(0.08f, 0.16f),
+                        var d = Debris.Spawn(IceArt.Dot, pos, VisualRandom.Range(0.08f, 0.16f),
                             VisualRandom.Range(0f, 1f) < 0.5f ? main : hot, fx, 36);
                         var n = c - pos;
                         // The first term pulls the dot toward the centre. The perpendicular term,
                         // signed by SpecialSign, adds the swirl, so a negative sign turns it the
                         // other way.
-                        d.Velocity = n * 2.2f + new Vector2(-n.y, n.x) * 1.4f * (float)st.SpecialSign;   // radial pull plus swirl
+                        d.Velocity = n * 2.2f + new Vector2(-n.y, n.x) * 1.4f * st.SpecialSign;   // radial pull plus swirl
                         d.MaxLife = 0.42f; d.Stretch = true;
                     }
                     break;
@@ -656,7 +656,7 @@ namespace MiraVia.Abilities.MagicPen
                     if (ringT <= 0f && live)
                     {
                         ringT = 0.45f;
-                        var rg = Debris.Spawn(PenArt.Ring, (Vector3)c, r * 0.6f,
+                        var rg = Debris.Spawn(PenArt.Ring, c, r * 0.6f,
                             A((int)(t / 0.45f) % 2 == 0 ? main : Color.white, 0.75f), fx, 32);
                         rg.Growth = 2.4f; rg.MaxLife = 0.9f; rg.FadeStart = 0.3f;
                     }

@@ -475,8 +475,8 @@ internal sealed class PenLook : MonoBehaviour
         {
             bubbleT = VisualRandom.Range(0.12f, 0.3f);
             float start = 0.3f + VisualRandom.Range(0.1f, 0.8f) * height;
-            var lift = VisualRandom.Range(-0.6f, 0.6f);
-            var dot = Debris.Spawn(IceArt.Dot, (Vector2)pen.transform.TransformPoint(new Vector3(lift * 0.0825f, start, 0f)),
+            var across = VisualRandom.Range(-0.6f, 0.6f);
+            var dot = Debris.Spawn(IceArt.Dot, (Vector2)pen.transform.TransformPoint(new Vector3(across * 0.0825f, start, 0f)),
                 VisualRandom.Range(0.04f, 0.07f), new Color(1f, 1f, 1f, 0.75f), fx, 68);
             dot.Velocity = (Vector2)pen.transform.up * 0.6f;
             dot.MaxLife = 0.35f;
@@ -519,8 +519,8 @@ internal sealed class PenLook : MonoBehaviour
         // The orb flashes below 25%, while the pen window flashes below 20%.
         bool low = (s.Infinite ? 1f : Mathf.Clamp01((float)(s.Tank / PenTuning.TankOf(s.Color)))) < 0.25f;
         bool blink = low && Mathf.Sin(t * 18f) > 0f;
-        float fill = (float)(PenTuning.SessionTime - s.Time);
-        bool endSoon = fill < 2f && !s.Infinite;
+        float timeLeft = (float)(PenTuning.SessionTime - s.Time);
+        bool endSoon = timeLeft < 2f && !s.Infinite;
         float endBlink = endSoon ? 0.55f + 0.45f * Mathf.Abs(Mathf.Sin(t * 10f)) : 1f;
 
         for (var i = 0; i < Order.Length; i++)

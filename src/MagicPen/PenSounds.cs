@@ -26,7 +26,7 @@ internal static class PenSounds
         lastMelt, lastLand, lastMerge, lastFill, lastPop, lastClank, lastBoing, lastBoom,
         lastFuse, lastFlourish, lastWhoosh, lastCrumple, lastChime, lastUnsign,
         lastIgnite, lastBubble, lastPortal, lastSplashWave, lastThunder, lastPower,
-        lastStrikeS, lastShing, lastFreeze, lastHypno, lastRefund;
+        lastStrike, lastShing, lastFreeze, lastHypno, lastRefund;
     /// <summary>
     /// Set before any clip is built, so a throw partway through is never retried and the clips not
     /// yet assigned stay null.
@@ -334,10 +334,10 @@ internal static class PenSounds
             float crack = n * Mathf.Exp(-t * 18f) * 0.9f;                        // sharp initial crack
             // Two chained low-passes remove most of the noise amplitude; ×9 brings the rumble back
             // up.
-            float ruble = thumod.Run(thudrop.Run(n, 0.03f), 0.05f) * 9f
+            float rumble = thumod.Run(thudrop.Run(n, 0.03f), 0.05f) * 9f
                           * Mathf.Exp(-t * 2.2f)
                           * (0.6f + 0.4f * Mathf.Sin(6f * Mathf.PI * t));          // slow trembling low rumble (longer tail)
-            return crack + ruble;
+            return crack + rumble;
         }));
 
         // power-up: rising arpeggio
@@ -385,7 +385,7 @@ internal static class PenSounds
     public static void Splash() => Play(splashWave, 0.6f, ref lastSplashWave, 0.1f);
     public static void Thunder() => Play(thunder, 0.9f, ref lastThunder, 0.1f);
     public static void PowerUp() => Play(power, 0.6f, ref lastPower, 0.1f);
-    public static void Strike() => Play(strike, 0.7f, ref lastStrikeS, 0.08f);
+    public static void Strike() => Play(strike, 0.7f, ref lastStrike, 0.08f);
     public static void Shing(float volume) => Play(shing, 0.5f * volume, ref lastShing, 0.06f);
     public static void Freeze() => Play(freeze, 0.6f, ref lastFreeze, 0.08f);
     public static void Hypno() => Play(hypno, 0.5f, ref lastHypno, 0.15f);
@@ -422,10 +422,9 @@ internal static class PenSounds
     public static void Color(Ink c)
     {
         Load();
-        AudioClip clip = colorClick;
         // Any ink not listed plays at 1.25.
         float pitch = c switch { Ink.Blue => 1.0f, Ink.Purple => 1.45f, Ink.Green => 0.8f, _ => 1.25f };
-        ModAudio.Play(clip, 0.55f, pitch);
+        ModAudio.Play(colorClick, 0.55f, pitch);
     }
 
     public static void Blocked() => Play(blocked, 0.4f, ref lastBlocked, 0.15f);

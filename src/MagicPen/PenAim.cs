@@ -270,7 +270,7 @@ namespace MiraVia.Abilities.MagicPen
             {
                 float walked = 0f;
                 Vector2 prev = Vector2.zero;
-                bool bentAt = false;
+                bool bent = false;
                 int from = -1;
                 aim = tr[tr.Count - 1];
                 for (int i = 1; i < tr.Count; i++)
@@ -283,7 +283,7 @@ namespace MiraVia.Abilities.MagicPen
                     else if (Vector2.Dot(prev, sd) < cos)
                     {
                         aim = tr[i - 1];
-                        bentAt = true;
+                        bent = true;
                         from = i - 1;
                         break;
                     }
@@ -295,7 +295,7 @@ namespace MiraVia.Abilities.MagicPen
                     walked += l;
                 }
 
-                if (!bentAt) break;
+                if (!bent) break;
                 // The corner is within 0.12 of the cursor, so it counts as reached. Points before
                 // it are cut and the search runs again, for up to three corners per call.
                 if (!((aim - cursor).magnitude < 0.12f)) break;

@@ -177,11 +177,11 @@ namespace MiraVia.Abilities.MagicPen
             // Drips run out over the first 1.6 s.
             for (int i = 0; i < drips.Length; i++)
             {
-                float seg = Mathf.Clamp01(t / 1.6f);
+                float grown = Mathf.Clamp01(t / 1.6f);
                 // Ease-out: halfway in time gives 0.75 of the length.
-                seg = 1f - (1f - seg) * (1f - seg);
+                grown = 1f - (1f - grown) * (1f - grown);
                 drips[i].transform.localPosition = new Vector3(dripX[i] * s, -0.05f, 0f);
-                drips[i].transform.localScale = new Vector3(0.22f * Mathf.Sqrt(size), dripLen[i] * seg * Mathf.Sqrt(size) * shrink, 1f);
+                drips[i].transform.localScale = new Vector3(0.22f * Mathf.Sqrt(size), dripLen[i] * grown * Mathf.Sqrt(size) * shrink, 1f);
                 drips[i].color = new Color(ink.r, ink.g, ink.b, 0.9f * alpha);
             }
         }
@@ -241,14 +241,14 @@ namespace MiraVia.Abilities.MagicPen
                 Vector2 v = (Vector2)drop.Vel;
                 float speed = v.magnitude;
                 // Stretch is 1 plus speed * 0.06, capped at 2.4 from about 23.3 units per second.
-                float stream = 1f + Mathf.Min(speed * 0.06f, 1.4f);
+                float stretch = 1f + Mathf.Min(speed * 0.06f, 1.4f);
                 sr.transform.position = (Vector2)drop.Pos;
                 // The stretched y axis lies along the velocity. Below 0.1 the angle of a tiny
                 // vector is not used.
                 sr.transform.rotation = speed > 0.1f
                     ? Quaternion.Euler(0f, 0f, Mathf.Atan2(v.y, v.x) * Mathf.Rad2Deg + 90f)
                     : Quaternion.identity;
-                sr.transform.localScale = new Vector3(0.2f, 0.2f * stream, 1f);
+                sr.transform.localScale = new Vector3(0.2f, 0.2f * stretch, 1f);
                 var col = PenArt.InkLine(drop.Color);
                 sr.color = new Color(col.r * 0.8f, col.g * 0.8f, col.b * 0.8f, 1f);
             }

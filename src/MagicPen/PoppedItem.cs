@@ -85,7 +85,7 @@ internal sealed class PoppedItem : MonoBehaviour
         for (int tries = 0; tries < 4; tries++)
         {
             RaycastInformation hit = phys.RaycastToClosest(origin, Vec2.down, (Fix)3.0,
-                (LayerMask)wallMask);
+                wallMask);
             if (!hit)
             {
                 return float.NaN; // nothing below - the caller keeps falling

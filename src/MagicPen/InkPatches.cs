@@ -169,9 +169,9 @@ internal static class PenSurfaceMovePatch
       {
          // Argument order must match maxMovementAllowed. The velocity is speed along the tangent
          // (the normal times -i), and slot 4 is read back because the buffer may be replaced.
-         object[] array = { playerRadius, body.position, speed * Vec2.MulByNegI(PenManager.SurfaceNormal(st, body.position, playerRadius)), deltaTime, hitsBuffer, null };
-         var maxMovementAllowed = (Fix) blocked.Invoke(__instance, array);
-         hitsBuffer = (RaycastHit2D[]) array[4];
+         object[] args = { playerRadius, body.position, speed * Vec2.MulByNegI(PenManager.SurfaceNormal(st, body.position, playerRadius)), deltaTime, hitsBuffer, null };
+         var maxMovementAllowed = (Fix) blocked.Invoke(__instance, args);
+         hitsBuffer = (RaycastHit2D[]) args[4];
          // Caps the step's magnitude at the allowed distance and keeps its sign.
          speed = Fix.Min(Fix.Abs(speed), maxMovementAllowed) * (Fix) Fix.Sign(speed);
       }
@@ -230,10 +230,10 @@ internal static class PenSurfacePlayerMovePatch
          var buffer = hits(__instance);
          if (buffer != null && speed != Fix.Zero)
          {
-            object[] array = { __instance.radius, body.position, surface * speed, deltaTime, buffer, null };
-            var maxMovementAllowed = (Fix) blocked.Invoke(ground, array);
+            object[] args = { __instance.radius, body.position, surface * speed, deltaTime, buffer, null };
+            var maxMovementAllowed = (Fix) blocked.Invoke(ground, args);
             // The buffer may have been replaced by the call, so it is stored back.
-            hits(__instance) = (RaycastHit2D[]) array[4];
+            hits(__instance) = (RaycastHit2D[]) args[4];
             speed = Fix.Min(Fix.Abs(speed), maxMovementAllowed) * (Fix) Fix.Sign(speed);
          }
          var length = PenManager.Path(st, __instance.radius).Length;

@@ -83,10 +83,10 @@ internal sealed class OutlineTracer : MonoBehaviour
         {
             // At most one glow per Update, so below about 83 fps the trail drops one per frame.
             trailT = 0.012f;
-            Debris t2 = Debris.Spawn(IceArt.Glow, transform.position, 0.5f,
+            Debris glow = Debris.Spawn(IceArt.Glow, transform.position, 0.5f,
                 new Color(color.r, color.g, color.b, 0.75f), PenFx.Layer, 49);
-            t2.Growth = -1.4f;
-            t2.MaxLife = 0.3f;
+            glow.Growth = -1.4f;
+            glow.MaxLife = 0.3f;
         }
 
         // Finished - one last burst of a star, then the tracer goes.

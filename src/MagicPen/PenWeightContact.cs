@@ -25,9 +25,9 @@ namespace MiraVia.Abilities.MagicPen
                 if (seg != null) s = seg.Body != null ? seg.Body.GetComponent<StickyRoundedRectangle>() : null;
             }
             if (s == null || s.IsDestroyed) return;
-            var stroke = PenManager.SegOf(s);
+            var segment = PenManager.SegOf(s);
             // The stroke's own ink never counts as a support.
-            if (stroke != null && stroke.Stroke == Stroke) return;
+            if (segment != null && segment.Stroke == Stroke) return;
             // Only contacts whose normal points up at least 0.15 count, so walls and undersides
             // are ignored.
             if (s.currentNormal(c.contactPoint).y < (BoplFixedMath.Fix)0.15) return;

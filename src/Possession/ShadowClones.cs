@@ -48,8 +48,7 @@ internal static class ShadowClones
         var ph = PlayerHandler.Get();
         // Before the game has a player handler there are no combatants.
         if (ph is null) return Enumerable.Empty<Player>();
-        IEnumerable<Player> all = ph.PlayerList();
-        return all;
+        return ph.PlayerList();
     }
 
     public static bool SameSide(int a, int b)

@@ -35,7 +35,7 @@ namespace MiraVia.Abilities.MagicPen
                 return;
             }
             PenAim.Sample(__instance.Id, leftButton, rightButton, mouseWorld);
-            PenAim.Aim(__instance.Id, (Vector2)s.Cursor, mouseWorld, out byte angle, out bool w, out bool down, out bool draw);
+            PenAim.Aim(__instance.Id, s.Cursor, mouseWorld, out byte angle, out bool w, out bool down, out bool draw);
             Player.InputProfile inputs = PenManager.InputsRef(__instance);
             inputs.joystickAngleByte = angle;
             inputs.w_IS_DOWN = w;

@@ -171,7 +171,7 @@ internal static partial class PenManager
     /// </summary>
     private static ShapeMask Raster(List<Seg> caps, out bool[] line)
     {
-        Fix cell = PenTuning.Half;
+        Fix radius = PenTuning.Half;
         Fix minX = Fix.MaxValue, minY = Fix.MaxValue, maxX = Fix.MinValue, maxY = Fix.MinValue;
         foreach (var c in caps)
         {
@@ -180,30 +180,30 @@ internal static partial class PenManager
         }
         // Padding by the capsule radius plus three cells keeps the outermost ring of cells
         // uncovered, so a flood from the border can surround the whole drawing.
-        Fix pad = cell + RasterCell * (Fix)3L; minX -= pad; minY -= pad; maxX += pad; maxY += pad;
-        Fix c0 = RasterCell;
+        Fix pad = radius + RasterCell * (Fix)3L; minX -= pad; minY -= pad; maxX += pad; maxY += pad;
+        Fix cell = RasterCell;
         int w, h;
         while (true)
         {
             // Each doubling roughly quarters the count. For example, 600 by 500 cells is 300000,
             // over the budget, so the cell doubles to about 300 by 250, which is 75000.
-            w = 1 + (int)((maxX - minX) / c0);
-            h = 1 + (int)((maxY - minY) / c0);
+            w = 1 + (int)((maxX - minX) / cell);
+            h = 1 + (int)((maxY - minY) / cell);
             // The product is taken in long so a large width times height cannot overflow int.
-            if ((long)w * h <= 220000L) break;
-            c0 = c0 * (Fix)2L;
+            if ((long)w * h <= RasterMaxCells) break;
+            cell = cell * (Fix)2L;
         }
-        var m = new ShapeMask { Origin = new Vec2(minX, minY), Cell = c0, W = w, H = h };
+        var m = new ShapeMask { Origin = new Vec2(minX, minY), Cell = cell, W = w, H = h };
         line = new bool[w * h];
-        Fix reach = cell * cell;
+        Fix reach = radius * radius;
         foreach (var c in caps)
         {
             // The box is widened by the capsule radius and one extra cell, then clamped onto the
             // grid.
-            int x0 = Clamp((int)((Fix.Min(c.A.x, c.B.x) - cell - minX) / c0) - 1, w);
-            int x1 = Clamp((int)((Fix.Max(c.A.x, c.B.x) + cell - minX) / c0) + 1, w);
-            int y0 = Clamp((int)((Fix.Min(c.A.y, c.B.y) - cell - minY) / c0) - 1, h);
-            int y1 = Clamp((int)((Fix.Max(c.A.y, c.B.y) + cell - minY) / c0) + 1, h);
+            int x0 = Clamp((int)((Fix.Min(c.A.x, c.B.x) - radius - minX) / cell) - 1, w);
+            int x1 = Clamp((int)((Fix.Max(c.A.x, c.B.x) + radius - minX) / cell) + 1, w);
+            int y0 = Clamp((int)((Fix.Min(c.A.y, c.B.y) - radius - minY) / cell) - 1, h);
+            int y1 = Clamp((int)((Fix.Max(c.A.y, c.B.y) + radius - minY) / cell) + 1, h);
             for (int cy = y0; cy <= y1; cy++)
                 for (int cx = x0; cx <= x1; cx++)
                 {

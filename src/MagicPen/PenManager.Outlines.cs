@@ -359,7 +359,7 @@ internal static partial class PenManager
         }
         if (best == null) return null;
         // The padding is undone so the corners line up with the mask's world origin.
-        Vec2 origin = m.Origin - new Vec2(m.Cell * (Fix)(long)pad, m.Cell * (Fix)(long)pad);
+        Vec2 origin = m.Origin - new Vec2(m.Cell * (Fix)pad, m.Cell * (Fix)pad);
         // Keep only the vertices where the boundary turns.
         var corners = new List<Vec2>();
         for (int i = 0; i < best.Count; i++)
@@ -367,7 +367,7 @@ internal static partial class PenManager
             int a = best[(i + best.Count - 1) % best.Count], b = best[i], c = best[(i + 1) % best.Count];
             int d1x = b % vw - a % vw, d1y = b / vw - a / vw, d2x = c % vw - b % vw, d2y = c / vw - b / vw;
             if (d1x != d2x || d1y != d2y)
-                corners.Add(origin + new Vec2(m.Cell * (Fix)(long)(b % vw), m.Cell * (Fix)(long)(b / vw)));
+                corners.Add(origin + new Vec2(m.Cell * (Fix)(b % vw), m.Cell * (Fix)(b / vw)));
         }
         var pts = Douglas(corners, tolerance);
         // If simplification produces a degenerate or self-touching outline, half the tolerance is
@@ -424,7 +424,7 @@ internal static partial class PenManager
         Fix reach = grow * grow;
         for (int dy = -r; dy <= r; dy++)
             for (int dx = -r; dx <= r; dx++)
-                if ((Fix)(long)(dx * dx + dy * dy) * cell * cell <= reach) ring.Add(dy * w + dx);
+                if ((Fix)(dx * dx + dy * dy) * cell * cell <= reach) ring.Add(dy * w + dx);
         for (int y = 1; y < h - 1; y++)
             for (int x = 1; x < w - 1; x++)
             {

@@ -531,14 +531,14 @@ internal static partial class PenManager
             bool cut = false;
             for (int i = 0; i < idx.Count; i++)
             {
-                int jp = idx[(i + idx.Count - 1) % idx.Count], a = idx[i], jx = idx[(i + 1) % idx.Count];
-                if (Vec2.Cross(st.Outline[a] - st.Outline[jp], st.Outline[jx] - st.Outline[a]) >= Fix.Zero) continue;   // reflex, wouldn't make sense as an ear
+                int prev = idx[(i + idx.Count - 1) % idx.Count], a = idx[i], next = idx[(i + 1) % idx.Count];
+                if (Vec2.Cross(st.Outline[a] - st.Outline[prev], st.Outline[next] - st.Outline[a]) >= Fix.Zero) continue;   // reflex, wouldn't make sense as an ear
                 bool ear = true;
                 foreach (int j in idx)
-                    if (j != jp && j != a && j != jx && InTriangle(st.Outline[j], st.Outline[jp], st.Outline[a], st.Outline[jx]))
+                    if (j != prev && j != a && j != next && InTriangle(st.Outline[j], st.Outline[prev], st.Outline[a], st.Outline[next]))
                     { ear = false; break; }
                 if (!ear) continue;
-                st.Triangles.Add(jp); st.Triangles.Add(a); st.Triangles.Add(jx);
+                st.Triangles.Add(prev); st.Triangles.Add(a); st.Triangles.Add(next);
                 idx.RemoveAt(i); cut = true; break;
             }
             // If no ear can be found, every triangle is discarded and Triangles is left empty.

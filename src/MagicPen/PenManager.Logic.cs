@@ -218,7 +218,7 @@ namespace MiraVia.Abilities.MagicPen
                 // length / Step evenly spaced points, with the edge end excluded so corners are
                 // not repeated. Length 1 with Step 0.25 gives 5 points at 0, 0.2 … 0.8 of the
                 // edge.
-                int steps = 1 + (int)(long)(Vec2.Distance(a, b) / PenTuning.Step);
+                int steps = 1 + (int)(Vec2.Distance(a, b) / PenTuning.Step);
                 for (int s = 0; s < steps; s++)
                 {
                     path.Add(a + (b - a) * (BoplFixedMath.Fix)s / (BoplFixedMath.Fix)steps);
@@ -528,8 +528,7 @@ namespace MiraVia.Abilities.MagicPen
                 return false;
             }
 
-            BoplFixedMath.Fix signed = Area(o);
-            BoplFixedMath.Fix area = BoplFixedMath.Fix.Abs(signed);
+            BoplFixedMath.Fix area = BoplFixedMath.Fix.Abs(Area(o));
             if (area < PenTuning.PlaneMinArea || area > PenTuning.PlaneMaxArea)
             {
                 return false;
@@ -725,7 +724,7 @@ namespace MiraVia.Abilities.MagicPen
                 }
 
                 Stroke carrying = SegOf(attached)?.Stroke;
-                BoplFixedMath.Fix rr = physics.radius;
+                BoplFixedMath.Fix radius = physics.radius;
                 Stroke drag = null;
                 Vec2 surface = Vec2.zero;
                 Vec2 normal = Vec2.zero;
@@ -738,7 +737,7 @@ namespace MiraVia.Abilities.MagicPen
                         continue;
                     }
 
-                    if (st.Outline.Count < 3 || !Overlap(st, body.position, rr * (BoplFixedMath.Fix)0.9, out surface, out normal))
+                    if (st.Outline.Count < 3 || !Overlap(st, body.position, radius * (BoplFixedMath.Fix)0.9, out surface, out normal))
                     {
                         continue;
                     }
@@ -776,15 +775,14 @@ namespace MiraVia.Abilities.MagicPen
 
                     // If the saved ground belongs to this same stroke, the player attaches
                     // directly. Otherwise the landing goes through Land.
-                    var land = safe.TryGetValue(pl.Id, out SafeSpot back) && SegOf(back.Ground)?.Stroke == drag;
-                    if (land)
+                    if (safe.TryGetValue(pl.Id, out SafeSpot back) && SegOf(back.Ground)?.Stroke == drag)
                     {
                         // The attach point is one radius out from the surface along the normal.
-                        physics.AttachToGround(seg.Body.GetComponent<StickyRoundedRectangle>(), surface + normal * rr);
+                        physics.AttachToGround(seg.Body.GetComponent<StickyRoundedRectangle>(), surface + normal * radius);
                     }
                     else
                     {
-                        Land(physics, seg, surface, surface + normal * rr);
+                        Land(physics, seg, surface, surface + normal * radius);
                     }
 
                     safe.Remove(pl.Id);
@@ -796,7 +794,7 @@ namespace MiraVia.Abilities.MagicPen
                     // ground: the player is put back on it with grounded speed zeroed, which stops
                     // them walking into the ink.
                     setLocalPlatform.Invoke(physics, new object[] { ok.Local });
-                    body.position = attached.PositionFromLocalPlayerPos(ok.Local, rr);
+                    body.position = attached.PositionFromLocalPlayerPos(ok.Local, radius);
                     physics.groundedSpeed = BoplFixedMath.Fix.Zero;
                     DebugBlocks++;
                 }
@@ -876,13 +874,13 @@ namespace MiraVia.Abilities.MagicPen
                 }
 
                 Vec2 e = o[(i + 1) % o.Count] - a;
-                BoplFixedMath.Fix len = Vec2.SqrMagnitude(e);
-                if (len <= BoplFixedMath.Fix.Zero)
+                BoplFixedMath.Fix lenSq = Vec2.SqrMagnitude(e);
+                if (lenSq <= BoplFixedMath.Fix.Zero)
                 {
                     continue;
                 }
 
-                Vec2 q = a + e * BoplFixedMath.Fix.Clamp01(Vec2.Dot(p - a, e) / len);
+                Vec2 q = a + e * BoplFixedMath.Fix.Clamp01(Vec2.Dot(p - a, e) / lenSq);
                 BoplFixedMath.Fix d = Vec2.SqrMagnitude(p - q);
                 if (d >= best)
                 {

@@ -447,8 +447,8 @@ namespace MiraVia.Abilities.MagicPen
             Vec2 side = Vec2.MulByI(f);
 
             // Width of both ends, measured against the baseline.
-            BoplFixedMath.Fix stAp = BoplFixedMath.Fix.Zero, stAn = BoplFixedMath.Fix.Zero;
-            BoplFixedMath.Fix stHp = BoplFixedMath.Fix.Zero, stHn = BoplFixedMath.Fix.Zero;
+            BoplFixedMath.Fix endPos = BoplFixedMath.Fix.Zero, endNeg = BoplFixedMath.Fix.Zero;
+            BoplFixedMath.Fix forkPos = BoplFixedMath.Fix.Zero, forkNeg = BoplFixedMath.Fix.Zero;
             foreach (Vec2 q in pts)
             {
                 BoplFixedMath.Fix along = Vec2.Dot(q - a, f);
@@ -458,14 +458,14 @@ namespace MiraVia.Abilities.MagicPen
                 // always includes the baseline.
                 if (along < total * (BoplFixedMath.Fix)0.35)
                 {
-                    stAp = BoplFixedMath.Fix.Max(stAp, off);
-                    stAn = BoplFixedMath.Fix.Min(stAn, off);
+                    endPos = BoplFixedMath.Fix.Max(endPos, off);
+                    endNeg = BoplFixedMath.Fix.Min(endNeg, off);
                 }
 
                 if (along > total * (BoplFixedMath.Fix)0.65)
                 {
-                    stHp = BoplFixedMath.Fix.Max(stHp, off);
-                    stHn = BoplFixedMath.Fix.Min(stHn, off);
+                    forkPos = BoplFixedMath.Fix.Max(forkPos, off);
+                    forkNeg = BoplFixedMath.Fix.Min(forkNeg, off);
                 }
             }
 
@@ -495,21 +495,21 @@ namespace MiraVia.Abilities.MagicPen
                 return false; // jars, braids, figures of eight
             }
 
-            BoplFixedMath.Fix plus = BoplFixedMath.Fix.Min(stAp, -stAn);
-            BoplFixedMath.Fix endPlus = BoplFixedMath.Fix.Min(stHp, -stHn);
-            BoplFixedMath.Fix forkSpan = stHp - stHn;
-            BoplFixedMath.Fix endSpan = stAp - stAn;
+            BoplFixedMath.Fix endPlus = BoplFixedMath.Fix.Min(endPos, -endNeg);
+            BoplFixedMath.Fix forkPlus = BoplFixedMath.Fix.Min(forkPos, -forkNeg);
+            BoplFixedMath.Fix forkSpan = forkPos - forkNeg;
+            BoplFixedMath.Fix endSpan = endPos - endNeg;
             const double Split = 0.45;
             // Head at the tb end: its narrower side reaches 0.35 from the baseline, its full width
             // is at least 0.9, and the ta end is at most 45% as wide. dir then runs from ta to tb.
-            if (endPlus >= (BoplFixedMath.Fix)0.35 && forkSpan >= (BoplFixedMath.Fix)0.9 && endSpan <= forkSpan * (BoplFixedMath.Fix)Split)
+            if (forkPlus >= (BoplFixedMath.Fix)0.35 && forkSpan >= (BoplFixedMath.Fix)0.9 && endSpan <= forkSpan * (BoplFixedMath.Fix)Split)
             {
                 dir = f;
                 return true;
             }
 
             // Mirror case with the head at the ta end, so dir is reversed.
-            if (plus >= (BoplFixedMath.Fix)0.35 && endSpan >= (BoplFixedMath.Fix)0.9 && forkSpan <= endSpan * (BoplFixedMath.Fix)Split)
+            if (endPlus >= (BoplFixedMath.Fix)0.35 && endSpan >= (BoplFixedMath.Fix)0.9 && forkSpan <= endSpan * (BoplFixedMath.Fix)Split)
             {
                 dir = -f;
                 return true;

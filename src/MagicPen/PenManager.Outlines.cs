@@ -594,7 +594,7 @@ internal static partial class PenManager
             for (int i = 0; i + 1 < xs.Count; i += 2)
             {
                 // Hitting the budget ends the whole fill, not just the current row.
-                if (st.Segs.Count > 700 || SegBodies(-1) >= 640) return;   // body budget
+                if (st.Segs.Count > 700 || SegBodies(-1) >= PenTuning.InkBudgetTotal) return;   // body budget
                 // Each end is inset by Half so the fill sits inside the drawn line.
                 Vec2 a = new Vec2(xs[i] + PenTuning.Half, y), b = new Vec2(xs[i + 1] - PenTuning.Half, y);
                 if (b.x - a.x < (Fix)0.05) continue;

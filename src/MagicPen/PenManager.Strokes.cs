@@ -515,7 +515,7 @@ namespace MiraVia.Abilities.MagicPen
             Stroke st = s.Current;
             // A stroke holds at most 256 segments. Reaching that empties the tank, unless ink is
             // infinite, so drawing stops.
-            if (st.Segs.Count >= 256)
+            if (st.Segs.Count >= PenTuning.MaxSegments)
             {
                 if (!s.Infinite)
                 {
@@ -695,7 +695,7 @@ namespace MiraVia.Abilities.MagicPen
             // Green segments get no body while drawing, and Finish gives them all bodies at once,
             // so their count is reserved here ahead of time.
             int add = st.Color == Ink.Green ? st.Segs.Count : 0;
-            if (SegBodies(-1) + add < 640 && SegBodies(st.Owner) + add < 400)
+            if (SegBodies(-1) + add < PenTuning.InkBudgetTotal && SegBodies(st.Owner) + add < PenTuning.InkBudgetPlayer)
             {
                 return true;
             }
@@ -714,7 +714,7 @@ namespace MiraVia.Abilities.MagicPen
                 }
             }
 
-            return SegBodies(-1) + add < 640;
+            return SegBodies(-1) + add < PenTuning.InkBudgetTotal;
         }
 
         /// <summary>
@@ -734,7 +734,7 @@ namespace MiraVia.Abilities.MagicPen
 
             // Melts from the front of the list, so the oldest go first, until only 5 others
             // remain. For example, 7 others means two melt, leaving 5 plus the fresh stroke.
-            for (int i = 0; i < strokes.Count && count >= 6; ++i)
+            for (int i = 0; i < strokes.Count && count >= PenTuning.GreenMaxStrokes; ++i)
             {
                 Stroke o = strokes[i];
                 if (o != fresh && o.Owner == fresh.Owner && o.Color == Ink.Green && o.Special == Special.None
@@ -781,7 +781,7 @@ namespace MiraVia.Abilities.MagicPen
             // Hard cap on all ink bodies. It sits above MakeRoom's 640 because Finish creates
             // green bodies without going through MakeRoom. When the cap is hit the segment simply
             // has no body.
-            if (SegBodies(-1) >= 760)
+            if (SegBodies(-1) >= PenTuning.InkHardLimit)
             {
                 ++DebugBudgetBlocked;
                 return null;
@@ -801,7 +801,7 @@ namespace MiraVia.Abilities.MagicPen
             if (sticky != null)
             {
                 // Frozen strokes use a different platform type from plain ink.
-                sticky.platformType = seg.Stroke != null && seg.Stroke.Frozen ? (PlatformType)2 : (PlatformType)5;
+                sticky.platformType = seg.Stroke != null && seg.Stroke.Frozen ? PlatformType.Ice : PlatformType.Slime;
                 sticky.pickupPlayerFrames = 0;
             }
 

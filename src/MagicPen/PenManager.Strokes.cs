@@ -274,13 +274,13 @@ namespace MiraVia.Abilities.MagicPen
             }
 
             Vec2 o = s.Slime.body.position;
-            Vec2 d2 = s.Cursor - o;
-            Fix len = Vec2.Magnitude(d2);
+            Vec2 off = s.Cursor - o;
+            Fix len = Vec2.Magnitude(off);
             // The cursor is clamped to PenRange around the body. Because len exceeds PenRange
             // here, the division never sees zero.
             if (len > PenTuning.PenRange)
             {
-                s.Cursor = o + d2 / len * PenTuning.PenRange;
+                s.Cursor = o + off / len * PenTuning.PenRange;
             }
 
             bool erase = inputs != null && inputs.selectButton_IS_DOWN;

@@ -115,7 +115,7 @@ namespace MiraVia.Abilities.MagicPen
                 }
             }
             // At 160 puddles the first in the list, the oldest added, goes to make room.
-            if (puddles.Count >= 160) RemovePuddle(puddles[0], false);
+            if (puddles.Count >= PenTuning.MaxPuddles) RemovePuddle(puddles[0], false);
             Puddle p = new Puddle
             {
                 Id = nextId++, Platform = platform,

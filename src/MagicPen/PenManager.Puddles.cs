@@ -31,7 +31,7 @@ namespace MiraVia.Abilities.MagicPen
         {
             if (drops.Count == 0) return;
             CachePlatforms();
-            Fix pd = default, py = default;
+            Fix near = default, far = default;
             // Backwards, because a drop can be removed at i inside the loop.
             for (int i = drops.Count - 1; i >= 0; i--)
             {
@@ -53,10 +53,10 @@ namespace MiraVia.Abilities.MagicPen
                     for (int p = 0; p < plats.Count; p++)
                     {
                         if (!Raycast.RayCastRoundedRect(d.Pos, dir, plats[p].Col,
-                            ref pd, ref py) || py < Fix.Zero) continue;
+                            ref near, ref far) || far < Fix.Zero) continue;
                         // A negative distance (the drop starts inside the platform) counts as a
                         // hit right at the drop's position.
-                        Fix pdist = Fix.Max(Fix.Zero, pd);
+                        Fix pdist = Fix.Max(Fix.Zero, near);
                         // Only hits within this tick's travel count, and reach shrinks to each
                         // nearer hit, so the nearest platform wins.
                         if (pdist > reach) continue;
@@ -353,9 +353,9 @@ namespace MiraVia.Abilities.MagicPen
                 if (pp.fixTrans == null || pp.fixTrans.IsDestroyed) continue;
                 // Every stroke body (outline and legs) is out - raindrops land on stock ground.
                 if (bodies.ContainsKey(pp.instanceId)) continue;
-                StickyRoundedRectangle ice = pp.fixTrans.GetComponent<StickyRoundedRectangle>();
-                if (ice == null || ice.IsDestroyed) continue;
-                plats.Add(new Plat { Col = list.colliders[i], S = ice });
+                StickyRoundedRectangle sticky = pp.fixTrans.GetComponent<StickyRoundedRectangle>();
+                if (sticky == null || sticky.IsDestroyed) continue;
+                plats.Add(new Plat { Col = list.colliders[i], S = sticky });
             }
         }
 

@@ -199,16 +199,15 @@ namespace MiraVia.Abilities.MagicPen
 
             // Roundness: 4πA/P² (1 for a perfect circle), scaled up by the number of
             // full turns the stroke completes. Closed strokes only.
-            Fix area = Fix.Zero;
+            Fix roundness = Fix.Zero;
             if (closed)
             {
-                Fix a = Fix.Abs(Area(p));
+                Fix area = Fix.Abs(Area(p));
                 Fix peri = len + endGap;
                 if (peri > Fix.Zero)
-                    area = (Fix)12.566 * a / (peri * peri)
+                    roundness = (Fix)12.566 * area / (peri * peri)
                          * Fix.Max(Fix.One, Fix.Round(bend / Fix.PiTimes2));
             }
-            Fix roundness = area;
             info.Roundness = roundness;
 
             // A stroke passing within 0.05 of its centroid gets 100 instead of a near-zero

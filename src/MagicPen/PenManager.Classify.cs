@@ -671,28 +671,28 @@ namespace MiraVia.Abilities.MagicPen
             Fix m2 = (sxx + syy) * (Fix)0.5;
             // lmax and lmin are the eigenvalues of the second-moment matrix [[sxx, sxy], [sxy,
             // syy]]: m2 ± sqrt(h² + sxy²).
-            Fix dt = Fix.Sqrt(h * h + sxy * sxy);
-            Fix lmax = m2 + dt;
+            Fix root = Fix.Sqrt(h * h + sxy * sxy);
+            Fix lmax = m2 + root;
             // The floor caps lmax/lmin just under 10000, so aspect stays below 100 and never
             // divides by zero. A stroke lying on one straight line has lmin = 0 and so lands on
             // this floor.
-            Fix lmin = Fix.Max(m2 - dt, (lmax + (Fix)0.0001) * (Fix)0.0001);
+            Fix lmin = Fix.Max(m2 - root, (lmax + (Fix)0.0001) * (Fix)0.0001);
             aspect = lmax > Fix.Zero ? Fix.Sqrt(lmax / lmin) : Fix.One;
 
             // Winding: the angle swept around the centre, skipping samples too close
             // to it; closed strokes include the way back to the first sample.
             winding = Fix.Zero;
             Fix minGap = (Fix)0.15;
-            int first = -1;
+            int prev = -1;
             for (int k = 0; k <= (closed ? n : n - 1); k++)
             {
                 int i = k % n;
                 // Samples within 0.15 of the centre are skipped because their angle is unstable.
                 // The closed case revisits sample 0 to close the sweep.
                 if (Vec2.Magnitude(p[i] - c) < minGap) continue;
-                if (first >= 0)
-                    winding = winding + Turn(p[first] - c, p[i] - c);
-                first = i;
+                if (prev >= 0)
+                    winding = winding + Turn(p[prev] - c, p[i] - c);
+                prev = i;
             }
 
             // Tip-like vertices: with clear net turning, sharp (≥80°) bends the stroke's

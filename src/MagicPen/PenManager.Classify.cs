@@ -565,11 +565,11 @@ namespace MiraVia.Abilities.MagicPen
         {
             bool posWins = posSum >= negSum;
             int tips = posWins ? posTips : negTips;
-            int lips = posWins ? negTips : posTips;
+            int otherTips = posWins ? negTips : posTips;
             Fix sum = posWins ? posSum : negSum;
             // Ties go to the positive direction. For example, five pentagram tips of about 144°
             // (2.51 rad) sum to 12.6.
-            return tips >= 4 && sum >= (Fix)8.5 && lips <= 2;
+            return tips >= 4 && sum >= (Fix)8.5 && otherTips <= 2;
         }
 
         /// True when there are at least four sharp (≥80°) bends the stroke's own way and
@@ -577,20 +577,20 @@ namespace MiraVia.Abilities.MagicPen
         /// alternation of a star's tips and valleys.
         private static bool Alternates(List<Fix> turn, Fix total)
         {
-            int cross = 0, weak = 0;
+            int sharp = 0, followed = 0;
             bool over = false, lastOver = false;
             for (int i = 0; i < turn.Count; i++)
             {
                 Fix b = Fix.Abs(turn[i]);
                 bool same = (turn[i] > Fix.Zero) == (total > Fix.Zero);
-                // lastOver is true after any counted bend, so weak counts own-way sharp bends
+                // lastOver is true after any counted bend, so followed counts own-way sharp bends
                 // whose last counted bend was a counter-bend. Own-way bends between 30° and 80°
                 // are ignored.
-                if (same && b >= Deg80) { if (lastOver && !over) weak++; cross++; over = true; lastOver = true; }
+                if (same && b >= Deg80) { if (lastOver && !over) followed++; sharp++; over = true; lastOver = true; }
                 else if (!same && b >= Deg30) { over = false; lastOver = true; }
             }
             // For example, five sharp tips need at least three of them to follow a counter-bend.
-            return cross >= 4 && weak >= cross - 2;
+            return sharp >= 4 && followed >= sharp - 2;
         }
 
         /// Zigzag test on the clean vertex chain: the bends of at least 35° must

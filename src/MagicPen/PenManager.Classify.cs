@@ -149,14 +149,14 @@ namespace MiraVia.Abilities.MagicPen
                 for (int d = -2; d <= 2 && peak; d++)
                 {
                     if (d == 0) continue;
-                    int louter = i + d;
-                    if (closed) louter = (louter + n0) % n0;
-                    else if (louter < 0 || louter >= n0) continue;
-                    if (!isBend[louter]) continue;
-                    Fix nb = Fix.Abs(bends[louter]);
+                    int j = i + d;
+                    if (closed) j = (j + n0) % n0;
+                    else if (j < 0 || j >= n0) continue;
+                    if (!isBend[j]) continue;
+                    Fix nb = Fix.Abs(bends[j]);
                     // Equal bends are settled by index, so a plateau of equal bends gives exactly
                     // one corner.
-                    if (nb > Fix.Abs(bends[i]) || (nb == Fix.Abs(bends[i]) && louter < i))
+                    if (nb > Fix.Abs(bends[i]) || (nb == Fix.Abs(bends[i]) && j < i))
                         peak = false; // a bigger (or equal but earlier) vertex nearby: we are only the shoulder
                 }
                 if (peak) corners.Add(i);

@@ -368,12 +368,12 @@ namespace MiraVia.Abilities.MagicPen
             // An open stroke that contains a loop: classify the loop on its own.
             if (!closed && depth == 0)
             {
-                List<Vec2> wobbled = ExtractLoop(p, len);
-                if (wobbled != null)
+                List<Vec2> loop = ExtractLoop(p, len);
+                if (loop != null)
                 {
                     // Recursion goes at most one level deep. The loop's result keeps the outer
                     // stroke's end direction.
-                    ShapeInfo sub = Classify(wobbled, color, depth + 1);
+                    ShapeInfo sub = Classify(loop, color, depth + 1);
                     if (sub.Kind == InkShape.Star || sub.Kind == InkShape.Circle)
                     {
                         sub.EndDir = info.EndDir;
@@ -407,9 +407,9 @@ namespace MiraVia.Abilities.MagicPen
                 if (corners.Count >= 3)
                 {
                     Vec2 tail = (p[corners[0]] + p[corners[1]]) * (Fix)0.5;
-                    Vec2 d2 = Vec2.NormalizedSafe(
+                    Vec2 dir = Vec2.NormalizedSafe(
                         (p[corners[corners.Count - 2]] + p[corners[corners.Count - 1]]) * (Fix)0.5 - tail);
-                    if (d2 != Vec2.zero) axis = d2;
+                    if (dir != Vec2.zero) axis = dir;
                 }
                 int alt = 0;
                 for (int i = 1; i < corners.Count; i++)
@@ -623,8 +623,8 @@ namespace MiraVia.Abilities.MagicPen
             {
                 Vec2 tail = (p[keep[0]] + p[keep[1]]) * (Fix)0.5;
                 Vec2 head = (p[keep[keep.Count - 2]] + p[keep[keep.Count - 1]]) * (Fix)0.5;
-                Vec2 d2 = Vec2.NormalizedSafe(head - tail);
-                if (d2 != Vec2.zero) axis = d2;
+                Vec2 dir = Vec2.NormalizedSafe(head - tail);
+                if (dir != Vec2.zero) axis = dir;
             }
             if (!Progresses(p, keep, axis)) return false;
             // segments all axis-aligned and alternating horizontal/vertical: a

@@ -510,8 +510,7 @@ namespace MiraVia.Abilities.MagicPen
             var r = phys != null ? phys.radius : PenTuning.BodyRadius * p.Scale;
             var probe = p.Position;
             // The radius is shrunk by 5% so grazing contact does not count as touching.
-            bool over = Overlap(st, probe, r * (Fix)0.95, out _, out _);
-            return over;
+            return Overlap(st, probe, r * (Fix)0.95, out _, out _);
         }
 
         private static void PushTouching(Stroke st, Vec2 dir)
@@ -553,7 +552,7 @@ namespace MiraVia.Abilities.MagicPen
         private static bool EraseAt(Session s, Vec2 at)
         {
             bool any = false;
-            var dirty = PenTuning.EraserRadius;
+            var radius = PenTuning.EraserRadius;
             var Refund = new Fix[4];
             for (int si = strokes.Count - 1; si >= 0; si--)
             {
@@ -569,7 +568,7 @@ namespace MiraVia.Abilities.MagicPen
                 {
                     var sg = st.Segs[i];
                     if (sg.Erased || sg.Fill) continue;
-                    var dist = dirty + sg.Thickness;
+                    var dist = radius + sg.Thickness;
                     if (SegDistSq(at, sg.WA, sg.WB) < dist * dist)
                     {
                         var mid = (sg.WA + sg.WB) * (Fix)0.5;
@@ -611,7 +610,7 @@ namespace MiraVia.Abilities.MagicPen
                 var pd = puddles[i];
                 // Puddles count as hit within the eraser radius plus half of their scaled
                 // PuddleHalf.
-                var dist = dirty + PenTuning.PuddleHalf * pd.Size * (Fix)0.5;
+                var dist = radius + PenTuning.PuddleHalf * pd.Size * (Fix)0.5;
                 if (Vec2.SqrMagnitude(pd.Pos - at) < dist * dist)
                 {
                     PenFx.EraseCrumbs((Vector2)pd.Pos, pd.Color);
@@ -644,7 +643,7 @@ namespace MiraVia.Abilities.MagicPen
                 // A stroke erased on this very tick waits, so a sweep of the eraser is batched
                 // into one rebuild. It still rebuilds on the next tick that is a multiple of 4,
                 // even if erasing goes on.
-                if (st.ErasedTick == tick && (tick % 4) != 0) continue; 
+                if (st.ErasedTick == tick && (tick % PenTuning.EraseRebuildTicks) != 0) continue; 
                 rebuild.RemoveAt(i);
                 Rebuild(st);
             }

@@ -44,10 +44,10 @@ namespace MiraVia.Abilities.MagicPen
                     if (slime == null || slime.IsDestroyed || !slime.gameObject.activeInHierarchy) continue;
                     PlayerPhysics phys = slime.playerPhysics;
                     if (phys == null || !phys.IsGrounded()) continue;
-                    Stroke owner = SegOf(phys.getAttachedGround())?.Stroke;
+                    Stroke underfoot = SegOf(phys.getAttachedGround())?.Stroke;
                     // Melting or frozen strokes no longer sign players who stand on them.
-                    if (owner != null && owner.State != State.Melting && !owner.Frozen)
-                        SignPlayer(p, owner);
+                    if (underfoot != null && underfoot.State != State.Melting && !underfoot.Frozen)
+                        SignPlayer(p, underfoot);
                 }
 
             // Iterates backwards so that RemoveAt does not skip entries.
@@ -193,14 +193,14 @@ namespace MiraVia.Abilities.MagicPen
                 case Special.Portal:
                 {
                     // Kapı çizginin en üst noktasının üstünde durur; aynı sahibin üçüncü portalı en eskisini eritir.
-                    var bottom = Fix.MinValue;
-                    // Despite its name, this collects the highest y of the live, non-fill
+                    var top = Fix.MinValue;
+                    // This collects the highest y of the live, non-fill
                     // segments. Fix.MinValue marks that no such segment was found.
-                    foreach (var seg in st.Segs) if (!seg.Erased && !seg.Fill) bottom = Fix.Max(bottom, Fix.Max(seg.WA.y, seg.WB.y));
-                    if (bottom == Fix.MinValue) bottom = shape.Center.y + shape.Radius;
+                    foreach (var seg in st.Segs) if (!seg.Erased && !seg.Fill) top = Fix.Max(top, Fix.Max(seg.WA.y, seg.WB.y));
+                    if (top == Fix.MinValue) top = shape.Center.y + shape.Radius;
                     // Offset is subtracted because PortalDoor adds it back, so the stored centre
                     // is local and the door moves with the stroke.
-                    st.SpecialCenter = new Vec2(shape.Center.x, bottom + PenTuning.Half + PenTuning.PortalDoorLift) - st.Offset;
+                    st.SpecialCenter = new Vec2(shape.Center.x, top + PenTuning.Half + PenTuning.PortalDoorLift) - st.Offset;
                     st.SpecialRadius = PenTuning.PortalDoorHalfW;
                     st.Life = PenTuning.PortalLife;
                     // Only other live portals of the same owner are counted, so a portal that is

@@ -257,8 +257,7 @@ namespace MiraVia.Abilities.MagicPen
                 case Special.Shuriken:
                 {
                     st.SpecialTime = PenTuning.ShurikenTime;
-                    var shurikenPivot = st.Pivot + st.Offset;
-                    st.SpecialDir = AimAtEnemy(st.Owner, shurikenPivot, Vec2.right);
+                    st.SpecialDir = AimAtEnemy(st.Owner, st.Pivot + st.Offset, Vec2.right);
                     if (Composite(st) is { } sh)
                     {
                         sh.combinedBody.velocity = st.SpecialDir * PenTuning.ShurikenSpeed;
@@ -307,8 +306,7 @@ namespace MiraVia.Abilities.MagicPen
                     MakeDynamic(st);
                     if (Composite(st) is { } b)
                     {
-                        var bouncyPivot = st.Pivot + st.Offset;
-                        var toward = AimAtOther(st.Owner, bouncyPivot, new Vec2((Fix)(shape.Sign > 0 ? -1 : 1), Fix.Zero));
+                        var toward = AimAtOther(st.Owner, st.Pivot + st.Offset, new Vec2((Fix)(shape.Sign > 0 ? -1 : 1), Fix.Zero));
                         b.combinedBody.velocity = toward * PenTuning.BallSpeed + Vec2.up * (Fix)6;
                     }
                     DebugBouncyBalls++;
@@ -619,7 +617,7 @@ namespace MiraVia.Abilities.MagicPen
                 // while being caught does not count.
                 if (jump && !passenger.JumpWas) passenger.Presses++;
                 passenger.JumpWas = jump;
-                if (passenger.Presses >= 6) pop = true;
+                if (passenger.Presses >= PenTuning.BubbleEscapePresses) pop = true;
                 // The offset shrinks by 8% per tick, pulling the passenger toward the centre.
                 // After 10 ticks about 43% remains.
                 passenger.Offset *= (Fix)0.92;

@@ -46,7 +46,7 @@ namespace MiraVia.Abilities.MagicPen
                     if (PenManager.portalCooldown.TryGetValue(p.Id, out Fix until) && now < until) continue;
 
                     SlimeController slime = MiraVia.Shared.PlayerKill.SlimeOf(p);
-                    if (slime == null || slime.IsDestroyed || !((Component)slime).gameObject.activeInHierarchy
+                    if (slime == null || slime.IsDestroyed || !slime.gameObject.activeInHierarchy
                         || slime.playerPhysics == null)
                     {
                         continue;
@@ -222,7 +222,7 @@ namespace MiraVia.Abilities.MagicPen
 
                 SlimeController slime = MiraVia.Shared.PlayerKill.SlimeOf(p);
                 if (slime == null || slime.IsDestroyed || slime.playerPhysics == null
-                    || !((Component)slime).gameObject.activeInHierarchy)
+                    || !slime.gameObject.activeInHierarchy)
                 {
                     continue;
                 }
@@ -457,7 +457,7 @@ namespace MiraVia.Abilities.MagicPen
 
                 SlimeController slime = MiraVia.Shared.PlayerKill.SlimeOf(p);
                 if (slime == null || slime.IsDestroyed || slime.playerPhysics == null
-                    || !((Component)slime).gameObject.activeInHierarchy)
+                    || !slime.gameObject.activeInHierarchy)
                 {
                     continue;
                 }

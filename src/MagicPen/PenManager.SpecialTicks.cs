@@ -302,10 +302,9 @@ namespace MiraVia.Abilities.MagicPen
         }
 
         /// <summary>
-        /// Here r is the tornado's core radius and reach is the caller's outer pull radius, not the
-        /// stroke's reach.
+        /// Here r is the tornado's core radius and pullR is the caller's outer pull radius.
         /// </summary>
-        private static void TickTornadoItems(PenManager.Stroke st, Vec2 c, Fix r, Fix reach,
+        private static void TickTornadoItems(PenManager.Stroke st, Vec2 c, Fix r, Fix pullR,
             int sign, Fix dt)
         {
             DetPhysics phys = DetPhysics.Get();
@@ -320,7 +319,7 @@ namespace MiraVia.Abilities.MagicPen
                 Fix d = Vec2.Magnitude(rel);
                 // Leaving the pull radius drops the body from Caught, so it is not flung when the
                 // tornado ends.
-                if (d >= reach) { st.Caught.Remove(body); return; }
+                if (d >= pullR) { st.Caught.Remove(body); return; }
 
                 Vec2 n = d > (Fix)(0.01) ? rel / d : Vec2.up;
                 Vec2 tan = Vec2.MulByI(n) * (Fix)sign;
@@ -328,7 +327,7 @@ namespace MiraVia.Abilities.MagicPen
 
                 if (d > r)
                 {
-                    Fix fade = Fix.One - (d - r) / Fix.Max((Fix)(0.1), reach - r);
+                    Fix fade = Fix.One - (d - r) / Fix.Max((Fix)(0.1), pullR - r);
                     Vec2 goal = -n * PenTuning.TornadoPull * ((Fix)(0.4) + (Fix)(0.6) * fade)
                         + tan * (Fix)(6) * fade;
                     body.velocity += (goal - body.velocity) * (Fix)(0.25);
@@ -353,10 +352,10 @@ namespace MiraVia.Abilities.MagicPen
                     int layer = k == 0 ? phys.circles.colliders[i].layer : phys.boxes.colliders[i].layer;
                     // Only projectiles and items are caught.
                     if (layer != GameLayers.Projectile && layer != ItemLayer) continue;
-                    PhysicsParent req = k == 0 ? phys.circles.physicsParents[i] : phys.boxes.physicsParents[i];
-                    FixTransform trans = req.fixTrans;
-                    if (trans == null || trans.IsDestroyed || !DetPhysics.IsActive(req)
-                        || PenManager.bodies.ContainsKey(req.instanceId))
+                    PhysicsParent parent = k == 0 ? phys.circles.physicsParents[i] : phys.boxes.physicsParents[i];
+                    FixTransform trans = parent.fixTrans;
+                    if (trans == null || trans.IsDestroyed || !DetPhysics.IsActive(parent)
+                        || PenManager.bodies.ContainsKey(parent.instanceId))
                     {
                         continue;
                     }
@@ -515,12 +514,12 @@ namespace MiraVia.Abilities.MagicPen
                 if (Vec2.Distance(p.Position, at) >= st.SpecialRadius + PenManager.PlayerRadius(p)) continue;
 
                 PenManager.PowerUp(p);
-                var walls = new List<Vector2>();
+                var outline = new List<Vector2>();
                 foreach (Seg seg in st.Segs)
                 {
-                    if (!seg.Erased && !seg.Fill) walls.Add(seg.WA);
+                    if (!seg.Erased && !seg.Fill) outline.Add(seg.WA);
                 }
-                PenFx.StarEaten(walls, at, p.Position);
+                PenFx.StarEaten(outline, at, p.Position);
                 PenManager.Remove(st);
                 // The first player to touch the star takes it and the star is removed.
                 return true;

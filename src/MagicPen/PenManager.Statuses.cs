@@ -21,7 +21,7 @@ namespace MiraVia.Abilities.MagicPen
                 {
                     // Must use the same flag as ShieldOne and OnFormDied, so only this lock is
                     // released.
-                    if (col != null && !col.IsDestroyed) col.SetInvulnerable(false, 8388608u);
+                    if (col != null && !col.IsDestroyed) col.SetInvulnerable(false, PenTuning.StarShieldBit);
                 }
                 // Cleared after unlocking so a later shield pass re-adds each collision exactly
                 // once.
@@ -56,14 +56,14 @@ namespace MiraVia.Abilities.MagicPen
         {
             PlayerCollision col = slime != null && !slime.IsDestroyed ? slime.GetPlayerCollision() : null;
             if (col == null || col.IsDestroyed) return;
-            col.SetInvulnerable(false, 8388608u);
+            col.SetInvulnerable(false, PenTuning.StarShieldBit);
             DebugFormDeaths++;
         }
 
         private static void ShieldOne(Status s, PlayerCollision col)
         {
             if (col == null || col.IsDestroyed) return;
-            col.SetInvulnerable(true, 8388608u);
+            col.SetInvulnerable(true, PenTuning.StarShieldBit);
             // No duplicates, so the unlock pass releases each collision once.
             if (!s.Shielded.Contains(col)) s.Shielded.Add(col);
         }

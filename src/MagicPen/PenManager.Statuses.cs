@@ -453,10 +453,10 @@ namespace MiraVia.Abilities.MagicPen
                 Fireball f = fireballs[i];
                 if (f.Orbit)
                 {
-                    Stroke orb = FindStroke(f.From);
+                    Stroke turret = FindStroke(f.From);
                     // An orbit ball vanishes once its turret is gone, changed to another special,
                     // or melting.
-                    bool gone = orb == null || orb.Special != Special.FireTurret || orb.State == State.Melting;
+                    bool gone = turret == null || turret.Special != Special.FireTurret || turret.State == State.Melting;
                     if (!gone)
                     {
                         // an orbiting ball burns anyone but its owner it touches
@@ -610,7 +610,7 @@ namespace MiraVia.Abilities.MagicPen
         {
             foreach (Seg s in st.Segs)
             {
-                StickyRoundedRectangle col = s.Body != null && !s.Body.IsDestroyed ? ((Component)s.Body).GetComponent<StickyRoundedRectangle>() : null;
+                StickyRoundedRectangle col = s.Body != null && !s.Body.IsDestroyed ? s.Body.GetComponent<StickyRoundedRectangle>() : null;
                 if (col != null) col.platformType = PlatformType.Ice;
             }
         }
@@ -652,9 +652,9 @@ namespace MiraVia.Abilities.MagicPen
             // Perpendicular to the throw, flipped by SpecialSign to pick the curve side.
             Vec2 side = Vec2.MulByI(dir) * (Fix)st.SpecialSign;
             Fix ang = Fix.PiTimes2 * a;
-            bool ret = a > (Fix)0.5;
-            Fix swing = ret ? -Fix.Sin(ang) : Fix.Zero;
-            Fix swingDot = ret ? -Fix.Cos(ang) * Fix.PiTimes2 : Fix.Zero;
+            bool onReturn = a > (Fix)0.5;
+            Fix swing = onReturn ? -Fix.Sin(ang) : Fix.Zero;
+            Fix swingDot = onReturn ? -Fix.Cos(ang) * Fix.PiTimes2 : Fix.Zero;
             // Out-and-back along dir: (1−cos)/2 goes 0 → 1 at a = 0.5 (full reach) → 0 at a = 1.
             // The side swing applies only on the return half. At a = 0.75, −sin(1.5π) = 1, so the
             // blade is a full width to the side.

@@ -362,11 +362,11 @@ namespace MiraVia.Abilities.MagicPen
                 // Without a track the turret stays in phase 0 and retries on the next tick.
                 if (st.TrackLength <= Fix.Zero) return false;
                 // spread the four orbit balls evenly along the track
-                for (int q = 0; q < 4; q++)
+                for (int q = 0; q < PenTuning.TurretShots; q++)
                 {
                     Vec2 t0;
                     // Four balls at S = L·q/4. A track length of 8 gives 0, 2, 4, 6.
-                    Fireball f = new Fireball { Owner = st.Owner, From = st.Id, Orbit = true, S = st.TrackLength * (Fix)q / (Fix)4 };
+                    Fireball f = new Fireball { Owner = st.Owner, From = st.Id, Orbit = true, S = st.TrackLength * (Fix)q / (Fix)PenTuning.TurretShots };
                     f.Pos = TrackAt(st, f.S, out t0);
                     fireballs.Add(f);
                     f.Look = FireballLook.Create(f);

@@ -69,14 +69,14 @@ namespace MiraVia.Abilities.MagicPen
                         // square of the gap. At distance 2 it is HolePull * r / 4. The floor of
                         // one stops it blowing up for ink inside distance 1, and HoleMaxPull caps
                         // it.
-                        var push = Fix.Min(PenTuning.HoleMaxPull, PenTuning.HolePull * r / Fix.Max(nearest, Fix.One));
+                        var pull = Fix.Min(PenTuning.HoleMaxPull, PenTuning.HolePull * r / Fix.Max(nearest, Fix.One));
                         var dir = toward / near;
                         if (Dynamic(s))
                         {
                             var composite = Composite(s);
                             if (composite != null)
                             {
-                                composite.combinedBody.velocity += dir * push * (Fix)3 * dt;
+                                composite.combinedBody.velocity += dir * pull * (Fix)3 * dt;
                                 ClampSpeed(composite);
                             }
                         }
@@ -84,7 +84,7 @@ namespace MiraVia.Abilities.MagicPen
                         {
                             // Drift eases toward the pull at rate 2*dt, capped at one, so at dt of
                             // 0.5 or more it jumps straight to the target.
-                            s.Drift += (dir * push - s.Drift) * Fix.Min(Fix.One, (Fix)2 * dt);
+                            s.Drift += (dir * pull - s.Drift) * Fix.Min(Fix.One, (Fix)2 * dt);
                             // Snowflakes still take the drift value, but are not moved by it here.
                             if (s.Special != Special.Snowflake) MoveDrift(s, dt);
                         }
@@ -94,15 +94,15 @@ namespace MiraVia.Abilities.MagicPen
             for (var i = drops.Count - 1; i >= 0; i--)
             {
                 var d = drops[i];
-                // Here dsq is a plain distance, not squared, so it is compared with keep and range
+                // Here dist is a plain distance, not squared, so it is compared with keep and range
                 // directly.
-                var dsq = Vec2.Distance(d.Pos, c);
-                if (dsq < keep)
+                var dist = Vec2.Distance(d.Pos, c);
+                if (dist < keep)
                 {
                     feed += PenTuning.HoleFeed * (Fix)0.2;
                     drops.RemoveAt(i);
                 }
-                else if (dsq < range) d.Vel += (c - d.Pos) / dsq * PenTuning.HolePull * r / Fix.Max(dsq * dsq, Fix.One) * dt;
+                else if (dist < range) d.Vel += (c - d.Pos) / dist * PenTuning.HolePull * r / Fix.Max(dist * dist, Fix.One) * dt;
             }
             if (feed > Fix.Zero)
             {

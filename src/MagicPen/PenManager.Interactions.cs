@@ -217,7 +217,7 @@ namespace MiraVia.Abilities.MagicPen
             foreach (var m in Movers())
             {
                 // A body bounced in the last 0.18 s, or just thrown off a coaster, is left alone.
-                if (rested.TryGetValue(m.Key, out var ok) && now < ok) continue;
+                if (rested.TryGetValue(m.Key, out var until) && now < until) continue;
                 var at = m.Body.position;
                 var vel = m.Body.velocity;
                 var speed = Vec2.Magnitude(vel);
@@ -335,7 +335,7 @@ namespace MiraVia.Abilities.MagicPen
             foreach (var p in Affected(st))
             {
                 if (st.Passengers.Exists(x => x.PlayerId == p.Id)) continue;
-                if (coasterImmune.TryGetValue(p.Id, out var ok) && now < ok) continue;
+                if (coasterImmune.TryGetValue(p.Id, out var until) && now < until) continue;
                 // One player on one track at a time.
                 if (IsRiding(p.Id)) continue;
                 var at = TrackNearest(st, p.Position, out var near);
@@ -347,7 +347,7 @@ namespace MiraVia.Abilities.MagicPen
             }
             foreach (var m in Movers())
             {
-                if (rested.TryGetValue(m.Key, out var ok) && now < ok) continue;
+                if (rested.TryGetValue(m.Key, out var until) && now < until) continue;
                 if (RidesAnyCoaster(m.Key)) continue;
                 var at = TrackNearest(st, m.Body.position, out var near);
                 if (near >= m.Radius + PenTuning.Half + (Fix)0.15) continue;
@@ -419,7 +419,7 @@ namespace MiraVia.Abilities.MagicPen
             {
                 // The owner is spared while the snake is young, in its first 0.8 s.
                 if (p.Id == st.Owner && st.SpecialAge < (Fix)0.8) continue;
-                if (pushed.TryGetValue(p.Id, out var ok) && now < ok) continue;
+                if (pushed.TryGetValue(p.Id, out var until) && now < until) continue;
                 if (Riding(p, st) || !Touching(p, st)) continue;
                 // Bites whoever it touches.
                 Push(p, Vec2.NormalizedSafe(new Vec2((Fix)st.SpecialSign, (Fix)0.8)), PenTuning.SnakeBite, st, Ink.Green);

@@ -555,9 +555,9 @@ namespace MiraVia.Abilities.MagicPen
             if (Mathf.Abs(nx) > 1) return 0f;
             // The dome top is at 0.8 in the centre and falls to 0.18 at the sides before the lumps
             // are added. Everything below y 0.06 is cleared.
-            var cx = 0.18f + 0.62f * Mathf.Sqrt(1 - nx * nx); // flat bottom, round belly
-            cx += 0.06f * Mathf.Sin(x * 14) + 0.035f * Mathf.Sin(x * 31 + 1.3f); // lumps
-            if (y > cx || y < 0.06f) return 0f;
+            var top = 0.18f + 0.62f * Mathf.Sqrt(1 - nx * nx); // flat bottom, round belly
+            top += 0.06f * Mathf.Sin(x * 14) + 0.035f * Mathf.Sin(x * 31 + 1.3f); // lumps
+            if (y > top || y < 0.06f) return 0f;
             return 1f;
         }
 
@@ -1126,9 +1126,9 @@ namespace MiraVia.Abilities.MagicPen
                 var a = i * Mathf.PI / 3;
                 var d = new Vector2(Mathf.Cos(a), Mathf.Sin(a));
                 if (SegDist(x, y, c, c + d * 0.44f) < 0.045f) return 1f;
-                var ojutakilari = c + d * 0.27f;
+                var fork = c + d * 0.27f;
                 foreach (var s in new[] { -1f, 1f })
-                    if (SegDist(x, y, ojutakilari, ojutakilari + new Vector2(Mathf.Cos(a + s * Mathf.PI / 4), Mathf.Sin(a + s * Mathf.PI / 4)) * 0.13f) < 0.032f)
+                    if (SegDist(x, y, fork, fork + new Vector2(Mathf.Cos(a + s * Mathf.PI / 4), Mathf.Sin(a + s * Mathf.PI / 4)) * 0.13f) < 0.032f)
                         return 1f;
             }
             return 0f;

@@ -692,8 +692,7 @@ namespace MiraVia.Abilities.MagicPen
             {
                 // The head is widest at y 0.5, with a half width of 0.4, and comes to a point at
                 // 0.1, so the arrow points down.
-                var w = (y - 0.1f) * 1.0f;
-                if (Mathf.Abs(x - 0.5f) < w) return 1f; // head, widest at the shaft
+                if (Mathf.Abs(x - 0.5f) < y - 0.1f) return 1f; // head, widest at the shaft
             }
             return 0f;
         }

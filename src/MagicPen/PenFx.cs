@@ -230,15 +230,15 @@ namespace MiraVia.Abilities.MagicPen
         public static void Recognize(List<Vector2> outline, Vector2 center,
                                      Ink color, Special kind, Vector2 dir)
         {
-            Color main = PenArt.Light(color);
-            Color hot = PenArt.Main(color);
+            Color light = PenArt.Light(color);
+            Color main = PenArt.Main(color);
             OutlineTracer.Run(outline, color);
             // Only these kinds have a direction. Their icon turns to face dir and drifts along it.
             bool aimed = kind == Special.Arrow || kind == Special.Plane
                 || kind == Special.Lift || kind == Special.RedArrow
                 || kind == Special.Launcher || kind == Special.Boomerang;
             Debris icon = Bit(PenArt.SpecialIcon(kind), center + Vector2.up * 1.4f,
-                1.3f, new Color(hot.r, hot.g, hot.b, 0.95f), 50);
+                1.3f, new Color(main.r, main.g, main.b, 0.95f), 50);
             // A dir shorter than 0.1 has no usable angle, so the icon keeps its default rotation.
             // It still drifts with that small dir.
             if (aimed && dir.sqrMagnitude > 0.01f)
@@ -253,12 +253,12 @@ namespace MiraVia.Abilities.MagicPen
             icon.Velocity = aimed ? dir * 2.5f + Vector2.up * 0.4f : Vector2.up * 0.6f;
             // The shine
             Debris aura = Bit(IceArt.Glow, center + Vector2.up * 1.4f, 2.6f,
-                new Color(main.r, main.g, main.b, 0.5f), 48);
+                new Color(light.r, light.g, light.b, 0.5f), 48);
             aura.Pulse = true;
             aura.MaxLife = 0.5f;
             // And a small bang as its name arrives
             Debris bang = Bit(PenArt.Ring, center, 0.6f,
-                new Color(hot.r, hot.g, hot.b, 0.85f), 47);
+                new Color(main.r, main.g, main.b, 0.85f), 47);
             bang.Growth = 5.5f;
             bang.MaxLife = 0.35f;
             for (int i = 0; i < 6; i++)
@@ -266,7 +266,7 @@ namespace MiraVia.Abilities.MagicPen
                 Debris star = Bit(PenArt.Star,
                     center + VisualRandom.InsideUnitCircle() * 1.2f,
                     VisualRandom.Range(0.25f, 0.42f),
-                    new Color(main.r, main.g, main.b, 1f), 49);
+                    new Color(light.r, light.g, light.b, 1f), 49);
                 star.Velocity = VisualRandom.InsideUnitCircle() * 2.5f
                     + Vector2.up * 1.5f;
                 star.Spin = VisualRandom.Range(-300f, 300f);
@@ -447,14 +447,14 @@ namespace MiraVia.Abilities.MagicPen
             // and radius 4.75 gives 0.5. Every count and lifetime below scales with this value,
             // while the flash, fireball and scorch sizes use the radius itself.
             float t = Mathf.Clamp01((radius - 2f) / 5.5f);
-            Color hot = PenArt.Main(color);
-            Color light = PenArt.Hot(color);
+            Color main = PenArt.Main(color);
+            Color hot = PenArt.Hot(color);
             Color deep = PenArt.Dark(color);
             Debris flash = Bit(IceArt.Glow, at, radius * 2.2f, new Color(1f, 0.97f, 0.88f, 1f), 52);
             flash.Growth = 1.2f;
             flash.MaxLife = 0.28f + 0.15f * t;
             flash.FadeStart = 0.35f;
-            Debris fireball = Bit(IceArt.Glow, at, radius * 1.4f, new Color(light.r, light.g, light.b, 1f), 51);
+            Debris fireball = Bit(IceArt.Glow, at, radius * 1.4f, new Color(hot.r, hot.g, hot.b, 1f), 51);
             fireball.Growth = 1.6f;
             fireball.MaxLife = 0.5f;
             fireball.FadeStart = 0.3f;
@@ -471,7 +471,7 @@ namespace MiraVia.Abilities.MagicPen
             for (int i = 0; i < rings; i++)
             {
                 Debris ring = Bit(PenArt.Ring, at, radius * 0.35f,
-                    A(i % 2 == 0 ? light : hot, 0.95f), 50);
+                    A(i % 2 == 0 ? hot : main, 0.95f), 50);
                 ring.Growth = 7f + i * 1.5f;
                 // Each ring waits 0.07 s longer than the one before it and lives 0.07 s longer, so
                 // they ripple out one after another.
@@ -484,7 +484,7 @@ namespace MiraVia.Abilities.MagicPen
             {
                 Debris drop = Bit(IceArt.Drop, at,
                     VisualRandom.Range(0.18f, 0.32f) * (1f + t * 0.6f),
-                    i % 3 == 0 ? hot : PenArt.InkPool(color), 46);
+                    i % 3 == 0 ? main : PenArt.InkPool(color), 46);
                 drop.Velocity = VisualRandom.InsideUnitCircle().normalized
                     * VisualRandom.Range(radius * 2f, radius * 4.5f) + Vector2.up * 3f;
                 drop.Gravity = 22f;
@@ -498,7 +498,7 @@ namespace MiraVia.Abilities.MagicPen
             for (int i = 0; i < embers; i++)
             {
                 Debris ember = Bit(IceArt.Dot, at, VisualRandom.Range(0.1f, 0.2f),
-                    i % 2 == 0 ? light : new Color(1f, 0.95f, 0.7f, 1f), 49);
+                    i % 2 == 0 ? hot : new Color(1f, 0.95f, 0.7f, 1f), 49);
                 ember.Velocity = VisualRandom.InsideUnitCircle().normalized * VisualRandom.Range(radius * 3f, radius * 6f);
                 ember.Drag = 3f;
                 ember.Gravity = 6f;

@@ -552,9 +552,9 @@ namespace MiraVia.Abilities.MagicPen
                 scrap.MaxLife = VisualRandom.Range(0.9f, 1.5f);
                 scrap.FadeStart = 0.6f;
             }
-            Debris agree = Bit(IceArt.Glow, at, 1.1f, new Color(1f, 1f, 1f, 0.5f), 45);
-            agree.Growth = 1.8f;
-            agree.MaxLife = 0.25f;
+            Debris flash = Bit(IceArt.Glow, at, 1.1f, new Color(1f, 1f, 1f, 0.5f), 45);
+            flash.Growth = 1.8f;
+            flash.MaxLife = 0.25f;
             Splash(at, color, 4, 3f);
             PenSounds.Crumple();
         }
@@ -1278,12 +1278,12 @@ namespace MiraVia.Abilities.MagicPen
             burst.MaxLife = 0.3f;
             for (int i = 0; i < 16; i++)
             {
-                Debris star1 = Bit(PenArt.Star, star, VisualRandom.Range(0.25f, 0.45f),
+                Debris spark = Bit(PenArt.Star, star, VisualRandom.Range(0.25f, 0.45f),
                     Rainbow(i / 16f), 50);
-                star1.Velocity = VisualRandom.InsideUnitCircle().normalized * VisualRandom.Range(4f, 8f);
-                star1.Drag = 2.5f;
-                star1.Spin = VisualRandom.Range(-500f, 500f);
-                star1.MaxLife = VisualRandom.Range(0.5f, 0.8f);
+                spark.Velocity = VisualRandom.InsideUnitCircle().normalized * VisualRandom.Range(4f, 8f);
+                spark.Drag = 2.5f;
+                spark.Spin = VisualRandom.Range(-500f, 500f);
+                spark.MaxLife = VisualRandom.Range(0.5f, 0.8f);
             }
             PenSounds.PowerUp();
         }

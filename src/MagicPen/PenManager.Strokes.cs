@@ -801,7 +801,7 @@ namespace MiraVia.Abilities.MagicPen
             if (sticky != null)
             {
                 // Frozen strokes use a different platform type from plain ink.
-                sticky.platformType = seg.Stroke != null && seg.Stroke.Frozen ? PlatformType.Ice : PlatformType.Slime;
+                sticky.platformType = seg.Stroke != null && seg.Stroke.Frozen ? (PlatformType)2 : (PlatformType)5;
                 sticky.pickupPlayerFrames = 0;
             }
 

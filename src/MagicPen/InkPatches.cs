@@ -157,7 +157,7 @@ internal static class PenSurfaceBodyNormalPatch
    new[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Ref })]
 internal static class PenSurfaceMovePatch
 {
-   private static readonly MethodInfo blocked = AccessTools.Method(typeof(StickyRoundedRectangle), "maxMovementAllowed");
+   private static readonly MethodInfo maxMovement = AccessTools.Method(typeof(StickyRoundedRectangle), "maxMovementAllowed");
    private static bool Prefix(StickyRoundedRectangle __instance, PlayerBody body, Fix playerRadius, Fix speed, Fix deltaTime,
       Fix localPlatFormPos, ref RaycastHit2D[] hitsBuffer, ref Fix __result)
    {
@@ -170,7 +170,7 @@ internal static class PenSurfaceMovePatch
          // Argument order must match maxMovementAllowed. The velocity is speed along the tangent
          // (the normal times -i), and slot 4 is read back because the buffer may be replaced.
          object[] args = { playerRadius, body.position, speed * Vec2.MulByNegI(PenManager.SurfaceNormal(st, body.position, playerRadius)), deltaTime, hitsBuffer, null };
-         var maxMovementAllowed = (Fix) blocked.Invoke(__instance, args);
+         var maxMovementAllowed = (Fix) maxMovement.Invoke(__instance, args);
          hitsBuffer = (RaycastHit2D[]) args[4];
          // Caps the step's magnitude at the allowed distance and keeps its sign.
          speed = Fix.Min(Fix.Abs(speed), maxMovementAllowed) * (Fix) Fix.Sign(speed);
@@ -190,7 +190,7 @@ internal static class PenSurfacePlayerMovePatch
 {
    private static readonly AccessTools.FieldRef<PlayerPhysics, RaycastHit2D[]> hits =
       AccessTools.FieldRefAccess<PlayerPhysics, RaycastHit2D[]>("blockableTerrainHitBuffer");
-   private static readonly MethodInfo blocked = AccessTools.Method(typeof(StickyRoundedRectangle), "maxMovementAllowed");
+   private static readonly MethodInfo maxMovement = AccessTools.Method(typeof(StickyRoundedRectangle), "maxMovementAllowed");
    private static readonly MethodInfo setLocal = AccessTools.PropertySetter(typeof(PlayerPhysics), "LocalPlatformPos");
    private static readonly AccessTools.FieldRef<PlayerPhysics, Fix> friction =
       AccessTools.FieldRefAccess<PlayerPhysics, Fix>("PlatformSlipperyness01");
@@ -212,9 +212,9 @@ internal static class PenSurfacePlayerMovePatch
       // Per-player delta time.
       var deltaTime = GameTime.FixedDeltaTime(playerId, simDeltaTime);
       var normal = PenManager.SurfaceNormalAt(st, __instance.LocalPlatformPos, __instance.radius);
-      var surface = Vec2.MulByNegI(normal);
+      var tangent = Vec2.MulByNegI(normal);
       var normalized = Vec2.NormalizedSafe(inputVector);
-      var dot = Vec2.Dot(normalized, surface);
+      var dot = Vec2.Dot(normalized, tangent);
       // Input counts if it lies close enough to the tangent. It also counts if it doesn't point
       // away from the surface and its tangent share is at least 0.01.
       var desiredDir = (Fix.Abs(dot) >= Constants.GROUNDALIGNMENTDEADZONE || (Vec2.Dot(normal, normalized) <= Fix.Zero && Fix.Abs(dot) >= (Fix) 0.01))
@@ -226,12 +226,12 @@ internal static class PenSurfacePlayerMovePatch
       if (moveAlongSurface)
       {
          // External velocity adds its share along the tangent.
-         var speed = __instance.groundedSpeed + Vec2.Dot(body.externalVelocity, surface);
+         var speed = __instance.groundedSpeed + Vec2.Dot(body.externalVelocity, tangent);
          var buffer = hits(__instance);
          if (buffer != null && speed != Fix.Zero)
          {
-            object[] args = { __instance.radius, body.position, surface * speed, deltaTime, buffer, null };
-            var maxMovementAllowed = (Fix) blocked.Invoke(ground, args);
+            object[] args = { __instance.radius, body.position, tangent * speed, deltaTime, buffer, null };
+            var maxMovementAllowed = (Fix) maxMovement.Invoke(ground, args);
             // The buffer may have been replaced by the call, so it is stored back.
             hits(__instance) = (RaycastHit2D[]) args[4];
             speed = Fix.Min(Fix.Abs(speed), maxMovementAllowed) * (Fix) Fix.Sign(speed);

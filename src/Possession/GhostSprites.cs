@@ -209,12 +209,12 @@ namespace MiraVia.Abilities.Possession
                     Color32[] dst = new Color32[w * h];
 
                     // Set once any eye pixel exists; an empty mask yields no sprite.
-                    bool armed = false;
+                    bool anyEye = false;
                     for (int yy = 0; yy < h; yy++)
                         for (int xx = 0; xx < w; xx++)
                         {
                             if (!eye[yy * w + xx]) { dst[yy * w + xx] = new Color32(0, 0, 0, 0); continue; }
-                            armed = true;
+                            anyEye = true;
                             if (!veins) { dst[yy * w + xx] = new Color32(255, 255, 255, 255); continue; }
                             // d runs from 1 at the mask edge up to 7.
                             int d = EdgeDistance(eye, w, h, xx, yy, 7);
@@ -222,16 +222,16 @@ namespace MiraVia.Abilities.Possession
                             float s2 = Mathf.Abs(Mathf.Sin(yy * 0.7f - xx * 0.25f + 1.3f));
                             // Positive only near zeros of either sine (s1 < 0.16 or s2 < 0.1),
                             // giving thin wavy lines.
-                            float river = Mathf.Max(1f - s1 / 0.16f, 1f - s2 / 0.1f);
+                            float vein = Mathf.Max(1f - s1 / 0.16f, 1f - s2 / 0.1f);
                             // Veins are full strength within 2 px of the edge and gone at 7: d=2
                             // gives 1, d=7 gives 0.
-                            river = Mathf.Clamp01(river) * Mathf.Clamp01((7 - d) / 5f);
+                            vein = Mathf.Clamp01(vein) * Mathf.Clamp01((7 - d) / 5f);
                             // Pinker toward the edge: d=1 gives 0.75, d of 4 or more gives 0.
                             Color c = Color.Lerp(new Color(1f, 0.97f, 0.97f), new Color(1f, 0.82f, 0.82f), Mathf.Clamp01((4 - d) / 4f));
-                            c = Color.Lerp(c, new Color(0.85f, 0.05f, 0.08f), river);
+                            c = Color.Lerp(c, new Color(0.85f, 0.05f, 0.08f), vein);
                             dst[yy * w + xx] = c;
                         }
-                    if (armed) result = Make(dst, w, h, pivot, s.pixelsPerUnit);
+                    if (anyEye) result = Make(dst, w, h, pivot, s.pixelsPerUnit);
                 }
             }
             catch (Exception e) { Plugin.Log.LogDebug("Korkmus goz resmi yapilamadi: " + e.Message); }
